@@ -1,0 +1,4 @@
+namespace AldeFen
+{
+  public delegate void MessageProgress(object o, ProgressEventArgs e);
+}
