@@ -295,6 +295,19 @@ namespace AldeFen.Processing.Settings
       HorizontalPerspective = 0;
       Rotation = 0;
     }
+
+    public override void SaveXmpParams(string xmpFileName)
+    {
+    }
+
+    public override void SetSticky()
+    {
+    }
+
+    public override XmpSettings GetCopy()
+    {
+      return null;
+    }
     #endregion
   }
 }
