@@ -103,7 +103,12 @@ namespace AldeFen
                             int inRowStride, int outRowStride,
                             byte[] flatBuffIn, byte[] stridedBuff)
         {
-            FillRowStride(w, h, spp, bps, inRowStride, outRowStride, flatBuffIn, stridedBuff);
+            using (PBuffer input = new PBuffer(flatBuffIn.Length), output = new PBuffer(stridedBuff.Length))
+            {
+                Marshal.Copy(flatBuffIn, 0, input.Address, flatBuffIn.Length);
+                InteropPM.fillRowStride(w, h, spp, bps, inRowStride, outRowStride, input, output);
+                Marshal.Copy(output.Address, stridedBuff, 0, stridedBuff.Length);
+            }
         }
 
         public static void FillRowStride(int w, int h, int spp, int bps, 
