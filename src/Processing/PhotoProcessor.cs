@@ -1,7 +1,11 @@
 using System;
-using System.Collections;
 using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Quarevel.Misc;
+using Quarevel.Utils;
 using AldeFen.Processing.Settings;
 
 namespace AldeFen.Processing
@@ -33,7 +37,7 @@ namespace AldeFen.Processing
 		protected bool isIntegre = true;
 		protected bool isLoupe;
 		protected bool isPreview;
-		protected bool loadAsBatch;
+		protected bool loadAsBatch = true;
 		protected bool loadThreaded;
 		protected bool needsBlendingOnly;
 		protected bool useGlobalBuffer;
@@ -56,14 +60,29 @@ namespace AldeFen.Processing
 		protected Size lowResSize;
 		protected XmpSettings settings;
 
-		private readonly Hashtable properties = new Hashtable();
+		/// <summary>
+		/// Largest alignment shift, as a proportion of the image size, when the settings give none
+		/// </summary>
+		private const float DefaultAlignmentMaxShift = 0.05f;
+
+		/// <summary>
+		/// Temporary file holding a copy of the images buffer (WriteBigBufferToDisk)
+		/// </summary>
+		private string bigBufferFile;
 
 		#endregion
 
 		#region Overridable members
 
+		/// <summary>
+		/// Makes sure that the files of the photos to load are there
+		/// </summary>
 		public virtual void CheckIntegrity()
 		{
+			PhotoImage missing = doLoadImages && LoadImagesRequired ? InputPhotos.FirstOrDefault(p => (useGlobalBuffer || !p.HasBuffer) && !File.Exists(p.FileName)) : null;
+			isIntegre = missing == null;
+			if (!isIntegre)
+				throw new FileNotFoundException("Unable to find file to process (" + missing.FileName + ")", missing.FileName);
 		}
 
 		protected virtual string DefaultFileSuffix
@@ -71,8 +90,16 @@ namespace AldeFen.Processing
 			get { return string.Empty; }
 		}
 
+		/// <summary>
+		/// Frees the buffers of the processor and its temporary file
+		/// </summary>
 		public virtual void Dispose()
 		{
+			DisposeImagesBuffer(false);
+			MemoryManager.FreeMem(lowResImagesBuffer);
+			MemoryManager.FreeMem(ghostMask);
+			MemoryManager.FreeMem(savedBuffer);
+			lowResImagesBuffer = ghostMask = savedBuffer = null;
 		}
 
 		public virtual bool Downsize16To8 { get; set; }
@@ -81,14 +108,44 @@ namespace AldeFen.Processing
 		{
 		}
 
+		/// <summary>
+		/// Loads the image buffer of one input photo (into its place of the images buffer when it has one)
+		/// </summary>
 		protected virtual void LoadImageBuffer(int imageIndex)
 		{
-			throw new NotImplementedException("PhotoProcessor: issue 4, HDR merge");
+			InputPhotos[imageIndex].LoadBuffer(loadAsBatch);
 		}
 
+		/// <summary>
+		/// Loads the input photos into the images buffer: into their places when useGlobalBuffer, else each into
+		/// its own buffer (unless it has one) then copied into its place, rows unpadded
+		/// </summary>
+		/// <param name="keepIndividualBuffers">Whether the photos keep their own buffers</param>
+		/// <returns>The number of photos loaded</returns>
 		protected virtual int LoadImages(bool keepIndividualBuffers)
 		{
-			throw new NotImplementedException("PhotoProcessor: issue 4, HDR merge");
+			if (imagesBuffer == null)
+				imagesBuffer = MemoryManager.AllocMem(NbImages * size);
+			ParallelOptions options = new ParallelOptions { MaxDegreeOfParallelism = loadThreaded ? NumberOfProcessorsToUse : 1 };
+			Parallel.For(0, NbImages, options, i =>
+			{
+				PhotoImage photo = InputPhotos[i];
+				if (useGlobalBuffer)
+				{
+					photo.GlobalIndex = i;
+					photo.GlobalImageBuffer = imagesBuffer;
+				}
+				if (useGlobalBuffer || !photo.HasBuffer)
+					LoadImageBuffer(i);
+				if (!useGlobalBuffer)
+					InteropWrapper.LoadImagesBuffer(i, photo.Width, photo.Height, (int)(photo.ImageBuffer.Length / photo.Height / (photo.BitsPerSample >> 3)),
+						photo.SamplesPerPixel, photo.BitsPerSample, photo.ImageBuffer, imagesBuffer);
+				else		// once more: the buffer of a converted raw or of an unflipped photo is not in its place yet
+					InteropWrapper.LoadImagesBufferFlat(i, size, photo.ImageBuffer, imagesBuffer);
+				if (!keepIndividualBuffers)
+					photo.RemoveBuffer();
+			});
+			return NbImages;
 		}
 
 		public virtual string MethodName
@@ -109,8 +166,28 @@ namespace AldeFen.Processing
 		{
 		}
 
+		/// <summary>
+		/// Takes the metadata of the output from the first input photo, if any, and the output's name
+		/// </summary>
 		protected virtual void PreLoading()
 		{
+			PhotoImage photo = InputPhoto;
+			if (photo == null)
+				return;
+			exifBuffer = photo.ExifBuffer;
+			gpsBuffer = photo.GpsBuffer;
+			iptcBuffer = photo.IptcBuffer;
+			ipctLen = photo.IptcLen;
+			xmpDataBuffer = photo.XmpData;
+			profileBuffer = photo.IccProfile;
+			profileLen = photo.ProfileLen;
+			lensInfo = photo.LensInfo;
+			dpi = photo.DPI;
+			orientation = photo.Orientation;
+			PhotoImage raw = InputPhotos.FirstOrDefault(p => p.IsRaw);
+			HasRaws = raw != null;
+			rawInfo = HasRaws ? raw.Info : null;
+			GetSetOutputFileName();
 		}
 
 		public virtual bool ProcessBGR2RGB { get; set; }
@@ -196,7 +273,7 @@ namespace AldeFen.Processing
 			get { return isPreview; }
 		}
 
-		public bool LoadImagesRequired { get; set; }
+		public bool LoadImagesRequired { get; set; } = true;
 
 		public bool LoadThreaded
 		{
@@ -220,11 +297,21 @@ namespace AldeFen.Processing
 
 		public PhotoImage OutputPhoto { get; set; }
 
-		public ProgressNotifier ProgressMeter { get; set; }
+		public ProgressNotifier ProgressMeter { get; set; } = new ProgressNotifier();
 
+		/// <summary>
+		/// The EV of each input photo relative to the middle exposure
+		/// </summary>
 		public float[] RelativeEV
 		{
-			get { throw new NotImplementedException("PhotoProcessor: issue 4, HDR merge"); }
+			get
+			{
+				float[] delta = GetDelta();
+				int[] order = new int[delta.Length];
+				InteropPM.fClassementCroissant(delta.Length, delta, order);
+				float middle = delta[order[delta.Length / 2]];
+				return delta.Select(d => (float)Math.Log(d / middle, 2)).ToArray();
+			}
 		}
 
 		public PBuffer SavedProcessedBuffer
@@ -241,19 +328,75 @@ namespace AldeFen.Processing
 
 		public WhiteBalanceInfos WhiteBalancesToUse { get; set; }
 
+		/// <summary>
+		/// The exception that made the processing fail, for the caller of StartProcess
+		/// </summary>
+		public Exception Error { get; private set; }
+
+		/// <summary>
+		/// The temporary file holding the images buffer after WriteBigBufferToDisk, for the caller to read back
+		/// </summary>
+		public string BigBufferFileName
+		{
+			get { return bigBufferFile; }
+		}
+
+		/// <summary>
+		/// A value of the processor's settings
+		/// </summary>
 		public object this[string key]
 		{
-			get { return properties[key]; }
-			set { properties[key] = value; }
+			get { return settings[key]; }
+			set { settings[key] = value; }
 		}
 
 		#endregion
 
 		#region Methods
 
+		/// <summary>
+		/// Runs the processing on a worker thread and calls back with Done, Cancelled or Failed (see Error)
+		/// </summary>
 		public void StartProcess(ProcessingDoneHandler callBack)
 		{
-			throw new NotImplementedException("PhotoProcessor: issue 4, HDR merge");
+			Cancelled = false;
+			Error = null;
+			new Thread(() => callBack(this, Run())) { IsBackground = true }.Start();
+		}
+
+		/// <summary>
+		/// The processing pipeline: integrity, preloading, loading and alignment of the photos, processing
+		/// </summary>
+		private EProcessDoneState Run()
+		{
+			try
+			{
+				CheckIntegrity();
+				InitProcess();
+				PreLoading();
+				if (InputPhoto != null)
+				{
+					SetImageProperties();
+					if (doLoadImages && LoadImagesRequired && !Cancelled)
+					{
+						LoadImages(!useGlobalBuffer);
+						SetImageProperties();
+						if (AlignImages && !Cancelled)
+							SetImagesAlignment();
+					}
+				}
+				if (!Cancelled)
+					ProcessPhoto();
+				if (!Cancelled)
+					PostProcess();
+				return Cancelled ? EProcessDoneState.Cancelled : EProcessDoneState.Done;
+			}
+			catch (Exception e)
+			{
+				Error = e is AggregateException ? e.InnerException : e;
+				MiscUtils.TraceMsg("({0}) Processing failed: {1}", Name, Error);
+				return EProcessDoneState.Failed;
+			}
 		}
 
 		public void StopProcessing()
@@ -263,22 +406,38 @@ namespace AldeFen.Processing
 
 		public int GetPropertyInt(string key)
 		{
-			return properties[key] == null ? 0 : Convert.ToInt32(properties[key]);
+			return settings.GetPropertyInt(key);
 		}
 
 		public float GetPropertyFloat(string key)
 		{
-			return properties[key] == null ? 0f : Convert.ToSingle(properties[key]);
+			return settings.GetPropertyFloat(key);
 		}
 
+		/// <summary>
+		/// The exposure time of each input photo from its EXIF; when some are missing and the images are
+		/// loaded, relative exposures guessed from the images' medians
+		/// </summary>
 		public float[] GetDelta()
 		{
-			throw new NotImplementedException("PhotoProcessor: issue 4, HDR merge");
+			float[] delta = InputPhotos.Select(p => HasExposure(p) ? (float)new ExifInfo(p.ExifBuffer).Exposure : 1f).ToArray();
+			if (ExifMissing() != EExposureInfo.ALL_AVAIL && imagesBuffer != null)
+				InteropWrapper.GuessEV(false, NbImages, 0f, InteropWrapper.GetImageMedian(NbImages, w, h, w * spp, spp, bpsIn, imagesBuffer), delta);
+			return delta;
 		}
 
+		/// <summary>
+		/// Whether the input photos' EXIF give their exposure times: all, none or some
+		/// </summary>
 		protected EExposureInfo ExifMissing()
 		{
-			throw new NotImplementedException("PhotoProcessor: issue 4, HDR merge");
+			int count = InputPhotos.Count(HasExposure);
+			return count == NbImages ? EExposureInfo.ALL_AVAIL : count == 0 ? EExposureInfo.NONE_AVAIL : EExposureInfo.SOME_AVAIL;
+		}
+
+		private static bool HasExposure(PhotoImage photo)
+		{
+			return photo.ExifBuffer != null && photo.ExifBuffer[0] > 0 && photo.ExifBuffer[1] > 0;
 		}
 
 		protected PBuffer CapOutputBufferSize(PBuffer buffer)
@@ -286,40 +445,104 @@ namespace AldeFen.Processing
 			return buffer;
 		}
 
+		/// <summary>
+		/// Frees the images buffer
+		/// </summary>
+		/// <param name="flag">Whether its copy on disk (WriteBigBufferToDisk) is kept</param>
 		protected void DisposeImagesBuffer(bool flag)
 		{
-			throw new NotImplementedException("PhotoProcessor: issue 4, HDR merge");
+			MemoryManager.FreeMem(imagesBuffer);
+			imagesBuffer = null;
+			if (!flag && bigBufferFile != null)
+			{
+				FileUtils.DeleteFile(bigBufferFile);
+				bigBufferFile = null;
+			}
 		}
 
+		/// <summary>
+		/// A downsampled copy of the images buffer, its images (rows of any stride) one after the other at the given size, rows unpadded
+		/// </summary>
+		/// <param name="flag">Whether the buffer is shareable</param>
 		protected PBuffer GetPreviewBigBuffer(Size size, bool flag)
 		{
-			throw new NotImplementedException("PhotoProcessor: issue 4, HDR merge");
+			int bytes = bpsIn >> 3;
+			long inSize = imagesBuffer.Length / NbImages, outSize = (long)size.Width * size.Height * spp * bytes;
+			PBuffer preview = MemoryManager.AllocMem(NbImages * outSize, flag);
+			for (int i = 0; i < NbImages; i++)
+				InteropPM.pm_downsample(w, h, (int)(inSize / h / bytes), size.Width, size.Height, size.Width * spp, spp, bpsIn, imagesBuffer, i * inSize, preview, i * outSize);
+			return preview;
 		}
 
+		/// <summary>
+		/// Sets and returns the name of the output: the first input photo's name without its extension
+		/// </summary>
 		protected string GetSetOutputFileName()
 		{
-			throw new NotImplementedException("PhotoProcessor: issue 4, HDR merge");
+			fileName = Path.GetFileNameWithoutExtension(InputPhoto.FileName);
+			return fileName;
 		}
 
+		/// <summary>
+		/// Progress of the engine; asks it to stop when the processing is cancelled
+		/// </summary>
 		protected void HandleCallBack(float amount, ref int cancel)
 		{
+			ProgressMeter.SetProgress((int)(amount * 100), 100);
 			if (Cancelled)
 				cancel = 1;
 		}
 
+		/// <summary>
+		/// Takes the dimensions of the images from the first input photo
+		/// </summary>
 		protected void SetImageProperties()
 		{
-			throw new NotImplementedException("PhotoProcessor: issue 4, HDR merge");
+			w = InputPhoto.Width;
+			h = InputPhoto.Height;
+			spp = InputPhoto.SamplesPerPixel;
+			bpsIn = InputPhoto.BitsPerSample;
+			stride = QuarevelLib.CalcRowStride(w, spp);
+			// one image of the images buffer: rows unpadded, unless the photos load into it as displayed
+			size = QuarevelLib.GetImageBufferSize(loadAsBatch || !useGlobalBuffer, w, h, spp, bpsIn >> 3);
+			if (InputPhoto.IsRaw)
+				rawColorScalingNoHL = InputPhoto.Info.RawColorScalingNoHL;
 		}
 
+		/// <summary>
+		/// Aligns the images of the images buffer on the middle one (translation or rotation, as the settings
+		/// say), then crops their borders into a new images buffer when AlignmentCrop
+		/// </summary>
 		protected void SetImagesAlignment()
 		{
-			throw new NotImplementedException("PhotoProcessor: issue 4, HDR merge");
+			float maxShift = settings.AlignmentMaxShiftProportion > 0 ? settings.AlignmentMaxShiftProportion : DefaultAlignmentMaxShift;
+			int noCrop = AlignmentCrop ? 0 : 1;
+			int[] shifts = settings.AlignmentType == EAlignmentType.Rotation
+				? InteropWrapper.AlignImagesRotation(NumberOfProcessorsToUse, noCrop, (int)(maxShift * w), (int)(maxShift * h), false, NbImages, w, h, spp, bpsIn, imagesBuffer, HandleCallBack)
+				: InteropWrapper.AlignImagesTranslation(maxShift, noCrop, NbImages, w, h, spp, bpsIn, imagesBuffer, HandleCallBack);
+			if (shifts == null || !AlignmentCrop)
+				return;
+			int cropW = w - 2 * shifts[0], cropH = h - 2 * shifts[1];
+			PBuffer cropped = MemoryManager.AllocMem(NbImages * (long)cropW * cropH * spp * (bpsIn >> 3));
+			for (int i = 0; i < NbImages; i++)
+				InteropWrapper.CropAndMoveImage(cropW, cropH, w, h, shifts[1] * w + shifts[0], i, bpsIn, bpsIn, spp, spp, imagesBuffer, cropped);
+			foreach (PhotoImage photo in InputPhotos.Where(p => p.GlobalImageBuffer == imagesBuffer))
+				photo.GlobalImageBuffer = cropped;
+			imagesBuffer.Dispose();
+			imagesBuffer = cropped;
+			w = cropW;
+			h = cropH;
+			stride = QuarevelLib.CalcRowStride(w, spp);
+			size = cropped.Length / NbImages;
 		}
 
+		/// <summary>
+		/// Writes the images buffer to a temporary file, deleted by DisposeImagesBuffer(false) or at the end
+		/// </summary>
 		protected void WriteBigBufferToDisk()
 		{
-			throw new NotImplementedException("PhotoProcessor: issue 4, HDR merge");
+			bigBufferFile = InteropWrapper.WriteTemporaryBytes(imagesBuffer, imagesBuffer.Length);
+			RegistryAccess.AddTemporaryFiles(new string[] { bigBufferFile });
 		}
 
 		#endregion
