@@ -1174,7 +1174,8 @@ namespace AldeFen
 			float[] xmpParams = new float[XmpParamCount];
 
 			// Blending types have no sliders
-			if (!(method == EBlendingType.NormalOutputOnly || method == EBlendingType.NormalNB || method == EBlendingType.WhiteBalanceOnly || method == EBlendingType.WhiteBalanceNB || method == EBlendingType.Normal))
+			if (!(method == EBlendingType.NormalOutputOnly || method == EBlendingType.NormalNB || method == EBlendingType.WhiteBalanceOnly || method == EBlendingType.WhiteBalanceNB || method == EBlendingType.Normal ||
+				method == EBlendingType.Adjust || method == EBlendingType.Intensive || method == EBlendingType.Realistic))
 				return xmpParams;
 
 			int ret = InteropPM.ParseXmp(xmpFileName, (int)method, xmpParams);
