@@ -1,5 +1,8 @@
 using System;
+using System.IO;
+using System.Threading;
 using Quarevel.Misc;
+using Quarevel.Misc.Exceptions;
 using AldeFen.Processing.Settings;
 
 namespace AldeFen.Processing.Batch
@@ -9,18 +12,39 @@ namespace AldeFen.Processing.Batch
 	/// </summary>
 	public class Converter
 	{
+		#region Events
+
+		/// <summary>
+		/// Raised when a photo is written: the number of photos done and of photos in all
+		/// </summary>
 		public event QuarevelEvents.BatchProgressNumberHandler BatchProgressedLocally;
 
+		/// <summary>
+		/// Raised when a photo is started, with what is done to it
+		/// </summary>
 		public event QuarevelEvents.BatchProgressHandler BatchProgressing;
+
+		#endregion
+
+		#region Properties
 
 		public string[] InputImages { get; set; }
 
+		/// <summary>
+		/// The file of each input photo; when null, the photos go to OutputPath under their own names
+		/// </summary>
 		public string[] OutputImages { get; set; }
 
 		public string OutputPath { get; set; }
 
+		/// <summary>
+		/// JPEG or TIFF
+		/// </summary>
 		public EImageFormatType OutputImageFormat { get; set; }
 
+		/// <summary>
+		/// Not used: Process, tone mapping, is the only conversion
+		/// </summary>
 		public EConvertType ConversionType { get; set; }
 
 		public bool DetailsEnhance { get; set; }
@@ -35,19 +59,100 @@ namespace AldeFen.Processing.Batch
 
 		public ToneMappingSettings ContrastOptimizerSettings { get; set; }
 
+		/// <summary>
+		/// Not used: the input photos are HDR images already
+		/// </summary>
 		public bool GenerateHdr { get; set; }
 
+		/// <summary>
+		/// Not used: the tone mapper leaves the trial watermark as long as the licence check refuses
+		/// </summary>
 		public bool RemoveWatermark { get; set; }
 
+		/// <summary>
+		/// Above 0, the tone mapper works with the scratch disk
+		/// </summary>
 		public int ScratchDisk { get; set; }
 
 		public bool IsLargeFileToneMapper { get; set; }
 
-		public ProgressNotifier ProgressMeter { get; set; }
+		/// <summary>
+		/// Receives the tone mapper's progress
+		/// </summary>
+		public ProgressNotifier ProgressMeter { get; set; } = new ProgressNotifier();
 
+		#endregion
+
+		#region Methods
+
+		/// <summary>
+		/// Tone maps each input photo with the method the flags select and that method's settings (over the defaults,
+		/// which stand for what they do not set), and writes it; a failure of the tone mapper is raised here
+		/// </summary>
 		public void StartBatchProcess()
 		{
-			throw new NotImplementedException("Converter: issue 7, batch");
+			EToneMappingMethod method = DetailsEnhance ? EToneMappingMethod.DetailsEnhancer : ToneCompress ? EToneMappingMethod.ToneCompressor : EToneMappingMethod.ContrastOptimizer;
+			ToneMappingSettings settings = DetailsEnhance ? DetailsEnhancerSettings : ToneCompress ? ToneCompressorSettings : ContrastOptimizerSettings;
+			for (int i = 0; i < InputImages.Length; i++)
+			{
+				using (PhotoImage photo = new PhotoImage(InputImages[i], false))
+				using (ToneMapper mapper = new ToneMapper(method))
+				{
+					if (BatchProgressing != null)
+						BatchProgressing(string.Format(LocalText.TextToneMappingProcessingStatus, mapper.MethodName) + " " + photo.FileName, ELoggingType.Info);
+					photo.LoadBuffer();
+					mapper.InputPhotos = new PhotoImage[] { photo };
+					mapper.CurrentSettings.SetDefault();
+					if (settings != null)
+						mapper.CurrentSettings.ApplySettings(settings);
+					mapper.UseScratchDisk = ScratchDisk > 0;
+					mapper.ProgressMeter = ProgressMeter;
+					Process(mapper);
+					string output = OutputImages != null ? OutputImages[i]
+						: Path.Combine(OutputPath, Path.GetFileNameWithoutExtension(InputImages[i]) + (OutputImageFormat == EImageFormatType.JPEG ? ".jpg" : ".tif"));
+					using (PhotoImage result = mapper.OutputPhoto)
+						Write(result, output, mapper.CurrentSettings.MethodNumber, mapper.CurrentSettings.GetParams());
+				}
+				if (BatchProgressedLocally != null)
+					BatchProgressedLocally(i + 1, InputImages.Length);
+			}
 		}
+
+		/// <summary>
+		/// Starts the processor and waits for its end; its failure is raised again here
+		/// </summary>
+		private static void Process(PhotoProcessor processor)
+		{
+			EProcessDoneState result = EProcessDoneState.Failed;
+			using (ManualResetEvent done = new ManualResetEvent(false))
+			{
+				processor.StartProcess(delegate(IProcess process, EProcessDoneState state)
+				{
+					result = state;
+					done.Set();
+				});
+				done.WaitOne();
+			}
+			if (result == EProcessDoneState.Failed)
+				throw processor.Error;
+		}
+
+		/// <summary>
+		/// Writes a tone mapped photo, its settings embedded, with the writer of OutputImageFormat
+		/// </summary>
+		private void Write(PhotoImage photo, string fileName, int method, float[] tmParams)
+		{
+			QuarevelLib.InsertXmpData(method, tmParams, photo);
+			int[] dims = new int[] { photo.Width, photo.Height, photo.SamplesPerPixel, photo.BitsPerSample };
+			int ret = OutputImageFormat == EImageFormatType.JPEG
+				? InteropWrapper.WriteJpeg(fileName, 95, dims, photo.RowStride, photo.IccProfile, photo.ExifBuffer, photo.GpsBuffer,
+					photo.IptcLen, photo.IptcBuffer, method, tmParams, photo.ImageBuffer)
+				: InteropWrapper.Buf2Tif(photo.ImageBuffer, dims, photo.RowStride, photo.IccProfile, photo.ExifBuffer, photo.GpsBuffer,
+					photo.IptcLen, photo.IptcBuffer, method, tmParams, photo.XmpData == null ? 0 : photo.XmpData.Length, photo.XmpData, fileName);
+			if (ret < 0)
+				throw new ProcessException(ret);
+		}
+
+		#endregion
 	}
 }
