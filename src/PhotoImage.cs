@@ -314,6 +314,38 @@ namespace AldeFen
 		#region Buffer
 
 		/// <summary>
+		/// Writes the image with its metadata to a Radiance, TIFF, JPEG or BMP file; the settings of the method go into
+		/// JPEG and TIFF files
+		/// </summary>
+		/// <returns>the writer's code, negative when it failed</returns>
+		public int Save(string fileName, EImageFormatType format, int method, float[] parameters)
+		{
+			int[] dims = new int[] { Width, Height, SamplesPerPixel, BitsPerSample };
+			switch (format)
+			{
+				case EImageFormatType.HDR:
+					return InteropWrapper.WriteRgbe(fileName, Width, Height, ExifBuffer, null, null, ImageBuffer);
+				case EImageFormatType.TIFF:
+					if (BitsPerSample == 32)
+						return InteropWrapper.WriteFloatingPointTiff(fileName, Width, Height, 0, ImageBuffer);
+					using (PBuffer rgb = MemoryManager.ClonePBuffer(ImageBuffer))
+					{
+						if (!batch)
+							InteropWrapper.BgrToRgb(Width, Height, BufferStride, SamplesPerPixel, BitsPerSample, rgb);
+						return InteropWrapper.Buf2Tif(rgb, dims, BufferStride, IccProfile, ExifBuffer, GpsBuffer, IptcLen, IptcBuffer,
+							method, parameters, XmpData == null ? 0 : XmpData.Length, XmpData, fileName);
+					}
+				case EImageFormatType.JPEG:
+					return InteropWrapper.WriteJpeg(fileName, 95, dims, BufferStride, IccProfile, ExifBuffer, GpsBuffer, IptcLen, IptcBuffer,
+						method, parameters, ImageBuffer);
+				case EImageFormatType.cBMP:
+					return InteropWrapper.WriteBmp(fileName, Width, Height, BufferStride, SamplesPerPixel, BitsPerSample, ImageBuffer);
+				default:
+					return InteropPM.Failed;
+			}
+		}
+
+		/// <summary>
 		/// Loads the image for display: BGR rows padded to RowStride (RGBE for HDR)
 		/// </summary>
 		public void LoadBuffer()

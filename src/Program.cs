@@ -6,7 +6,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using AldeFen.Processing;
 using AldeFen.Processing.Settings;
 using Quarevel.Misc;
@@ -123,7 +122,7 @@ namespace AldeFen
 			generator.InputPhotos = Open(args.Skip(first + 1), false);
 			if (generator.NbImages < 2)
 				throw new ArgumentException("merge needs at least two photos");
-			Process(generator);
+			generator.Execute();
 			Write(generator.OutputPhoto, Arg(args, first));
 			return 0;
 		}
@@ -135,7 +134,7 @@ namespace AldeFen
 			mapper.CurrentSettings.SetDefault();
 			if (args.Length > 4)
 				mapper.CurrentSettings.LoadXmpParams(args[4]);
-			Process(mapper);
+			mapper.Execute();
 			PhotoImage result = mapper.OutputPhoto;
 			QuarevelLib.InsertXmpData(mapper.CurrentSettings.MethodNumber, mapper.CurrentSettings.GetParams(), result);
 			Write(result, Arg(args, 3), mapper.CurrentSettings.MethodNumber, mapper.CurrentSettings.GetParams());
@@ -148,7 +147,7 @@ namespace AldeFen
 			blender.InputPhotos = Open(args.Skip(3), false);
 			if (blender.NbImages < 2)
 				throw new ArgumentException("fuse needs at least two photos");
-			Process(blender);
+			blender.Execute();
 			Write(blender.OutputPhoto, Arg(args, 2));
 			return 0;
 		}
@@ -156,21 +155,7 @@ namespace AldeFen
 		private static int Batch(string[] args)
 		{
 			string output = Arg(args, 3);
-			EImageFormatType format;
-			switch (Path.GetExtension(output).ToLowerInvariant())
-			{
-				case ".jpg":
-				case ".jpeg":
-					format = EImageFormatType.JPEG;
-					break;
-				case ".tif":
-				case ".tiff":
-					format = EImageFormatType.TIFF;
-					break;
-				default:
-					throw new ArgumentException("Unknown output format: " + output);
-			}
-			Process(new LargeFileToneMapper(Choice(toneMappingMethods, Arg(args, 1)), Arg(args, 2), output, format));
+			new LargeFileToneMapper(Choice(toneMappingMethods, Arg(args, 1)), Arg(args, 2), output, FormatOf(output)).Execute();
 			Console.WriteLine("Wrote {0}", output);
 			return 0;
 		}
@@ -179,7 +164,7 @@ namespace AldeFen
 		{
 			MirrorBallUnwrapper unwrapper = new MirrorBallUnwrapper(Choice(unwrapMethods, Arg(args, 1)));
 			unwrapper.InputPhotos = new PhotoImage[] { Open(Arg(args, 2), true) };
-			Process(unwrapper);
+			unwrapper.Execute();
 			Write(unwrapper.OutputPhotos[0], Arg(args, 3));
 			return 0;
 		}
@@ -189,7 +174,7 @@ namespace AldeFen
 			PhotoImage source = Open(Arg(args, 1), true);
 			string prefix = Arg(args, 2);
 			RawExposureGenerator generator = new RawExposureGenerator(source);
-			Process(generator);
+			generator.Execute();
 			using (PBuffer exposures = InteropWrapper.ReadTemporaryBytes(generator.BigBufferFileName))
 			{
 				long size = exposures.Length / generator.NbImages;
@@ -220,7 +205,7 @@ namespace AldeFen
 				property.SetValue(processor.CurrentSettings, Convert.ChangeType(parts[1], property.PropertyType, CultureInfo.InvariantCulture), null);
 			}
 			processor.RedoWatermark = RegistrationController.UnregisteredVersion();
-			Process(processor);
+			processor.Execute();
 			Write(processor.OutputPhoto, Arg(args, 2));
 			return 0;
 		}
@@ -229,7 +214,7 @@ namespace AldeFen
 		{
 			PhotoReducer reducer = new PhotoReducer();
 			reducer.InputPhotos = new PhotoImage[] { Open(Arg(args, 1), true) };
-			Process(reducer);
+			reducer.Execute();
 			Write(reducer.OutputPhoto, Arg(args, 2));
 			return 0;
 		}
@@ -243,7 +228,7 @@ namespace AldeFen
 			foreach (string input in inputs)
 				if (!File.Exists(input))
 					throw new FileNotFoundException("Cannot find the file " + input);
-			Process(new VideoEncoder(inputs, size, double.Parse(Arg(args, 2), CultureInfo.InvariantCulture), Arg(args, 1)));
+			new VideoEncoder(inputs, size, double.Parse(Arg(args, 2), CultureInfo.InvariantCulture), Arg(args, 1)).Execute();
 			Console.WriteLine("Wrote {0} ({1} frames, {2}x{3})", args[1], inputs.Length, size.Width, size.Height);
 			return 0;
 		}
@@ -339,24 +324,25 @@ namespace AldeFen
 		}
 
 		/// <summary>
-		/// Starts the processor and waits for its end; a failure is raised again here
+		/// The output format of a file name's extension, or a usage error
 		/// </summary>
-		private static void Process(PhotoProcessor processor)
+		private static EImageFormatType FormatOf(string fileName)
 		{
-			EProcessDoneState result = EProcessDoneState.Failed;
-			using (ManualResetEvent done = new ManualResetEvent(false))
+			switch (Path.GetExtension(fileName).ToLowerInvariant())
 			{
-				processor.StartProcess(delegate(IProcess process, EProcessDoneState state)
-				{
-					result = state;
-					done.Set();
-				});
-				done.WaitOne();
+				case ".hdr":
+					return EImageFormatType.HDR;
+				case ".tif":
+				case ".tiff":
+					return EImageFormatType.TIFF;
+				case ".jpg":
+				case ".jpeg":
+					return EImageFormatType.JPEG;
+				case ".bmp":
+					return EImageFormatType.cBMP;
+				default:
+					throw new ArgumentException("Unknown output format: " + fileName);
 			}
-			if (result == EProcessDoneState.Failed)
-				throw processor.Error ?? new Exception(processor.Name + " failed");
-			if (result == EProcessDoneState.Cancelled)
-				throw new Exception(processor.Name + " was cancelled");
 		}
 
 		/// <summary>
@@ -364,37 +350,7 @@ namespace AldeFen
 		/// </summary>
 		private static void Write(PhotoImage photo, string fileName, int method = 0, float[] parameters = null)
 		{
-			int ret;
-			int[] dims = new int[] { photo.Width, photo.Height, photo.SamplesPerPixel, photo.BitsPerSample };
-			switch (Path.GetExtension(fileName).ToLowerInvariant())
-			{
-				case ".hdr":
-					ret = InteropWrapper.WriteRgbe(fileName, photo.Width, photo.Height, photo.ExifBuffer, null, null, photo.ImageBuffer);
-					break;
-				case ".tif":
-				case ".tiff":
-					if (photo.BitsPerSample == 32)
-						ret = InteropWrapper.WriteFloatingPointTiff(fileName, photo.Width, photo.Height, 0, photo.ImageBuffer);
-					else
-						using (PBuffer rgb = MemoryManager.ClonePBuffer(photo.ImageBuffer))
-						{
-							// the processors hold BGR rows; a TIFF is written from RGB
-							InteropWrapper.BgrToRgb(photo.Width, photo.Height, photo.RowStride, photo.SamplesPerPixel, photo.BitsPerSample, rgb);
-							ret = InteropWrapper.Buf2Tif(rgb, dims, photo.RowStride, photo.IccProfile, photo.ExifBuffer, photo.GpsBuffer,
-								photo.IptcLen, photo.IptcBuffer, method, parameters, photo.XmpData == null ? 0 : photo.XmpData.Length, photo.XmpData, fileName);
-						}
-					break;
-				case ".jpg":
-				case ".jpeg":
-					ret = InteropWrapper.WriteJpeg(fileName, 95, dims, photo.RowStride, photo.IccProfile, photo.ExifBuffer, photo.GpsBuffer,
-						photo.IptcLen, photo.IptcBuffer, method, parameters, photo.ImageBuffer);
-					break;
-				case ".bmp":
-					ret = InteropWrapper.WriteBmp(fileName, photo.Width, photo.Height, photo.RowStride, photo.SamplesPerPixel, photo.BitsPerSample, photo.ImageBuffer);
-					break;
-				default:
-					throw new ArgumentException("Unknown output format: " + fileName);
-			}
+			int ret = photo.Save(fileName, FormatOf(fileName), method, parameters);
 			if (ret < 0)
 				throw new IOException(string.Format("Cannot write {0} (error {1})", fileName, ret));
 			Console.WriteLine("Wrote {0} ({1}x{2}, {3} bits)", fileName, photo.Width, photo.Height, photo.BitsPerSample);

@@ -399,6 +399,27 @@ namespace AldeFen.Processing
 			}
 		}
 
+		/// <summary>
+		/// Starts the processing and waits for its end; raises its failure, or OperationCanceledException when it was stopped
+		/// </summary>
+		public void Execute()
+		{
+			EProcessDoneState result = EProcessDoneState.Failed;
+			using (ManualResetEvent done = new ManualResetEvent(false))
+			{
+				StartProcess(delegate(IProcess process, EProcessDoneState state)
+				{
+					result = state;
+					done.Set();
+				});
+				done.WaitOne();
+			}
+			if (result == EProcessDoneState.Failed)
+				throw Error;
+			if (result == EProcessDoneState.Cancelled)
+				throw new OperationCanceledException(Name + " was cancelled");
+		}
+
 		public void StopProcessing()
 		{
 			Cancelled = true;

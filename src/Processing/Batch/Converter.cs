@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Threading;
 using Quarevel.Misc;
 using Quarevel.Misc.Exceptions;
 using AldeFen.Processing.Settings;
@@ -107,50 +106,20 @@ namespace AldeFen.Processing.Batch
 						mapper.CurrentSettings.ApplySettings(settings);
 					mapper.UseScratchDisk = ScratchDisk > 0;
 					mapper.ProgressMeter = ProgressMeter;
-					Process(mapper);
+					mapper.Execute();
 					string output = OutputImages != null ? OutputImages[i]
 						: Path.Combine(OutputPath, Path.GetFileNameWithoutExtension(InputImages[i]) + (OutputImageFormat == EImageFormatType.JPEG ? ".jpg" : ".tif"));
 					using (PhotoImage result = mapper.OutputPhoto)
-						Write(result, output, mapper.CurrentSettings.MethodNumber, mapper.CurrentSettings.GetParams());
+					{
+						QuarevelLib.InsertXmpData(mapper.CurrentSettings.MethodNumber, mapper.CurrentSettings.GetParams(), result);
+						int ret = result.Save(output, OutputImageFormat, mapper.CurrentSettings.MethodNumber, mapper.CurrentSettings.GetParams());
+						if (ret < 0)
+							throw new ProcessException(ret);
+					}
 				}
 				if (BatchProgressedLocally != null)
 					BatchProgressedLocally(i + 1, InputImages.Length);
 			}
-		}
-
-		/// <summary>
-		/// Starts the processor and waits for its end; its failure is raised again here
-		/// </summary>
-		private static void Process(PhotoProcessor processor)
-		{
-			EProcessDoneState result = EProcessDoneState.Failed;
-			using (ManualResetEvent done = new ManualResetEvent(false))
-			{
-				processor.StartProcess(delegate(IProcess process, EProcessDoneState state)
-				{
-					result = state;
-					done.Set();
-				});
-				done.WaitOne();
-			}
-			if (result == EProcessDoneState.Failed)
-				throw processor.Error;
-		}
-
-		/// <summary>
-		/// Writes a tone mapped photo, its settings embedded, with the writer of OutputImageFormat
-		/// </summary>
-		private void Write(PhotoImage photo, string fileName, int method, float[] tmParams)
-		{
-			QuarevelLib.InsertXmpData(method, tmParams, photo);
-			int[] dims = new int[] { photo.Width, photo.Height, photo.SamplesPerPixel, photo.BitsPerSample };
-			int ret = OutputImageFormat == EImageFormatType.JPEG
-				? InteropWrapper.WriteJpeg(fileName, 95, dims, photo.RowStride, photo.IccProfile, photo.ExifBuffer, photo.GpsBuffer,
-					photo.IptcLen, photo.IptcBuffer, method, tmParams, photo.ImageBuffer)
-				: InteropWrapper.Buf2Tif(photo.ImageBuffer, dims, photo.RowStride, photo.IccProfile, photo.ExifBuffer, photo.GpsBuffer,
-					photo.IptcLen, photo.IptcBuffer, method, tmParams, photo.XmpData == null ? 0 : photo.XmpData.Length, photo.XmpData, fileName);
-			if (ret < 0)
-				throw new ProcessException(ret);
 		}
 
 		#endregion
