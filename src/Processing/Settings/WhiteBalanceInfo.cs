@@ -251,7 +251,7 @@ namespace AldeFen.Processing.Settings {
 				photosWB.Add(new WhiteBalanceInfoPerPhoto() {
 					ValueEV = ev,
 					ExposureSide = exposureSide,
-					IndexOrderByIncreasingEV = projidx[i],
+					IndexOrderByIncreasingEV = Array.IndexOf(projidx, i),
 					WhiteBalance = new WhiteBalanceValue()
 				});
 			}
