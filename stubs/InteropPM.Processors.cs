@@ -66,7 +66,7 @@ namespace Quarevel.Misc
 					for (int c = 0; c < spp; c++)
 						o[i + c] = (float)Math.Pow(Math.Min(1, Math.Max(0, (a[i + c] * gain - black) / (white - black))), g);
 					if (spp >= 3)
-						Saturate(o, i, saturationPct / 100f);
+						Saturate(o, i, saturationPct / 100f, flag != 0);
 				}
 				StoreFloats(o, Ptr(destination, destination.Length / 4 * e), w, h, RowBytes(rowStride, w, bpsOut), spp, bpsOut);
 				if (Cancel(callback, (e + 1) / 4f))
@@ -125,7 +125,7 @@ namespace Quarevel.Misc
 				if (spp >= 3 && saturationAdjustments != null)
 				{
 					float hue = hslMap != null ? Ptr(hslMap)[p * 3] * 360f / 256 : Hsl(a, i, spp, flag != 0, out _, out _);
-					Saturate(a, i, 1 + saturationAdjustments[(int)hue % saturationAdjustments.Length]);
+					Saturate(a, i, Math.Max(0, 1 + saturationAdjustments[(int)hue % saturationAdjustments.Length]), flag != 0);
 				}
 			}
 			if (sharpenParams != null && sharpenParams[0] > 0)
@@ -318,11 +318,11 @@ namespace Quarevel.Misc
 		}
 
 		/// <summary>
-		/// Scales the colour of pixel i (three samples from index i) about its luminance by k
+		/// Scales the colour of pixel i (three samples from index i, BGR when bgr) about its luminance by k
 		/// </summary>
-		private static void Saturate(float[] a, int i, float k)
+		private static void Saturate(float[] a, int i, float k, bool bgr = false)
 		{
-			float l = PixelLum(a, i, 3);
+			float l = bgr ? Luminance(a[i + 2], a[i + 1], a[i]) : PixelLum(a, i, 3);
 			for (int c = 0; c < 3; c++)
 				a[i + c] = l + (a[i + c] - l) * k;
 		}
