@@ -3,7 +3,6 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
-using System.Threading;
 using AldeFen;
 using AldeFen.Processing;
 using Quarevel.Misc;
@@ -28,9 +27,9 @@ namespace AldeFen.Tests
 		public void MergedHdrFollowsTheSceneAndItsFileReadsBack(bool withExif)
 		{
 			string folder = TestImages.NewFolder();
-			HdrGenerator merger = new HdrGenerator { InputPhotos = Exposures(folder, withExif, i => TestImages.Patches(W, H, Scene.Select(r => Level(r, i)).ToArray())) };
+			HdrGenerator merger = new HdrGenerator { InputPhotos = Exposures(folder, withExif, i => TestImages.Patches(W, H, Scene.Select(r => TestImages.Level(r, i)).ToArray())) };
 
-			Assert.Equal(EProcessDoneState.Done, Run(merger));
+			Assert.Equal(EProcessDoneState.Done, TestImages.Run(merger));
 
 			PhotoImage hdr = merger.OutputPhoto;
 			string file = Path.Combine(folder, "merged.hdr");
@@ -52,7 +51,7 @@ namespace AldeFen.Tests
 			HdrGenerator merger = new HdrGenerator { InputPhotos = Exposures(folder, true, i => TestImages.Patches(W, H, 60 << i)) };
 			File.Delete(merger.InputPhotos[1].FileName);
 
-			Assert.Equal(EProcessDoneState.Failed, Run(merger));
+			Assert.Equal(EProcessDoneState.Failed, TestImages.Run(merger));
 			Assert.IsType<FileNotFoundException>(merger.Error);
 			Assert.Null(merger.OutputPhoto);
 		}
@@ -61,10 +60,10 @@ namespace AldeFen.Tests
 		public void StopProcessingWhileMergingReportsCancelled()
 		{
 			string folder = TestImages.NewFolder();
-			HdrGenerator merger = new HdrGenerator { InputPhotos = Exposures(folder, true, i => TestImages.Patches(W, H, Scene.Select(r => Level(r, i)).ToArray())) };
+			HdrGenerator merger = new HdrGenerator { InputPhotos = Exposures(folder, true, i => TestImages.Patches(W, H, Scene.Select(r => TestImages.Level(r, i)).ToArray())) };
 			merger.ProgressMeter.ProgressChanged += delegate { merger.StopProcessing(); };
 
-			Assert.Equal(EProcessDoneState.Cancelled, Run(merger));
+			Assert.Equal(EProcessDoneState.Cancelled, TestImages.Run(merger));
 			Assert.Null(merger.OutputPhoto);
 		}
 
@@ -77,7 +76,7 @@ namespace AldeFen.Tests
 			PointF before = Centroid(loader.InputPhotos[0], 0), middle = Centroid(loader.InputPhotos[1], 1);
 			Assert.InRange(before.X - middle.X, 3.5, 4.5);
 
-			Assert.Equal(EProcessDoneState.Done, Run(loader));
+			Assert.Equal(EProcessDoneState.Done, TestImages.Run(loader));
 
 			for (int i = 0; i < 3; i++)
 			{
@@ -88,34 +87,12 @@ namespace AldeFen.Tests
 		}
 
 		/// <summary>
-		/// Starts the processor and waits for its callback
-		/// </summary>
-		private static EProcessDoneState Run(PhotoProcessor processor)
-		{
-			EProcessDoneState result = EProcessDoneState.Failed;
-			using (ManualResetEventSlim done = new ManualResetEventSlim())
-			{
-				processor.StartProcess((process, state) => { result = state; done.Set(); });
-				Assert.True(done.Wait(TimeSpan.FromMinutes(2)), "no callback");
-			}
-			return result;
-		}
-
-		/// <summary>
 		/// Three JPEG exposures a stop apart (1/200, 1/100, 1/50 s in their EXIF when withExif) of the drawn scenes
 		/// </summary>
 		private static PhotoImage[] Exposures(string folder, bool withExif, Func<int, Bitmap> draw)
 		{
 			return Enumerable.Range(0, 3).Select(i => new PhotoImage(TestImages.WriteJpeg(Path.Combine(folder, "e" + i + ".jpg"), draw(i),
 				withExif ? TestImages.Exif(1, 200 >> i, Taken.AddSeconds(i)) : null), false)).ToArray();
-		}
-
-		/// <summary>
-		/// The 8-bit level of a radiance in exposure i (gain 2^(i-1)) through a gamma 2.2 camera
-		/// </summary>
-		private static int Level(double radiance, int i)
-		{
-			return (int)Math.Round(255 * Math.Pow(Math.Min(1, radiance * Math.Pow(2, i - 1)), 1 / 2.2));
 		}
 
 		/// <summary>

@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using AldeFen.Processing;
 using Quarevel.Misc;
 using Xunit;
@@ -12,16 +11,6 @@ namespace AldeFen.Tests
 {
 	public class ProcessorsTests
 	{
-		private static EProcessDoneState Run(PhotoProcessor processor)
-		{
-			EProcessDoneState result = EProcessDoneState.Failed;
-			using (ManualResetEventSlim done = new ManualResetEventSlim())
-			{
-				processor.StartProcess((process, state) => { result = state; done.Set(); });
-				Assert.True(done.Wait(TimeSpan.FromMinutes(2)), "no callback");
-			}
-			return result;
-		}
 
 		/// <summary>
 		/// The bitmap saved as a BMP in a new folder, opened as a photo with its buffer
@@ -106,7 +95,7 @@ namespace AldeFen.Tests
 			processor.CurrentSettings.Red = processor.CurrentSettings.Orange = processor.CurrentSettings.Yellow = processor.CurrentSettings.Green
 				= processor.CurrentSettings.Aqua = processor.CurrentSettings.Blue = processor.CurrentSettings.Purple = processor.CurrentSettings.Magenta = -100;
 
-			Assert.Equal(EProcessDoneState.Done, Run(processor));
+			Assert.Equal(EProcessDoneState.Done, TestImages.Run(processor));
 
 			Bitmap output = processor.OutputPhoto.GetAsBitmap();
 			for (int i = 0; i < 8; i++)
@@ -140,7 +129,7 @@ namespace AldeFen.Tests
 			processor.CurrentSettings.SetDefault();
 			processor.CurrentSettings.Rotation = 3;
 
-			Assert.Equal(EProcessDoneState.Done, Run(processor));
+			Assert.Equal(EProcessDoneState.Done, TestImages.Run(processor));
 
 			PhotoImage photo = processor.OutputPhoto;
 			double a = 3 * Math.PI / 180, scale = 160 / (240 * Math.Sin(a) + 160 * Math.Cos(a));
@@ -174,7 +163,7 @@ namespace AldeFen.Tests
 				}
 			PhotoReducer reducer = new PhotoReducer { InputPhotos = new[] { Open(bitmap, out _) } };
 
-			Assert.Equal(EProcessDoneState.Done, Run(reducer));
+			Assert.Equal(EProcessDoneState.Done, TestImages.Run(reducer));
 
 			Bitmap output = reducer.OutputPhoto.GetAsBitmap();
 			Assert.InRange(Variance(output) / Variance(bitmap), 0.2, 0.5);

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
-using System.Threading;
 using AldeFen.Processing;
 using AldeFen.Processing.Settings;
 using MetadataExtractor;
@@ -32,13 +31,13 @@ namespace AldeFen.Tests
 			Func<PhotoImage[]> photos = () => Exposures(TestImages.NewFolder(), new[] { 200, 100, 50 }, (g, i) =>
 			{
 				for (int k = 0; k < 4; k++)
-					Fill(g, Level(Stripes[k], i), k * 32, 0, 32, 96);
-				Fill(g, Level(Thing, i), i * 32 + 8, 36, 16, 24);
+					Fill(g, TestImages.Level(Stripes[k], i), k * 32, 0, 32, 96);
+				Fill(g, TestImages.Level(Thing, i), i * 32 + 8, 36, 16, 24);
 			});
 			HdrGenerator plain = new HdrGenerator { InputPhotos = photos() };
 			HdrGenerator deghosted = new HdrGenerator { InputPhotos = photos(), GhostingType = EGhostingType.DETECTION };
-			Assert.Equal(EProcessDoneState.Done, Run(plain));
-			Assert.Equal(EProcessDoneState.Done, Run(deghosted));
+			Assert.Equal(EProcessDoneState.Done, TestImages.Run(plain));
+			Assert.Equal(EProcessDoneState.Done, TestImages.Run(deghosted));
 
 			// object (y 44-52) against the same stripe's background (y 8-16)
 			Func<HdrGenerator, int, double> ratio = (p, k) => Green(p.OutputPhoto, k * 32 + 12, 44) / Green(p.OutputPhoto, k * 32 + 12, 8);
@@ -124,17 +123,6 @@ namespace AldeFen.Tests
 			Assert.Equal(48.858, dirs.OfType<GpsDirectory>().Single().GetGeoLocation().Latitude, 3);
 		}
 
-		private static EProcessDoneState Run(PhotoProcessor processor)
-		{
-			EProcessDoneState result = EProcessDoneState.Failed;
-			using (ManualResetEventSlim done = new ManualResetEventSlim())
-			{
-				processor.StartProcess((process, state) => { result = state; done.Set(); });
-				Assert.True(done.Wait(TimeSpan.FromMinutes(2)), "no callback");
-			}
-			return result;
-		}
-
 		/// <summary>
 		/// JPEG exposures of 1/denominator s, 128 x 96, drawn by draw(graphics, index)
 		/// </summary>
@@ -155,14 +143,6 @@ namespace AldeFen.Tests
 		{
 			using (Brush brush = new SolidBrush(Color.FromArgb(level, level, level)))
 				g.FillRectangle(brush, x, y, w, h);
-		}
-
-		/// <summary>
-		/// 8-bit level of a radiance in exposure i (gain 2^(i-1)) through a gamma 2.2 camera
-		/// </summary>
-		private static int Level(double radiance, int i)
-		{
-			return (int)Math.Round(255 * Math.Pow(radiance * Math.Pow(2, i - 1), 1 / 2.2));
 		}
 
 		/// <summary>

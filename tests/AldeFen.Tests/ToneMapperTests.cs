@@ -21,7 +21,7 @@ namespace AldeFen.Tests
 		[InlineData(EToneMappingMethod.ToneBalancer)]
 		public void EachMethodKeepsThePatchOrderAndAStrongerSettingCompressesMore(EToneMappingMethod method)
 		{
-			string hdr = Scene(TestImages.NewFolder(), 120, 125, 130);
+			string hdr = TestImages.HdrScene(TestImages.NewFolder(), 120, 125, 130);
 
 			float[] normal = Levels(Map(method, hdr, 0)), strong = Levels(Map(method, hdr, 30));
 
@@ -37,7 +37,7 @@ namespace AldeFen.Tests
 			ToneMappingSettings saved = new ToneMappingSettings(EToneMappingMethod.DetailsEnhancer) { Strength = 83, Contrast = 3, Gamma = 1.4f };
 			saved.SaveXmpParams(preset);
 
-			Assert.Equal(0, Program.Main(new[] { "tonemap", "details", Scene(folder, 120, 125, 130), jpg, preset }));
+			Assert.Equal(0, Program.Main(new[] { "tonemap", "details", TestImages.HdrScene(folder, 120, 125, 130), jpg, preset }));
 
 			PhotoImage photo = new PhotoImage(jpg, false);
 			ToneMappingSettings loaded = new ToneMappingSettings { Method = (EToneMappingMethod)photo.ProcessingMethod };
@@ -51,7 +51,7 @@ namespace AldeFen.Tests
 		{
 			Assert.False(RegistrationController.CanRemoveWatermarks);
 
-			float[] g = Greens(Map(EToneMappingMethod.ToneCompressor, Scene(TestImages.NewFolder(), 125), 0));
+			float[] g = Greens(Map(EToneMappingMethod.ToneCompressor, TestImages.HdrScene(TestImages.NewFolder(), 125), 0));
 
 			float flat = g.GroupBy(v => v).OrderByDescending(v => v.Count()).First().Key;
 			Assert.InRange(g.Count(v => v != flat), g.Length / 50, g.Length / 2);
@@ -63,7 +63,7 @@ namespace AldeFen.Tests
 		public void TonemapVerbEndsWithCode1OnAMissingInputOrAnUnknownMethod(string method, string input, string message)
 		{
 			string folder = TestImages.NewFolder();
-			Scene(folder, 125);
+			TestImages.HdrScene(folder, 125);
 			TextWriter error = Console.Error;
 			StringWriter captured = new StringWriter();
 			Console.SetError(captured);
@@ -125,22 +125,6 @@ namespace AldeFen.Tests
 			float[] g = Greens(photo);
 			int w = photo.Width;
 			return Enumerable.Range(0, 3).Select(k => g.Where((v, i) => i % w / (w / 3) == k).OrderBy(v => v).ElementAt(g.Length / 6)).ToArray();
-		}
-
-		/// <summary>
-		/// An HDR file of grey patches side by side, drawn as their RGBE exponents
-		/// </summary>
-		private static string Scene(string folder, params int[] exponents)
-		{
-			string file = Path.Combine(folder, "scene.hdr");
-			using (Bitmap drawn = TestImages.Patches(60, 40, exponents))
-			using (PBuffer rgbe = MemoryManager.AllocMem(60 * 40 * 4))
-			{
-				for (int k = 0; k < 60 * 40; k++)
-					Marshal.Copy(new byte[] { 128, 128, 128, drawn.GetPixel(k % 60, k / 60).G }, 0, rgbe.Address + k * 4, 4);
-				InteropWrapper.WriteRgbe(file, 60, 40, null, null, null, rgbe);
-			}
-			return file;
 		}
 	}
 }
