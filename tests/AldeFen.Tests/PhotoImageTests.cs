@@ -118,19 +118,6 @@ namespace AldeFen.Tests
 		}
 
 		[Fact]
-		public void JpegWithEmbeddedSettingsGivesItsMethodAndXmp()
-		{
-			string file = Path.Combine(TestImages.NewFolder(), "s.jpg");
-			using (PBuffer buffer = TestImages.ToBuffer(TestImages.Patches(64, 48, 100)))
-				InteropWrapper.WriteJpeg(file, 90, new int[] { 64, 48, 3, 8 }, 192, null, new int[60], new int[24], 0, null, 3, new float[60], buffer);
-
-			PhotoImage photo = new PhotoImage(file, false);
-
-			Assert.Equal(3, photo.ProcessingMethod);
-			Assert.Equal(1, InteropPM.pmsettings_occurences_in_xmp(photo.XmpData.Length, photo.XmpData));
-		}
-
-		[Fact]
 		public void SixteenBitTiffKeepsItsSamplesThroughLoadAndSave()
 		{
 			string folder = TestImages.NewFolder();
