@@ -226,7 +226,7 @@ namespace Quarevel.Misc
 		/// <summary>
 		/// images: nbImages - 1 reference exposures (8-bit RGB, unpadded) then their RGBE merge; ghostMask: one
 		/// w * h bit mask (first pixel in the high bit) per reference, at byte j * w * h / 8. Pixels marked in mask j
-		/// take reference j alone (linear / exposureTimes[j]), the others the merge; result is RGBE,
+		/// take reference j alone (linear / exposureTimes[j], at the merge's scale), the others the merge; result is RGBE,
 		/// normalizedExposures its minimum, maximum and average luminance
 		/// </summary>
 		public static unsafe int pm_deghost(InteropPMStructs.optim_param_struct optimParams, ProgressCallback callback, float[] prms, int nbImages, int w, int h, int method, int shrinkRange, int maxPyramidLevels, int thresholdTexture, int thresholdFill2, int thresholdContact, int thresholdOverlap, long pyramidLength, int fillBackground, float offThreshold, float[] exposureTimes, PBuffer images, int[] indexFixedExpo, PBuffer ghostMask, float[] normalizedExposures, PBuffer result)
@@ -235,6 +235,17 @@ namespace Quarevel.Misc
 			int count = nbImages - 1;
 			long n = (long)w * h, step = n * 3;
 			byte* src = Ptr(images), merged = src + count * step, mask = Ptr(ghostMask), dst = Ptr(result);
+			// the merge's scale: the median ratio of its luminance to reference 0's (linear / time) where that is well exposed
+			List<float> ratios = new List<float>();
+			for (long k = 0; k < n; k += 1 + n / 4096)
+			{
+				float y = PixelLuma(src, k * 3, 3, 8, lut), r, g, b;
+				FromRgbe(merged + 4 * k, out r, out g, out b);
+				if (y > 0.05f && y < 0.8f)
+					ratios.Add(Luminance(r, g, b) * exposureTimes[0] / y);
+			}
+			ratios.Sort();
+			float scale = ratios.Count > 0 ? ratios[ratios.Count / 2] : 1;
 			for (long k = 0; k < n; k++)
 			{
 				int j = 0;
@@ -243,7 +254,7 @@ namespace Quarevel.Misc
 				if (j < count)
 				{
 					byte* p = src + j * step + k * 3;
-					float t = exposureTimes[j];
+					float t = exposureTimes[j] / scale;
 					ToRgbe(lut[p[0]] / t, lut[p[1]] / t, lut[p[2]] / t, dst + 4 * k);
 				}
 				else
@@ -282,8 +293,9 @@ namespace Quarevel.Misc
 		}
 
 		/// <summary>
-		/// Per pixel and channel, the hat-weighted average of the linearised samples / deltaT (all clipped: the
-		/// shortest exposure); RGBE at resultOffset, normalizedExposures = minimum, maximum, average luminance
+		/// Per pixel and channel, the hat-weighted average of the linearised samples / deltaT, relative to the middle
+		/// exposure time (all clipped: the shortest exposure); RGBE at resultOffset, normalizedExposures = minimum,
+		/// maximum, average luminance
 		/// </summary>
 		public static unsafe int pm_hdr_merge(ProgressCallback callback, int curveType, int nbImages, int w, int h, int spp, int bps, int weightType, float[] optimCurve, float weightSpread, float[] deltaT, PBuffer images, float[] normalizedExposures, PBuffer result, long resultOffset)
 		{
@@ -293,9 +305,12 @@ namespace Quarevel.Misc
 			int shortest = 0;
 			for (int v = 0; v < hat.Length; v++)
 				hat[v] = 1 - Math.Abs(2f * v / (hat.Length - 1) - 1);
+			float[] sorted = (float[])deltaT.Clone();
+			Array.Sort(sorted, 0, nbImages);
+			float middle = sorted[nbImages / 2];
 			for (int i = 0; i < nbImages; i++)
 			{
-				value[i] = Array.ConvertAll(lut, v => v / deltaT[i]);
+				value[i] = Array.ConvertAll(lut, v => v * middle / deltaT[i]);
 				if (deltaT[i] < deltaT[shortest])
 					shortest = i;
 			}
