@@ -1,4 +1,5 @@
-// Stand-in for the native engine (PMLib): Licence group of InteropPM.
+// Stand-in for the native engine (PMLib): Licence group of InteropPM. Every licence check refuses (0):
+// no key, setting, file or environment variable changes that, so outputs carry the trial watermark.
 using System;
 using Quarevel.Misc.QuarevelCallbacks;
 
