@@ -109,7 +109,6 @@ namespace AldeFen
                     srcImage.RemoveBuffer();
                     tempImg2 = tempImg;
                     PhotoImage tempImg3 = ApplyGammaToHdr(tempImg);
-                    tempImg.Dispose();
                     tempImg = tempImg3;
                 }
                 else
@@ -160,7 +159,8 @@ namespace AldeFen
                 if (calcThumb != null)
                     calcThumb.Dispose();
                 calcThumb = (tempImg2 != null) ? tempImg2 : tempImg;
-                tempImg = null;
+                if (tempImg2 == null)
+                    tempImg = null;
                 tempImg2 = null;
                 if (dispThumb != null)
                     dispThumb.Dispose();

@@ -585,6 +585,8 @@ namespace AldeFen
 				MiscUtils.TraceMsg("Reading tiff file BGR: fn={0}, w={1}, h={2}, spp={3}, nb={4}", fileName, w, h, spp, nBytes * 8);
 				ret = InteropPM.ReadTiffFileAsDib(fileName, 0, w, h, rowStride, spp, nBytes * 8, pImage, offset);
 			}
+			if (ret < 0)
+				throw new CantOpenImageException(CantOpenImageException.ELoadingImageError.undefined, fileName);
 		}
 
 		/// <summary>
@@ -624,6 +626,8 @@ namespace AldeFen
 				}
 
 				MiscUtils.TraceMsg("read tiff after read");
+				if (ret < 0)
+					throw new CantOpenImageException(CantOpenImageException.ELoadingImageError.undefined, fileName);
 
 				return pImage;
 			}
@@ -651,6 +655,8 @@ namespace AldeFen
 			int w = isBatch ? psdInfo.Width * psdInfo.SamplesPerPixel : rowStride;
 
 			int ret = InteropPM.ReadPsdFile(toBGR, fileName, psdInfo.InfoBuffer, w, pImage, offset);
+			if (ret < 0)
+				throw new CantOpenImageException(CantOpenImageException.ELoadingImageError.badPsdFormat, fileName);
 		}
 
 		/// <summary>
@@ -1101,6 +1107,7 @@ namespace AldeFen
 
                     InteropPM.copyAndConvertImageRows(w, h, w * spp, outRowStride, spp, bpsOut, 0, resImage, retbuf);
 
+					resImage.Dispose();
 					resImage = retbuf;
 				}
 
@@ -1415,7 +1422,7 @@ namespace AldeFen
 			Int64 destbytes;
 
 			if (bps < 32)
-				destbytes = rowStrideOut * height * (bps >> 3);
+				destbytes = (Int64)rowStrideOut * height * (bps >> 3);
 			else
 				destbytes = sourceImage.Length << 1;
 
@@ -1754,6 +1761,7 @@ namespace AldeFen
 				}
 			}
 
+			MemoryManager.FreeMem(buf);
 			result.Lenses = lenses.ToArray();
 
 			return result;

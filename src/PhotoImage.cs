@@ -508,13 +508,23 @@ namespace AldeFen
 		public unsafe Bitmap GetAsBitmap()
 		{
 			if (BitsPerSample != 8)
-				using (PhotoImage ldr = BitsPerSample == 32 ? ImageBrowserElement.ApplyGammaToHdr(this) : new PhotoImage(this) { ImageBuffer = Get8BitBuffer(), BitsPerSample = 8 })
+				using (PhotoImage ldr = BitsPerSample == 32 ? ImageBrowserElement.ApplyGammaToHdr(this) : new PhotoImage(this) { ImageBuffer = Get8BitBuffer(), BitsPerSample = 8, batch = batch })
 					return ldr.GetAsBitmap();
 			PixelFormat format = SamplesPerPixel == 4 ? PixelFormat.Format32bppRgb : PixelFormat.Format24bppRgb;
 			Bitmap bitmap = new Bitmap(Width, Height, format);
 			BitmapData data = bitmap.LockBits(new Rectangle(0, 0, Width, Height), ImageLockMode.WriteOnly, format);
 			for (int y = 0; y < Height; y++)
-				Buffer.MemoryCopy((byte*)ImageBuffer.Address + (long)y * RowStride, (byte*)data.Scan0 + (long)y * data.Stride, data.Stride, Width * SamplesPerPixel);
+			{
+				byte* source = (byte*)ImageBuffer.Address + (long)y * BufferStride, row = (byte*)data.Scan0 + (long)y * data.Stride;
+				Buffer.MemoryCopy(source, row, data.Stride, Width * SamplesPerPixel);
+				// batch rows are RGB, the bitmap's BGR
+				if (batch && SamplesPerPixel >= 3)
+					for (int x = 0; x < Width * SamplesPerPixel; x += SamplesPerPixel)
+					{
+						row[x] = source[x + 2];
+						row[x + 2] = source[x];
+					}
+			}
 			bitmap.UnlockBits(data);
 			return bitmap;
 		}
@@ -573,7 +583,7 @@ namespace AldeFen
 		/// </summary>
 		public void ReduceCA(int bps)
 		{
-			InteropWrapper.CorrectCA(Width, Height, bps == 32 ? Width * 4 : RowStride * bps / 8, bps, ImageBuffer);
+			InteropWrapper.CorrectCA(Width, Height, bps == 32 ? Width * 4 : BufferStride * bps / 8, bps, ImageBuffer);
 		}
 
 		/// <summary>
@@ -590,7 +600,7 @@ namespace AldeFen
 		public void ReduceNoise2(int strength)
 		{
 			PBuffer denoised = MemoryManager.AllocMem(ImageBuffer.Length);
-			int ret = InteropPM.Denoise1(strength, Width, Height, RowStride, SamplesPerPixel, BitsPerSample, ImageBuffer, denoised);
+			int ret = InteropPM.Denoise1(strength, Width, Height, BufferStride, SamplesPerPixel, BitsPerSample, ImageBuffer, denoised);
 			if (ret < 0)
 			{
 				denoised.Dispose();

@@ -18,7 +18,7 @@ namespace AldeFen
         {
             private PreviewLoadedHandler callBack;
             private PhotoImage photo;
-            private int w, h;
+            internal int w, h;
 
             public PhotoImage Photo
             {
@@ -60,6 +60,7 @@ namespace AldeFen
             photoQueue = new Queue();
 
             mainThread = new Thread(new ThreadStart(ImageListener));
+            mainThread.IsBackground = true;
             mainThread.Start();
         }
 
@@ -107,7 +108,7 @@ namespace AldeFen
                     photo = item.Photo;
 
                     if (photo != null)
-                        preview = photo.GetPreview(120, 120);
+                        preview = photo.GetPreview(item.w, item.h);
                 }
                 catch (Exception e)
                 {
@@ -137,9 +138,10 @@ namespace AldeFen
 
         public void Dispose()
         {
-            if (workerThread != null)
+            Thread worker = workerThread;
+            if (worker != null)
             {
-                workerThread.Abort();
+                worker.Abort();
                 workerThread = null;
             }
             if (mainThread != null)

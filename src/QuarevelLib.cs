@@ -140,13 +140,13 @@ namespace AldeFen
 
 		public static void CalcMeanAndMedian(int[] hi, int w, int h, int bps, ref int mean, ref int median)
 		{
-			mean = 0;
+			long total = 0;
 			int area = w * h;
 
 			for (int i = 0; i < hi.Length; i++)
 			{
 				// Mean
-				mean += hi[i] * i;
+				total += (long)hi[i] * i;
 			}
 			int sum = 0;
 			while (median < 0x100)
@@ -156,7 +156,7 @@ namespace AldeFen
 				if (sum >= area / 2) break;
 			}
 
-			mean /= area;
+			mean = (int)(total / area);
 			int ind = (bps == 16) ? 0x100 : 1;
 
 			mean *= ind;

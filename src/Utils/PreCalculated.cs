@@ -1,3 +1,5 @@
+using Quarevel.Misc.Exceptions;
+
 namespace AldeFen.Utils
 {
 	/// <summary>
@@ -31,8 +33,9 @@ namespace AldeFen.Utils
 				if (expLut == null)
 				{
 					float[] lut = new float[256];
-					if (InteropWrapper.GetExpLut(lut) < 0)
-						return lut;
+					int ret = InteropWrapper.GetExpLut(lut);
+					if (ret < 0)
+						throw new ProcessException(ret);
 					expLut = lut;
 				}
 				return expLut;

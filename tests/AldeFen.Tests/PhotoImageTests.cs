@@ -103,6 +103,9 @@ namespace AldeFen.Tests
 			Assert.Equal(new Size(160, 80), element.ThumbnailBitmap.Size);
 			Assert.InRange(element.ThumbnailBitmap.GetPixel(5, 40).G, 50, 100);
 			Assert.InRange(element.ThumbnailBitmap.GetPixel(155, 40).G, 240, 255);
+			// the calculation thumbnail is the HDR preview, its buffer kept
+			Assert.Equal(32, element.CalculationImage.BitsPerSample);
+			Assert.True(element.CalculationImage.HasBuffer);
 		}
 
 		[Fact]
@@ -149,6 +152,23 @@ namespace AldeFen.Tests
 		}
 
 		[Fact]
+		public void TiffWhosePixelsCannotBeDecodedRaisesCantOpenImage()
+		{
+			string file = Path.Combine(TestImages.NewFolder(), "in.tif");
+			using (PBuffer source = MemoryManager.AllocMem(64 * 8 * 3))
+				InteropWrapper.Buf2Tif(source, new[] { 64, 8, 3, 8 }, 192, null, null, null, 0, null, 0, null, 0, null, file);
+			// the header and its fields stay, the compressed strip after them is spoilt
+			byte[] bytes = File.ReadAllBytes(file);
+			for (int i = 8; i < 40; i++)
+				bytes[i] = 0xFF;
+			File.WriteAllBytes(file, bytes);
+			PhotoImage photo = new PhotoImage(file, false);
+
+			Assert.Throws<CantOpenImageException>(() => photo.LoadBuffer());
+			Assert.Throws<CantOpenImageException>(() => photo.LoadBuffer(true));
+		}
+
+		[Fact]
 		public void FormatComesFromTheContentBeforeTheExtension()
 		{
 			string file = Path.ChangeExtension(Jpeg(64, 48, 100), ".tif");
@@ -167,10 +187,15 @@ namespace AldeFen.Tests
 			{
 				previewer.AddPhoto(file, bitmap => { preview = bitmap; done.Set(); });
 				Assert.True(done.WaitOne(30000));
+				Assert.NotNull(preview);
+				Assert.Equal(new Size(120, 60), preview.Size);
+
+				done.Reset();
+				previewer.AddPhoto(file, bitmap => { preview = bitmap; done.Set(); }, 60, 40);
+				Assert.True(done.WaitOne(30000));
 			}
 
-			Assert.NotNull(preview);
-			Assert.Equal(new Size(120, 60), preview.Size);
+			Assert.Equal(new Size(60, 30), preview.Size);
 		}
 
 		[Fact]
@@ -186,6 +211,36 @@ namespace AldeFen.Tests
 			photo.LoadBuffer(true);
 			Assert.Equal(new byte[] { 200, 100, 10 }, Bytes(photo.ImageBuffer).Take(3));
 			Assert.Equal(15 * 2, photo.ImageBuffer.Length);
+		}
+
+		/// <summary>
+		/// Rows of 5 pixels are 15 bytes in batch, 16 padded
+		/// </summary>
+		[Theory]
+		[InlineData(8)]
+		[InlineData(16)]
+		public void BitmapOfABatchBufferHasTheImagesRowsAndColours(int bps)
+		{
+			Bitmap bitmap = new Bitmap(5, 3, PixelFormat.Format24bppRgb);
+			for (int i = 0; i < 15; i++)
+				bitmap.SetPixel(i % 5, i / 5, Color.FromArgb(10 + i * 15, 100, 240 - i * 15));
+			string file = Bmp(bitmap);
+			if (bps == 16)
+			{
+				PhotoImage bmp = new PhotoImage(file, false);
+				bmp.LoadBuffer(true);
+				ushort[] samples = Bytes(bmp.ImageBuffer).Select(b => (ushort)(b * 257)).ToArray();
+				PBuffer source = MemoryManager.AllocMem(samples.Length * 2);
+				Marshal.Copy(samples.Select(v => (short)v).ToArray(), 0, source.Address, samples.Length);
+				InteropWrapper.Buf2Tif(source, new[] { 5, 3, 3, 16 }, 15, null, null, null, 0, null, 0, null, 0, null, file = Path.ChangeExtension(file, ".tif"));
+			}
+			PhotoImage photo = new PhotoImage(file, false);
+			photo.LoadBuffer(true);
+
+			Bitmap result = photo.GetAsBitmap();
+
+			for (int i = 0; i < 15; i++)
+				Assert.Equal(bitmap.GetPixel(i % 5, i / 5), result.GetPixel(i % 5, i / 5));
 		}
 
 		[Fact]
@@ -224,6 +279,18 @@ namespace AldeFen.Tests
 
 			Assert.Equal(new[] { 40, 40, 40, 40, 200 }, photo.PixelIntensityAtPerc.Take(5));
 			Assert.False(photo.HasBuffer);
+		}
+
+		[Fact]
+		public void MeanAndMedianOfABrightTwelveMegapixelHistogram()
+		{
+			int[] histogram = new int[256];
+			histogram[250] = 4000 * 3000;
+			int mean = 0, median = 0;
+
+			QuarevelLib.CalcMeanAndMedian(histogram, 4000, 3000, 8, ref mean, ref median);
+
+			Assert.Equal(250, mean);
 		}
 
 		[Theory]

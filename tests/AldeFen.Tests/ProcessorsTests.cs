@@ -171,6 +171,23 @@ namespace AldeFen.Tests
 		}
 
 		/// <summary>
+		/// A photo the reducer loads itself comes in batch: rows of 7 pixels unpadded, RGB
+		/// </summary>
+		[Fact]
+		public void ReducerKeepsThePlainColourOfAPhotoItLoadsInBatch()
+		{
+			Open(Draw(7, 5, g => g.Clear(Color.FromArgb(200, 100, 10))), out string file);
+			PhotoReducer reducer = new PhotoReducer { InputPhotos = new[] { new PhotoImage(file, false) } };
+
+			Assert.Equal(EProcessDoneState.Done, TestImages.Run(reducer));
+
+			Bitmap output = reducer.OutputPhoto.GetAsBitmap();
+			for (int y = 0; y < 5; y++)
+				for (int x = 0; x < 7; x++)
+					Assert.Equal(Color.FromArgb(200, 100, 10), output.GetPixel(x, y));
+		}
+
+		/// <summary>
 		/// Variance of the green plane in the middle of the noisy patch
 		/// </summary>
 		private static double Variance(Bitmap bitmap)

@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using System.Threading;
 
 namespace Quarevel.Misc
 {
@@ -107,7 +108,7 @@ namespace Quarevel.Misc
 		/// </summary>
 		public PBuffer GetNewRef()
 		{
-			CheckedBlock.References++;
+			Interlocked.Increment(ref CheckedBlock.References);
 			return new PBuffer(block);
 		}
 
@@ -126,7 +127,7 @@ namespace Quarevel.Misc
 		{
 			if (block == null)
 				return;
-			if (--block.References == 0)
+			if (Interlocked.Decrement(ref block.References) == 0)
 				Marshal.FreeHGlobal(block.Address);
 			block = null;
 			GC.SuppressFinalize(this);
