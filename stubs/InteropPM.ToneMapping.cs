@@ -78,7 +78,8 @@ namespace Quarevel.Misc
 		}
 
 		/// <summary>
-		/// Mixes the image with the source exposure nearest the relative EV prms[52], by the opacity prms[51] %
+		/// Mixes the image with the source exposure nearest the relative EV prms[52], by the opacity prms[51] %; both are in the
+		/// pixel order isBGR gives
 		/// </summary>
 		public static unsafe int pm_blend(int nbThreads, InteropPMStructs.dim_param_struct dimParams, int nbEV, float[] prms, float[] relativeEV, PBuffer localAdjustmentMap, PBuffer sourceImages, PBuffer image)
 		{
@@ -93,9 +94,8 @@ namespace Quarevel.Misc
 			for (long y = 0; y < dimParams.hImage; y++)
 				for (int x = 0; x < dimParams.wImage * spp; x++)
 				{
-					int c = x % spp;
 					long o = y * dimParams.rowOut + x;
-					float v = GetSample(s, y * dimParams.rowIn + x - c + (dimParams.isBGR != 0 && c < 3 ? 2 - c : c), dimParams.bpsIn);
+					float v = GetSample(s, y * dimParams.rowIn + x, dimParams.bpsIn);
 					SetSample(d, o, dimParams.bpsOut, GetSample(d, o, dimParams.bpsOut) * (1 - a) + v * a);
 				}
 			return 0;

@@ -224,13 +224,12 @@ namespace AldeFen.Processing
 			if (IsPreview && !isLoupe)
 			{
 				// radius
-				radius = (int)(radius * previewToSourceRatio);	
 				float diffr = radius * previewToSourceRatio;
+				radius = (int)diffr;
 				if (diffr - radius > 0.5) radius++;
 				// spotSize
-				spotSize = (int)(spotSize * previewToSourceRatio);
-				
 				diffr = spotSize * previewToSourceRatio;
+				spotSize = (int)diffr;
 				if (diffr - spotSize > 0.5) spotSize++;
 				spotSize++;
 
@@ -446,7 +445,7 @@ namespace AldeFen.Processing
 					dim.rowOut = QuarevelLib.CalcRowStride(w, spp);
 					dim.colorPlanes = 0;
 					dim.pluginPS = 0;
-					dim.isBGR = RelativeEV.Length > 1 ? 1 : 0;
+					dim.isBGR = this.processBGR ? 1 : 0;
 
 					// set BrushStrokes to 0, they are already set by HSAdjust
 					arrParams[56] = arrParams[57] = 0;

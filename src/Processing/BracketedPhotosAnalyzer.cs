@@ -428,7 +428,7 @@ namespace AldeFen.Processing
                 {
                     str = (indexDifPhoto == indexMinPercIntensity) 
                         ? LocalText.TextExposureReportUnderTooDarkSingle  : LocalText.TextExposureReportUnderTooDarkMulti;
-                    advicesMap["ReportCoverHL"] = str;
+                    advicesMap["ReportTooDark"] = str;
                 }
             }
 

@@ -564,6 +564,7 @@ namespace AldeFen.Processing
                                 porig,
                                 cntExpo * tmpStep);
                             MiscUtils.TraceMsg("pm_hdr_merge returned: {0}", errCode);
+                            if (errCode < 0) throw new QuarevelException(string.Format("Error while merging to HDR: {0}", errCode));
 
                             optim_curve = null;
                             GC.Collect();
@@ -852,6 +853,8 @@ namespace AldeFen.Processing
             catch (Exception ex)
             {
                 MiscUtils.TraceMsg("({0}) Exception processing photo: {1}", this.Name, ex);
+                if (!this.Cancelled)
+                    throw;
             }
             finally
             {

@@ -68,6 +68,8 @@ namespace AldeFen.Processing
             map);
           if (hslResult > 0)
             SetHslMap(map);
+          else
+            map.Dispose();
         }
       }
       int imageWidth   = InputPhoto.Width;

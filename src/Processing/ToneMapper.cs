@@ -232,7 +232,7 @@ namespace AldeFen.Processing
             get
             {
                 if (!percentileWhitePointCalculated)
-                    DetailsEnhancer(GetTmParams());
+                    MemoryManager.FreeMem(DetailsEnhancer(GetTmParams()));
                 return percentileWhitePoint;
             }
         }
@@ -399,9 +399,10 @@ namespace AldeFen.Processing
             CheckIfAlreadyMapped(lenCoreRenderedMap);
 
             PBuffer outputImage = null;            
+            PBuffer mappedImg = null;
             try
             {
-                PBuffer mappedImg = MemoryManager.AllocMem(InteropWrapper.GetPyramLen2(w, h) * 4L);     
+                mappedImg = MemoryManager.AllocMem(InteropWrapper.GetPyramLen2(w, h) * 4L);     
                 if (isAlreadyMapped)
                 {
                     MemoryManager.CopyPBuffer(CoreRenderedMap, 0, mappedImg, 0, lenCoreRenderedMap);
@@ -499,7 +500,6 @@ namespace AldeFen.Processing
                         CoreRenderedMap = MemoryManager.AllocMem(lenCoreRenderedMap);
                     MemoryManager.CopyPBuffer(mappedImg, 0, CoreRenderedMap, 0, lenCoreRenderedMap);
                 }
-                mappedImg.Dispose();
             }
             catch (Exception)
             {
@@ -507,7 +507,9 @@ namespace AldeFen.Processing
                 throw;
             }
             finally
-            { ; }
+            {
+                if (mappedImg != null) mappedImg.Dispose();
+            }
             return outputImage; 
         }
         #endregion
@@ -936,6 +938,7 @@ namespace AldeFen.Processing
                 catch(Exception)
                 {
                     outputBitmapBits.Dispose();
+                    inputBitmapBits.Dispose();
                     throw;
                 }
 
@@ -1146,6 +1149,8 @@ namespace AldeFen.Processing
                     int retVal = InteropPM.pm_blend(nProcBSI, opLib4dimParams,
                                      RelativeEV.Length, tmParams, RelativeEV, localAdjustmentMap, BlendingSourceImages, 
                                      workingOutputBitmapBuffer);
+                    if (retVal < 0)
+                        throw new Quarevel.Misc.Exceptions.ProcessException(retVal);
                 }
 
                 // We can end up here from a call to output as well, in that case we'll just copy the current image from the

@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -44,6 +45,32 @@ namespace AldeFen.Tests
 			Assert.Equal(Samples(Fuse(EBlendingType.TwoImages, new[] { set[0], set[1] })), Samples(first));
 			Assert.Equal(Samples(Fuse(EBlendingType.TwoImages, new[] { set[1], set[2] })), Samples(last));
 			Assert.NotEqual(Samples(first), Samples(last));
+		}
+
+		/// <summary>
+		/// Blending the fusion with the photo of relative EV 0 at full opacity gives that photo, in its colours
+		/// </summary>
+		[Fact]
+		public void BlendingCorrectionTakesTheChosenPhotoInItsColours()
+		{
+			string folder = TestImages.NewFolder();
+			PhotoImage[] set = new[] { Color.FromArgb(200, 60, 20), Color.FromArgb(230, 120, 60) }.Select((colour, i) =>
+			{
+				Bitmap bitmap = new Bitmap(W, H);
+				using (Graphics g = Graphics.FromImage(bitmap))
+					g.Clear(colour);
+				return new PhotoImage(TestImages.WriteJpeg(Path.Combine(folder, i + ".jpg"), bitmap, TestImages.Exif(1, 100 >> i, DateTime.Now)), false);
+			}).ToArray();
+			Blender blender = new Blender(EBlendingType.NaturalBlending) { InputPhotos = set };
+			blender.CurrentSettings.BlendOpacity = 100;
+			blender.CurrentSettings.BlendRelativeEV = 0;
+
+			Assert.Equal(EProcessDoneState.Done, TestImages.Run(blender));
+
+			Color blended = blender.OutputPhoto.GetAsBitmap().GetPixel(W / 2, H / 2);
+			Assert.InRange(blended.R, 227, 233);
+			Assert.InRange(blended.G, 117, 123);
+			Assert.InRange(blended.B, 57, 63);
 		}
 
 		[Fact]

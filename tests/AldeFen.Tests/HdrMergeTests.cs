@@ -57,6 +57,17 @@ namespace AldeFen.Tests
 		}
 
 		[Fact]
+		public void GhostRemovalWithNoMarkedAreasMakesTheMergeFail()
+		{
+			string folder = TestImages.NewFolder();
+			HdrGenerator merger = new HdrGenerator { InputPhotos = Exposures(folder, true, i => TestImages.Patches(W, H, 60 << i)), GhostingType = EGhostingType.REMOVAL };
+
+			Assert.Equal(EProcessDoneState.Failed, TestImages.Run(merger));
+			Assert.NotNull(merger.Error);
+			Assert.Null(merger.OutputPhoto);
+		}
+
+		[Fact]
 		public void StopProcessingWhileMergingReportsCancelled()
 		{
 			string folder = TestImages.NewFolder();

@@ -4,6 +4,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using AldeFen.Processing;
+using AldeFen.Processing.Settings;
 using Quarevel.Misc;
 using Xunit;
 
@@ -104,6 +105,16 @@ namespace AldeFen.Tests
 				Assert.True(Math.Max(c.R, Math.Max(c.G, c.B)) - Math.Min(c.R, Math.Min(c.G, c.B)) <= 4, "patch " + i + " is " + c);
 				Assert.InRange(c.G, 0.2126 * o.R + 0.7152 * o.G + 0.0722 * o.B - 4, 0.2126 * o.R + 0.7152 * o.G + 0.0722 * o.B + 4);
 			}
+		}
+
+		[Fact]
+		public void SetDefaultResetsEveryAdjustment()
+		{
+			PostProcessSettings settings = new PostProcessSettings { Darks = 30, Shadows = -20, Red = 50 };
+
+			settings.SetDefault();
+
+			Assert.Equal(new[] { 0, 0, 0 }, new[] { settings.Darks, settings.Shadows, settings.Red });
 		}
 
 		[Theory]

@@ -73,6 +73,7 @@ namespace AldeFen.Tests
 			Assert.Equal(15, loaded.GetGivenColorSaturation(ESettingsColorNames.Orange));
 			Assert.True(loaded.IsPano360);
 			Assert.Equal(saved, loaded);
+			Assert.True(loaded.CompareSettings(saved));
 		}
 
 		[Fact]

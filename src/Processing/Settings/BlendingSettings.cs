@@ -437,7 +437,8 @@ namespace AldeFen.Processing.Settings
 					if(this.AdjustIs360)
 						blendingParams[7] = 1;
 					blendingParams[8] = this.RealisticSharpness;
-                    blendingParams[9] = 1; //RealisticRadiusFactor
+					blendingParams[9] = this.RealisticRadiusFactor;
+					blendingParams[10] = this.RealisticInfluence;
 					break;
 			}
 

@@ -287,7 +287,7 @@ namespace AldeFen.Processing.Settings
 
     public override void SetDefault()
     {
-      Brightness = Contrast = Magenta = Purple = Blue = Aqua = Green = Yellow = Orange = Red = 0;        
+      Brightness = Contrast = Darks = Shadows = Magenta = Purple = Blue = Aqua = Green = Yellow = Orange = Red = 0;        
       SharpenAmount = 0;
       SharpenRadius  = 1;
       SharpenThreshold = 4;

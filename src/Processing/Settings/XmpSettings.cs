@@ -121,8 +121,9 @@ namespace AldeFen.Processing.Settings
         }        
 
         protected void FireSettingsChangedEvent(bool manual) {
-            if (this.settingsChangedDelegate != null && allowFireSettingsChanged)
-                ((QuarevelEvents.SettingsChangedHandler)this.settingsChangedDelegate)(manual);            
+            QuarevelEvents.SettingsChangedHandler handler = this.settingsChangedDelegate;
+            if (handler != null && allowFireSettingsChanged)
+                handler(manual);            
         }
         protected void FireSettingsChangedEvent() {
             FireSettingsChangedEvent(true);
@@ -185,7 +186,7 @@ namespace AldeFen.Processing.Settings
         public bool CompareSettings(XmpSettings settings) {
             lock (this) {
                 foreach (DictionaryEntry entry in this) {
-                    if (entry.Value != settings[entry.Key]) {
+                    if (!object.Equals(entry.Value, settings[entry.Key])) {
                         return false;
                     }
                 }
