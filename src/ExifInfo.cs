@@ -56,7 +56,7 @@ namespace AldeFen
                 try
                 {
                     return DateTime.ParseExact(date, "yyyy:MM:dd HH:mm:ss",
-                        DateTimeFormatInfo.CurrentInfo, DateTimeStyles.AllowWhiteSpaces);
+                        CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces);
                 }
                 catch (FormatException)
                 {

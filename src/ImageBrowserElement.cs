@@ -142,6 +142,7 @@ namespace AldeFen
                         tempImg.Width = tempImg.Height;
                         tempImg.Height = temp;
                         tempImg.ImageBuffer = rotImg;
+                        thumbSize = QuarevelLib.GetProportionalSize(tempImg.Size, Math.Max(thumbSize.Width, thumbSize.Height));
                     }
                 }
                 tempImg.ExifBuffer = srcImage.ExifBuffer;

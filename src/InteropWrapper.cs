@@ -1247,6 +1247,9 @@ namespace AldeFen
 		/// <returns></returns>
 		public static PBuffer GetResizedImage(PhotoImage srcImage, int newWidth, int newHeight)
 		{
+			// RGBE rows are 4 bytes a pixel, unpadded
+			if (srcImage.BitsPerSample == 32)
+				return GetResizedImage(srcImage, srcImage.Width * 4, newWidth, newHeight, newWidth * 4);
 			return GetResizedImage(srcImage, srcImage.RowStride, newWidth, newHeight, QuarevelLib.CalcRowStride(newWidth, srcImage.SamplesPerPixel));
 		}
 

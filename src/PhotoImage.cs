@@ -321,6 +321,9 @@ namespace AldeFen
 		public int Save(string fileName, EImageFormatType format, int method, float[] parameters)
 		{
 			int[] dims = new int[] { Width, Height, SamplesPerPixel, BitsPerSample };
+			// Radiance holds HDR images only, JPEG and BMP LDR ones
+			if ((format == EImageFormatType.HDR) != (BitsPerSample == 32) && format != EImageFormatType.TIFF)
+				return InteropPM.Failed;
 			switch (format)
 			{
 				case EImageFormatType.HDR:
@@ -516,6 +519,13 @@ namespace AldeFen
 			for (int y = 0; y < Height; y++)
 			{
 				byte* source = (byte*)ImageBuffer.Address + (long)y * BufferStride, row = (byte*)data.Scan0 + (long)y * data.Stride;
+				// grey: its sample into the three of the bitmap
+				if (SamplesPerPixel < 3)
+				{
+					for (int x = 0; x < Width; x++)
+						row[3 * x] = row[3 * x + 1] = row[3 * x + 2] = source[x * SamplesPerPixel];
+					continue;
+				}
 				Buffer.MemoryCopy(source, row, data.Stride, Width * SamplesPerPixel);
 				// batch rows are RGB, the bitmap's BGR
 				if (batch && SamplesPerPixel >= 3)

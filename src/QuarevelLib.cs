@@ -482,7 +482,7 @@ namespace AldeFen
 						if (info.IccProfileLength > 0)
 						{
                             n = InteropWrapper.ExtractColorProfile(outputColorSpace, iccProfile);
-							if (n <= 0) info.IccProfileLength = 0;
+							if (n <= 0) { info.IccProfileLength = 0; iccProfile = new byte[1]; }
 						}
 					}
 

@@ -74,6 +74,15 @@ namespace AldeFen.Tests
 		}
 
 		[Fact]
+		public void FusedImageIsNotWrittenAsRadiance()
+		{
+			string folder = TestImages.NewFolder();
+			PhotoImage[] set = Photos(folder, new[] { 30 }, new[] { 120 });
+
+			Assert.Equal(1, Program.Main(new[] { "fuse", "natural", Path.Combine(folder, "f.hdr"), set[0].FileName, set[1].FileName }));
+		}
+
+		[Fact]
 		public void BuiltinPresetsLoadTheDefaultParameters()
 		{
 			foreach (BlendingSettings.EFusionAdjustBuiltinPreset p in Enum.GetValues(typeof(BlendingSettings.EFusionAdjustBuiltinPreset)))

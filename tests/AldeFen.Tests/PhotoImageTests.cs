@@ -1,11 +1,13 @@
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using AldeFen;
+using BitMiracle.LibTiff.Classic;
 using Quarevel.Misc;
 using Quarevel.Misc.Exceptions;
 using Xunit;
@@ -46,6 +48,38 @@ namespace AldeFen.Tests
 			Bitmap thumbnail = element.ThumbnailBitmap;
 			Assert.Equal(new Size(thumbnailWidth, thumbnailHeight), thumbnail.Size);
 			Assert.True(thumbnail.GetPixel(5, thumbnailHeight / 2).G < 60 && thumbnail.GetPixel(thumbnailWidth - 5, thumbnailHeight / 2).G > 190);
+		}
+
+		/// <summary>
+		/// A DNG shot upright (orientation 6): its thumbnail is turned and keeps the proportions of the turned image
+		/// </summary>
+		[Fact]
+		public void ThumbnailOfAnUprightDngIsUpright()
+		{
+			string file = Path.Combine(TestImages.NewFolder(), "upright.dng");
+			using (Tiff tiff = Tiff.Open(file, "w"))
+			{
+				tiff.SetField(TiffTag.SUBFILETYPE, 0);
+				tiff.SetField(TiffTag.IMAGEWIDTH, 300);
+				tiff.SetField(TiffTag.IMAGELENGTH, 200);
+				tiff.SetField(TiffTag.SAMPLESPERPIXEL, 3);
+				tiff.SetField(TiffTag.BITSPERSAMPLE, 16);
+				tiff.SetField(TiffTag.PHOTOMETRIC, 34892);
+				tiff.SetField(TiffTag.PLANARCONFIG, PlanarConfig.CONTIG);
+				tiff.SetField(TiffTag.COMPRESSION, Compression.NONE);
+				tiff.SetField(TiffTag.ORIENTATION, 6);
+				tiff.SetField(TiffTag.ROWSPERSTRIP, 200);
+				tiff.SetField(TiffTag.DNGVERSION, 4, new byte[] { 1, 4, 0, 0 });
+				byte[] row = Enumerable.Repeat((byte)128, 300 * 6).ToArray();
+				for (int y = 0; y < 200; y++)
+					tiff.WriteScanline(row, y);
+			}
+
+			ImageBrowserElement element = new ImageBrowserElement(new PhotoImage(file, false), new Size(160, 160));
+			element.LoadThumbnail();
+
+			Assert.Equal(160, element.ThumbnailBitmap.Height);
+			Assert.InRange(element.ThumbnailBitmap.Width, 105, 106);
 		}
 
 		[Fact]
@@ -108,16 +142,29 @@ namespace AldeFen.Tests
 			Assert.True(element.CalculationImage.HasBuffer);
 		}
 
-		[Fact]
-		public void JpegWrittenWithExifReadsBackExposureApertureIsoAndDate()
+		/// <summary>
+		/// The EXIF date is Gregorian whatever the calendar of the user's culture
+		/// </summary>
+		[Theory]
+		[InlineData("en-US")]
+		[InlineData("th-TH")]
+		public void JpegWrittenWithExifReadsBackExposureApertureIsoAndDate(string culture)
 		{
 			PhotoImage photo = new PhotoImage(Jpeg(64, 48, 100), false);
-
-			Assert.Equal(EImageFormatType.JPEG, photo.ImageFormat);
-			Assert.Equal(1 / 250.0, photo.Info.ExifInfo.Exposure, 6);
-			Assert.Equal(8.0, photo.Info.ExifInfo.Aperture, 6);
-			Assert.Equal(100, photo.Info.ExifInfo.ISO);
-			Assert.Equal(Taken, photo.Info.ExifInfo.Timestamp);
+			CultureInfo current = Thread.CurrentThread.CurrentCulture;
+			Thread.CurrentThread.CurrentCulture = new CultureInfo(culture);
+			try
+			{
+				Assert.Equal(EImageFormatType.JPEG, photo.ImageFormat);
+				Assert.Equal(1 / 250.0, photo.Info.ExifInfo.Exposure, 6);
+				Assert.Equal(8.0, photo.Info.ExifInfo.Aperture, 6);
+				Assert.Equal(100, photo.Info.ExifInfo.ISO);
+				Assert.Equal(Taken, photo.Info.ExifInfo.Timestamp);
+			}
+			finally
+			{
+				Thread.CurrentThread.CurrentCulture = current;
+			}
 		}
 
 		[Fact]
@@ -241,6 +288,41 @@ namespace AldeFen.Tests
 
 			for (int i = 0; i < 15; i++)
 				Assert.Equal(bitmap.GetPixel(i % 5, i / 5), result.GetPixel(i % 5, i / 5));
+		}
+
+		[Fact]
+		public void BitmapOfAGreyImageHasItsLevelsAcrossTheWidth()
+		{
+			string file = Path.Combine(TestImages.NewFolder(), "grey.tif");
+			using (PBuffer source = MemoryManager.AllocMem(9 * 2))
+			{
+				Marshal.Copy(Enumerable.Range(0, 18).Select(i => (byte)(i % 9 * 30)).ToArray(), 0, source.Address, 18);
+				InteropWrapper.Buf2Tif(source, new[] { 9, 2, 1, 8 }, 9, null, null, null, 0, null, 0, null, 0, null, file);
+			}
+			PhotoImage photo = new PhotoImage(file, false);
+			photo.LoadBuffer();
+
+			Bitmap bitmap = photo.GetAsBitmap();
+
+			for (int x = 0; x < 9; x++)
+				Assert.Equal(Color.FromArgb(x * 30, x * 30, x * 30), bitmap.GetPixel(x, 1));
+		}
+
+		/// <summary>
+		/// An HDR photo resized as the video encoder resizes its frames: RGBE rows of 4 bytes a pixel
+		/// </summary>
+		[Fact]
+		public void ResizedHdrImageKeepsItsPatchesOnEveryRow()
+		{
+			PhotoImage photo = new PhotoImage(TestImages.HdrScene(TestImages.NewFolder(), 120, 125, 130), false);
+			photo.LoadBuffer();
+
+			photo.Resize(new Size(30, 20));
+
+			Bitmap bitmap = photo.GetAsBitmap();
+			int[] top = new[] { 5, 15, 25 }.Select(x => (int)bitmap.GetPixel(x, 0).G).ToArray();
+			Assert.True(top[0] < top[1] && top[1] < top[2], string.Join(" ", top));
+			Assert.Equal(top, new[] { 5, 15, 25 }.Select(x => (int)bitmap.GetPixel(x, 19).G));
 		}
 
 		[Fact]

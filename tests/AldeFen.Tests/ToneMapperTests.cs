@@ -46,6 +46,24 @@ namespace AldeFen.Tests
 			Assert.Equal(saved.GetParams(), loaded.GetParams());
 		}
 
+		/// <summary>
+		/// An HDR file whose header names its primaries: the colour profile goes into the JPEG only when there is one to give
+		/// </summary>
+		[Fact]
+		public void TonemapVerbWritesNoBlankColourProfile()
+		{
+			string folder = TestImages.NewFolder(), hdr = TestImages.HdrScene(folder, 120, 125, 130), jpg = Path.Combine(folder, "out.jpg");
+			byte[] file = File.ReadAllBytes(hdr);
+			byte[] primaries = System.Text.Encoding.ASCII.GetBytes("PRIMARIES=0.64 0.33 0.30 0.60 0.15 0.06 0.3127 0.3290\n");
+			File.WriteAllBytes(hdr, file.Take(11).Concat(primaries).Concat(file.Skip(11)).ToArray());
+
+			Assert.Equal(0, Program.Main(new[] { "tonemap", "details", hdr, jpg }));
+
+			byte[] output = File.ReadAllBytes(jpg);
+			int icc = System.Text.Encoding.ASCII.GetString(output).IndexOf("ICC_PROFILE");
+			Assert.True(icc < 0 || output.Skip(icc + 14).Take(128).Any(b => b != 0));
+		}
+
 		[Fact]
 		public void FlatSceneComesOutWatermarkedWhileUnregistered()
 		{
