@@ -23,6 +23,7 @@ namespace AldeFen.Processing
     public PostProcessor()
     {
       settings = new PostProcessSettings();
+      loadAsBatch = false;
     }
 
     public void SetHslMap(PBuffer newMap)

@@ -107,6 +107,23 @@ namespace AldeFen.Tests
 			}
 		}
 
+		/// <summary>
+		/// A photo the post-processor loads itself: 7 pixels a row, not a multiple of 4 bytes
+		/// </summary>
+		[Fact]
+		public void RedSaturationAtMinus100GreysARedPhotoThePostProcessorLoads()
+		{
+			Open(Draw(7, 5, g => g.Clear(Color.FromArgb(255, 0, 21))), out string file);
+			PostProcessor processor = new PostProcessor { InputPhotos = new[] { new PhotoImage(file, false) } };
+			processor.CurrentSettings.SetDefault();
+			processor.CurrentSettings.Red = -100;
+
+			Assert.Equal(EProcessDoneState.Done, TestImages.Run(processor));
+
+			Color c = processor.OutputPhoto.GetAsBitmap().GetPixel(3, 2);
+			Assert.True(Math.Max(c.R, Math.Max(c.G, c.B)) - Math.Min(c.R, Math.Min(c.G, c.B)) <= 4, c.ToString());
+		}
+
 		[Fact]
 		public void SetDefaultResetsEveryAdjustment()
 		{

@@ -114,6 +114,11 @@ namespace AldeFen.Tests
 			Assert.Equal(7, loaded.AdjustAccentuation);
 			Assert.Equal(2, loaded.AdjustMidtone);
 			Assert.True(loaded.AdjustIs360);
+
+			// saved again over the same file, loaded again
+			loaded.AdjustAccentuation = 9;
+			Save(loaded, "adjust");
+			Assert.Equal(9, new BlendingSettings(EBlendingType.Adjust, Path.Combine(folder, "adjust.xmp")).AdjustAccentuation);
 		}
 	}
 }

@@ -601,6 +601,7 @@ namespace AldeFen.Processing.Settings
 			rc = InteropPM.WriteXmp(xmpFileName, method, blendingParams);
 			if(rc < 0)
 				throw new QuarevelException("Couldn't save XMP params, rc=" + rc);
+			XmpSettings.RemoveFromCache(xmpFileName);
 		}
 
         /// <summary>
