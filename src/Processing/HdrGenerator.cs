@@ -681,8 +681,7 @@ namespace AldeFen.Processing
                             {
                                 InteropPM.CopyMem(this.imagesBuffer, 0, len32, b32, 0);
 
-                                imagesBuffer.Dispose();
-                                imagesBuffer = null;
+                                this.DisposeImagesBuffer(true);
                             }
                             MiscUtils.TraceMsg("pm_deghost returned: {0}", errCode);
 

@@ -472,6 +472,9 @@ namespace AldeFen.Processing
 		/// <param name="flag">Whether its copy on disk (WriteBigBufferToDisk) is kept</param>
 		protected void DisposeImagesBuffer(bool flag)
 		{
+			// the photos loaded into it no longer copy themselves there
+			foreach (PhotoImage photo in (InputPhotos ?? new PhotoImage[0]).Where(p => p.GlobalImageBuffer == imagesBuffer))
+				photo.GlobalImageBuffer = null;
 			MemoryManager.FreeMem(imagesBuffer);
 			imagesBuffer = null;
 			if (!flag && bigBufferFile != null)

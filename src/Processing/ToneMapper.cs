@@ -586,6 +586,8 @@ namespace AldeFen.Processing
                         );
                     CoreRenderedMap = mappedImg;
                 }
+                if (ret < 0)
+                    throw new Quarevel.Misc.Exceptions.ProcessException(ret);
             }
             catch (Exception)
             {
@@ -708,13 +710,15 @@ namespace AldeFen.Processing
                     stt = System.DateTime.Now;
 
                     // Tonemap
-                    InteropPM.ToneMapSimple(opLib4dimParams,
+                    int stat = InteropPM.ToneMapSimple(opLib4dimParams,
                         tmParams, 
                         localAdjustmentMap, localMapOffset, 
                         lumParam,
                         expLut, 
                         optimParams, 
                         sourceToCheckForCached, sourceBufferOffset, outputBitmapBits, resultBufferOffset);
+                    if (stat < 0)
+                        throw new Quarevel.Misc.Exceptions.ProcessException(stat);
     
                     elapsedTMS = System.DateTime.Now - stt;
                     MiscUtils.TraceMsg("**Elapsed for tm_simple({1}) call: {0}", ElapsedTMS.TotalMilliseconds, threadOptimize ? "Optimized" : "Normal");

@@ -53,6 +53,21 @@ namespace AldeFen.Tests
 		}
 
 		[Fact]
+		public void ConverterKeepsAnHdrTiffInItsOutputPath()
+		{
+			string folder = TestImages.NewFolder(), tiff = Path.Combine(folder, "scene.tif");
+			PhotoImage hdr = new PhotoImage(TestImages.HdrScene(folder, 120, 125, 130), false);
+			hdr.LoadBuffer();
+			Assert.True(hdr.Save(tiff, EImageFormatType.TIFF, 0, null) >= 0);
+			Converter converter = new Converter { InputImages = new[] { tiff }, OutputPath = folder, OutputImageFormat = EImageFormatType.TIFF, ToneCompress = true };
+
+			converter.StartBatchProcess();
+
+			Assert.Equal(32, new PhotoImage(tiff, false).BitsPerSample);
+			Assert.Equal(16, new PhotoImage(Path.Combine(folder, "scene_tonemapped.tif"), false).BitsPerSample);
+		}
+
+		[Fact]
 		public void MissingFileFailsInCheckIntegrityAndTheBatchVerbSaysSo()
 		{
 			string folder = TestImages.NewFolder(), missing = Path.Combine(folder, "missing.hdr");

@@ -48,6 +48,8 @@ namespace AldeFen.Tests
 				Assert.InRange(ratio(deghosted, ghost), 0.9, 1.1);
 				Assert.True(ratio(plain, ghost) > 1.5, "plain merge shows no ghost in stripe " + ghost);
 			}
+			// the deghosted photos are fused next, as they are
+			Assert.Equal(EProcessDoneState.Done, TestImages.Run(new Blender(EBlendingType.NaturalBlending) { InputPhotos = deghosted.InputPhotos }));
 		}
 
 		[Fact]

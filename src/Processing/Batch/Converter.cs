@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using Quarevel.Misc;
 using Quarevel.Misc.Exceptions;
+using Quarevel.Utils;
 using AldeFen.Processing.Settings;
 
 namespace AldeFen.Processing.Batch
@@ -109,6 +110,9 @@ namespace AldeFen.Processing.Batch
 					mapper.Execute();
 					string output = OutputImages != null ? OutputImages[i]
 						: Path.Combine(OutputPath, Path.GetFileNameWithoutExtension(InputImages[i]) + (OutputImageFormat == EImageFormatType.JPEG ? ".jpg" : ".tif"));
+					// never over the photo itself: the tone mapper's suffix then
+					if (Path.GetFullPath(output) == Path.GetFullPath(InputImages[i]))
+						output = FileUtils.AddSuffixToImage(output, "_tonemapped");
 					using (PhotoImage result = mapper.OutputPhoto)
 					{
 						QuarevelLib.InsertXmpData(mapper.CurrentSettings.MethodNumber, mapper.CurrentSettings.GetParams(), result);
