@@ -528,7 +528,7 @@ namespace AldeFen
 				}
 				Buffer.MemoryCopy(source, row, data.Stride, Width * SamplesPerPixel);
 				// batch rows are RGB, the bitmap's BGR
-				if (batch && SamplesPerPixel >= 3)
+				if (batch)
 					for (int x = 0; x < Width * SamplesPerPixel; x += SamplesPerPixel)
 					{
 						row[x] = source[x + 2];
