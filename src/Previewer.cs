@@ -52,7 +52,7 @@ namespace AldeFen
 
         private Queue photoQueue;
 
-        private Thread mainThread;
+        private volatile Thread mainThread;
         private Thread workerThread;
 
         public Previewer()
@@ -123,13 +123,14 @@ namespace AldeFen
 
         private void ImageListener()
         {
-            while (mainThread.IsAlive)
+            while (mainThread != null)
             {
                 if (photoQueue.Count > 0)
                 {
-                    workerThread = new Thread(new ThreadStart(ImageLoader));
-                    workerThread.Start();
-                    workerThread.Join();
+                    Thread worker = new Thread(new ThreadStart(ImageLoader));
+                    worker.Start();
+                    workerThread = worker;
+                    worker.Join();
 
                     workerThread = null;
                 }
@@ -141,12 +142,11 @@ namespace AldeFen
             Thread worker = workerThread;
             if (worker != null)
             {
-                worker.Abort();
+                worker.Join();
                 workerThread = null;
             }
             if (mainThread != null)
             {
-                mainThread.Abort();
                 mainThread = null;
             }
         }
