@@ -504,7 +504,7 @@ namespace AldeFen.Processing
 
 					//-- For BatchMode
 					photo.IptcBuffer = this.iptcBuffer;
-					photo.IptcLen = this.ipctLen;
+					photo.IptcLen = this.iptcLen;
 					photo.KeywordAdded	= 0;
 
 					string fullName;

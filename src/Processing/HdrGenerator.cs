@@ -685,7 +685,7 @@ namespace AldeFen.Processing
                             }
                             MiscUtils.TraceMsg("pm_deghost returned: {0}", errCode);
 
-                            if (errCode == -4)
+                            if (errCode == (int)ReturnCode.OUTOFMEMORY)
                                 throw new OutOfMemoryHdrGenerationDeghost();
                             if (errCode < 0)
                                 throw new ProcessException(errCode);
@@ -832,7 +832,7 @@ namespace AldeFen.Processing
                 image.IptcBuffer = this.iptcBuffer;
                 image.XmpData = this.xmpDataBuffer;
                 image.LensInfo = this.lensInfo;
-                image.IptcLen = this.ipctLen;
+                image.IptcLen = this.iptcLen;
                 image.KeywordAdded = 0;
 
                 string outputFile = GetSetOutputFileName();

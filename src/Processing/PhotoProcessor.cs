@@ -29,7 +29,7 @@ namespace AldeFen.Processing
 		protected int dpi;
 		protected int orientation;
 		protected int profileLen;
-		protected int ipctLen;
+		protected int iptcLen;
 		protected float rawColorScalingNoHL;
 		protected float previewToSourceRatio = 1f;
 		protected bool bytesUnAligned;
@@ -177,7 +177,7 @@ namespace AldeFen.Processing
 			exifBuffer = photo.ExifBuffer;
 			gpsBuffer = photo.GpsBuffer;
 			iptcBuffer = photo.IptcBuffer;
-			ipctLen = photo.IptcLen;
+			iptcLen = photo.IptcLen;
 			xmpDataBuffer = photo.XmpData;
 			profileBuffer = photo.IccProfile;
 			profileLen = photo.ProfileLen;

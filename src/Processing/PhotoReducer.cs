@@ -19,7 +19,7 @@ namespace AldeFen.Processing
         }
 
         public override int NoiseReductionStrength  {
-            get { return RegistryAccess.RawReduceNoiseStrenth; }
+            get { return RegistryAccess.RawReduceNoiseStrength; }
             set { base.NoiseReductionStrength = value; }
         }
 

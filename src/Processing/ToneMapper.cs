@@ -487,7 +487,7 @@ namespace AldeFen.Processing
 
                 if (ret < 0)
                 {
-                    if (ret == -4)
+                    if (ret == (int)ReturnCode.OUTOFMEMORY)
                         throw new OutOfMemoryException();
                     else
                         throw new Exception(string.Format("Error in Details Enhancer: {0}", ret));
@@ -893,7 +893,7 @@ namespace AldeFen.Processing
 
                     if (stat < 0)
                     {
-                        if (stat == -4)
+                        if (stat == (int)ReturnCode.OUTOFMEMORY)
                             throw new OutOfMemoryException();
                         else
                             throw new Exception(String.Format("Error in Details Enhancer: {0}", stat));
@@ -1201,7 +1201,7 @@ namespace AldeFen.Processing
                     outputPhoto.ProfileLen = profileLen;
                     outputPhoto.XmpData = xmpDataBuffer;
                     outputPhoto.LensInfo = lensInfo;
-                    outputPhoto.IptcLen = ipctLen;
+                    outputPhoto.IptcLen = iptcLen;
                     outputPhoto.KeywordAdded = 0;
                     outputPhoto.DPI = dpi;
                     outputPhoto.Orientation = orientation;

@@ -117,7 +117,7 @@ namespace Quarevel.Misc
 			get { return GetValue("RawCorrectCA", true); }
 		}
 
-		public static int RawReduceNoiseStrenth
+		public static int RawReduceNoiseStrength
 		{
 			get { return GetValue("RawReduceNoiseStrength", 50); }
 		}
