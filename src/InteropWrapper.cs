@@ -161,13 +161,13 @@ namespace AldeFen
 
 			try
 			{
-				int[] ints = new int[4];
-				ints[0] = conversionType;
-				ints[1] = outColorSpace;
-				ints[2] = whiteBalance;
-				ints[3] = (highlightRecovery ? 1 : 0);
+				int[] conversionParams = new int[4];
+				conversionParams[0] = conversionType;
+				conversionParams[1] = outColorSpace;
+				conversionParams[2] = whiteBalance;
+				conversionParams[3] = (highlightRecovery ? 1 : 0);
 
-				ret = InteropPM.raw_convert(RegistryAccess.NumberOfProcessorsToUse, fileName, ints, infos, rowOut, (isBgr?1:0), (applySRGB?1:0), pImage, offset);
+				ret = InteropPM.raw_convert(RegistryAccess.NumberOfProcessorsToUse, fileName, conversionParams, infos, rowOut, (isBgr?1:0), (applySRGB?1:0), pImage, offset);
 				if (ret == OutOfMemoryErrorCode)
 					throw new OutOfMemoryException();
 				else if (ret < 0)
@@ -198,14 +198,14 @@ namespace AldeFen
 				// Alloc boot buffer and store
 				pBuffer = MemoryManager.AllocMem(bufLength, false);
 			
-				IntPtr[] nRead = new IntPtr[1];
-				InteropPM.load_buffer(fileName, pBuffer, bufLength, nRead);
+				IntPtr[] bytesRead = new IntPtr[1];
+				InteropPM.load_buffer(fileName, pBuffer, bufLength, bytesRead);
 
-				if (!(bufLength == ((IntPtr)(nRead[0])).ToInt64()))
+				if (!(bufLength == bytesRead[0].ToInt64()))
 					throw new Quarevel.Misc.Exceptions.QuarevelException("Can't load temporary buffer");
 
-				TimeSpan eps = DateTime.Now - startDate;
-				MiscUtils.TracePerf("Time to read {0} bytes from disk: {1}", bufLength, eps);
+				TimeSpan elapsed = DateTime.Now - startDate;
+				MiscUtils.TracePerf("Time to read {0} bytes from disk: {1}", bufLength, elapsed);
 
 				return pBuffer;
 			}
@@ -225,13 +225,12 @@ namespace AldeFen
 		{
 			DateTime startDate = DateTime.Now;
 
-			string bootFileName = null;
-			bootFileName = RegistryAccess.GetTemporaryFileName();
+			string bootFileName = RegistryAccess.GetTemporaryFileName();
 
 			InteropPM.save_buffer(bootFileName, buf, len);
 
-			TimeSpan eps = System.DateTime.Now - startDate;
-			Quarevel.Utils.MiscUtils.TracePerf("Time to write {0} bytes to disk: {1}", len, eps);
+			TimeSpan elapsed = System.DateTime.Now - startDate;
+			Quarevel.Utils.MiscUtils.TracePerf("Time to write {0} bytes to disk: {1}", len, elapsed);
 
 			return bootFileName;
 		}
@@ -453,7 +452,7 @@ namespace AldeFen
 		/// <summary>
 		/// Allocates an uninitialized image buffer
 		/// </summary>
-		/// <param name="isBatch">Indicates if we're going to be using this with the ojommandline or with the interactive mode</param>
+		/// <param name="isBatch">Indicates if we're going to be using this with the command line or with the interactive mode</param>
 		/// <param name="w">image width</param>
 		/// <param name="h">image height</param>
 		/// <param name="rowStride">row stride of the image</param>
@@ -468,7 +467,7 @@ namespace AldeFen
 		/// <summary>
 		/// Allocates an uninitialized image buffer
 		/// </summary>
-		/// <param name="isBatch">Indicates if we're going to be using this with the ojommandline or with the interactive mode</param>
+		/// <param name="isBatch">Indicates if we're going to be using this with the command line or with the interactive mode</param>
 		/// <param name="w">image width</param>
 		/// <param name="h">image height</param>
 		/// <param name="rowStride">row stride of the image</param>
@@ -652,9 +651,9 @@ namespace AldeFen
 		public static void ReadPsdFile(bool isBatch, bool isBgr, string fileName, ImageInfo psdInfo, int rowStride, PBuffer pImage, Int64 offset)
 		{
 			int toBGR = isBgr ? 0 : 1;
-			int w = isBatch ? psdInfo.Width * psdInfo.SamplesPerPixel : rowStride;
+			int rowWidth = isBatch ? psdInfo.Width * psdInfo.SamplesPerPixel : rowStride;
 
-			int ret = InteropPM.ReadPsdFile(toBGR, fileName, psdInfo.InfoBuffer, w, pImage, offset);
+			int ret = InteropPM.ReadPsdFile(toBGR, fileName, psdInfo.InfoBuffer, rowWidth, pImage, offset);
 			if (ret < 0)
 				throw new CantOpenImageException(CantOpenImageException.ELoadingImageError.badPsdFormat, fileName);
 		}
@@ -767,8 +766,6 @@ namespace AldeFen
 		/// <returns></returns>
 		public static int Buf2Tif(PBuffer imageBuffer, int[] dimInfos, int rowStride, byte[] profileBuf, int[] exifBuf, int[] gpsBuf, int iptcLen, byte[] iptcBuf, int tmMethod, float[] tmParam, int xmpLen, byte[] xmpData, string fileName)
 		{
-			int ret = -1;
-
 			MiscUtils.TraceMsg("In But2Tif");
 
 			MiscUtils.TraceMsg("dim={0}", MiscUtils.DumpArray(dimInfos));
@@ -785,7 +782,7 @@ namespace AldeFen
 			MiscUtils.TraceMsg("bytes pinned: fileName={0}", fileName);
 			
 			// Actual call with pinned pointers in buffers
-			ret = InteropPM.Buf2Tif(imageBuffer, dimInfos, rowStride, profileBuf, exifBuf, gpsBuf, iptcLen, iptcBuf, tmMethod, tmParam, xmpLen, xmpLen > 0 ? xmpData : null, fileName);
+			int ret = InteropPM.Buf2Tif(imageBuffer, dimInfos, rowStride, profileBuf, exifBuf, gpsBuf, iptcLen, iptcBuf, tmMethod, tmParam, xmpLen, xmpLen > 0 ? xmpData : null, fileName);
 			MiscUtils.TraceMsg("ret={0}", ret);
 
 			MiscUtils.TraceMsg("OutBut2Tif");
@@ -1053,17 +1050,17 @@ namespace AldeFen
 				optimParams.tempFile5 = fileNames[5];
 
 				// Allocate memories 
-				InteropPMStructs.dim_param_struct param;
-				param.bpsIn = bpsIn;
-				param.bpsOut = bpsOut;
-				param.hImage = hRendered;
-				param.wImage = w;
-				param.isBGR = rgb2bgr;
-				param.rowIn = (w * spp);
-				param.rowOut = outRowStride;
-                param.spp = spp;
-				param.colorPlanes = 0;
-				param.pluginPS = 0;
+				InteropPMStructs.dim_param_struct dimParams;
+				dimParams.bpsIn = bpsIn;
+				dimParams.bpsOut = bpsOut;
+				dimParams.hImage = hRendered;
+				dimParams.wImage = w;
+				dimParams.isBGR = rgb2bgr;
+				dimParams.rowIn = (w * spp);
+				dimParams.rowOut = outRowStride;
+                dimParams.spp = spp;
+				dimParams.colorPlanes = 0;
+				dimParams.pluginPS = 0;
 
 				int ret = 0;
 				bool allocWork = true;
@@ -1075,10 +1072,10 @@ namespace AldeFen
 
 					if (allocWork)
 					{
-						IntPtr[] pyramLen2 = new IntPtr[1];
-						ret = InteropPM.mem4fusion((adjustParam[9]==0?1:2), nbImages, param, 16, 16, pyramLen2);
+						IntPtr[] pyramLenOut = new IntPtr[1];
+						ret = InteropPM.mem4fusion((adjustParam[9]==0?1:2), nbImages, dimParams, 16, 16, pyramLenOut);
 						if (ret > 0)
-							pyramLen = pyramLen2[0].ToInt64();
+							pyramLen = pyramLenOut[0].ToInt64();
 
 						resImage = MemoryManager.AllocOptimal(size * spp * 2 + pyramLen, false);
 					}
@@ -1088,7 +1085,7 @@ namespace AldeFen
 
 				int localMapType = adjustParam[7] == 0.0f ? 0 : 1; 
 
-				ret = InteropPM.pm_fusion5(optimParams, callback, adjustParam, localAdjustmentMap, localMapOffset, nbImages, param, 16, 16, localMapType, 0.0f, null, 
+				ret = InteropPM.pm_fusion5(optimParams, callback, adjustParam, localAdjustmentMap, localMapOffset, nbImages, dimParams, 16, 16, localMapType, 0.0f, null, 
 				memProcessingWork, workBufOffset, imagesBuffer, indexFixedExpo, ghostMask, pyramLen, resImage, resImageOffset);
 
 				// If using disk, we need to delete the temp files
@@ -1262,14 +1259,13 @@ namespace AldeFen
 		/// <returns></returns>
 		public static PBuffer GetResizedImage(PhotoImage srcImage, int inRowStride, int newWidth, int newHeight, int newRowStride)
 		{
-			int outRowStride = newRowStride;
 			PBuffer destination = null;
 
 			try
 			{
-				destination = AllocateImageBuffer(false, newWidth, newHeight, outRowStride, srcImage.SamplesPerPixel, srcImage.BytesPerPixel);
+				destination = AllocateImageBuffer(false, newWidth, newHeight, newRowStride, srcImage.SamplesPerPixel, srcImage.BytesPerPixel);
 
-				InteropPM.pm_downsample(srcImage.Width, srcImage.Height, inRowStride, newWidth, newHeight, outRowStride, srcImage.SamplesPerPixel, srcImage.BitsPerSample, srcImage.ImageBuffer, 0, destination, 0);
+				InteropPM.pm_downsample(srcImage.Width, srcImage.Height, inRowStride, newWidth, newHeight, newRowStride, srcImage.SamplesPerPixel, srcImage.BitsPerSample, srcImage.ImageBuffer, 0, destination, 0);
 
 				return destination;
 			}
@@ -1290,7 +1286,6 @@ namespace AldeFen
 		/// <returns></returns>
 		public static PBuffer GetRotatedLdr(PhotoImage srcImage, int angle)
 		{
-			int iret = -1;
 			int wTmp = srcImage.Height;
 			int hTmp = srcImage.Width;
 			int rowStrideTmp = QuarevelLib.CalcRowStride(wTmp, srcImage.SamplesPerPixel);
@@ -1300,7 +1295,7 @@ namespace AldeFen
 			{
 				destination = MemoryManager.AllocOptimal((Int64)rowStrideTmp * (Int64)hTmp * srcImage.BytesPerPixel, false);
 
-				iret = InteropPM.RotateLdr(angle, srcImage.BitsPerSample, srcImage.Width, srcImage.Height, srcImage.RowStride, srcImage.SamplesPerPixel, rowStrideTmp, srcImage.ImageBuffer, destination);
+				InteropPM.RotateLdr(angle, srcImage.BitsPerSample, srcImage.Width, srcImage.Height, srcImage.RowStride, srcImage.SamplesPerPixel, rowStrideTmp, srcImage.ImageBuffer, destination);
 
 				return destination;
 			}
@@ -1321,17 +1316,15 @@ namespace AldeFen
 		/// <returns></returns>
 		public static PBuffer GetRotatedHdr(PhotoImage srcImage, int angle)
 		{
-			int iret = -1;
 			int wTmp = srcImage.Height;
 			int hTmp = srcImage.Width;
-			int rowStrideTmp = QuarevelLib.CalcRowStride(wTmp, srcImage.SamplesPerPixel);
 			PBuffer destination = null;
 
 			try
 			{
 				destination = MemoryManager.AllocOptimal((Int64)wTmp * (Int64)hTmp * 4, false);
 
-				iret = InteropPM.RotateHdr(angle, srcImage.Width, srcImage.Height, srcImage.ImageBuffer, destination);
+				InteropPM.RotateHdr(angle, srcImage.Width, srcImage.Height, srcImage.ImageBuffer, destination);
 
 				return destination;
 			}
@@ -1352,7 +1345,6 @@ namespace AldeFen
 		/// <returns></returns>
 		public static PBuffer GetRotatedBuffer(PhotoImage srcImage, int angle)
 		{
-			int iret = -1;
 			int wTmp = srcImage.Height;
 			int hTmp = srcImage.Width;
 			int rowStrideTmp = QuarevelLib.CalcRowStride(wTmp, srcImage.SamplesPerPixel);
@@ -1362,7 +1354,7 @@ namespace AldeFen
 			{
 				destination = AllocateImageBuffer(false, wTmp, hTmp, rowStrideTmp, srcImage.SamplesPerPixel, srcImage.BytesPerPixel);
 
-				iret = InteropPM.pm_rotate(angle, srcImage.Width, srcImage.Height, srcImage.SamplesPerPixel, srcImage.BitsPerSample, srcImage.ImageBuffer, 0, destination, 0);
+				InteropPM.pm_rotate(angle, srcImage.Width, srcImage.Height, srcImage.SamplesPerPixel, srcImage.BitsPerSample, srcImage.ImageBuffer, 0, destination, 0);
 
 				return destination;
 			}
@@ -1417,8 +1409,6 @@ namespace AldeFen
 		/// <returns>dest image</returns>
 		public static PBuffer getUnwrappedImage(int interpMethod, int bps, int width, int height, int spp, int rowStrideIn, int rowStrideOut, PBuffer sourceImage)
 		{
-			int iret = 0;
-
 			if (8 != bps && 16 != bps && 32 != bps)
 				return null;
 
@@ -1438,11 +1428,11 @@ namespace AldeFen
 				// Get the read in using the interpolation we used for the tone mapping
 				if (32 == bps)
 				{
-					iret = InteropPM.remap_hdr(interpMethod, width, height, sourceImage, destImage);
+					InteropPM.remap_hdr(interpMethod, width, height, sourceImage, destImage);
 				}
 				else
 				{
-					iret = InteropPM.remap_ldr(interpMethod, bps, width, height, rowStrideIn, rowStrideOut, spp, sourceImage, destImage);
+					InteropPM.remap_ldr(interpMethod, bps, width, height, rowStrideIn, rowStrideOut, spp, sourceImage, destImage);
 				}
 
 				return destImage;
@@ -1533,11 +1523,11 @@ namespace AldeFen
 		public static int CorrectCA(int w, int h, int bpr, int bps, PBuffer workBuff, PBuffer imageBuff, int debugMode)
 		{
 			int iret = 0;
-			Int64 rowSize = ((Int64)w * (Int64)h) << 2;
+			Int64 imageSize = ((Int64)w * (Int64)h) << 2;
 			Int64 bufferSize = (Int64)bpr * (Int64)h;
 
-			if (16 != bps && bufferSize < rowSize)
-				bufferSize = rowSize;
+			if (16 != bps && bufferSize < imageSize)
+				bufferSize = imageSize;
 
 			PBuffer destBuffer = null;
 
@@ -1599,8 +1589,7 @@ namespace AldeFen
 			{
 				workBuff = MemoryManager.AllocMem(workLen, false);
 
-				int iret = CorrectCA(w, h, bpr, bps, workBuff, imageBuff, 0);
-				return iret;
+				return CorrectCA(w, h, bpr, bps, workBuff, imageBuff, 0);
 			}
 			finally
 			{
@@ -1625,8 +1614,7 @@ namespace AldeFen
 				return -1;
 
 			int iret = 0;
-			Int64 rowSize = ((Int64)w * (Int64)h) << 2;
-			Int64 bufferSize = rowSize;
+			Int64 bufferSize = ((Int64)w * (Int64)h) << 2;
 			PBuffer destBuffer = null;
 
 			try
@@ -1696,7 +1684,7 @@ namespace AldeFen
 			List<LensInfo> lenses = new List<LensInfo>();
 			bool isMatching = true;
 			
-			byte* ptr = (byte*)((IntPtr)buf.Address).ToPointer();
+			byte* ptr = (byte*)buf.Address.ToPointer();
 			int curIndex = 0;
 			for(int lensIndex = -1; ; ++lensIndex)
             {
@@ -1789,7 +1777,7 @@ namespace AldeFen
 					wImage = dims[0];
 					hImage = dims[1];
 					rowStride = dims[2];
-					iret = InteropPM.CopyMem(destBuffer, 0L, (Int64)rowStride * (Int64)(bps >> 3) * (Int64)hImage, image, offset);
+					InteropPM.CopyMem(destBuffer, 0L, (Int64)rowStride * (Int64)(bps >> 3) * (Int64)hImage, image, offset);
 				}
 				else
 				{
