@@ -209,7 +209,6 @@ namespace AldeFen.Processing.Settings
 
 		public override object Clone()
 		{
-			Hashtable copy = (Hashtable)base.Clone();
 			return new BlendingSettings(this);
 		}
 
@@ -392,12 +391,12 @@ namespace AldeFen.Processing.Settings
 		}
 
 
-		public override void SetParams(Object[] tmParamsO)
+		public override void SetParams(Object[] paramObjects)
 		{
-			float[] tmParams = new float[tmParamsO.Length];
-			for(int i=0; i < tmParamsO.Length; i++)
-				tmParams[i] = (float)tmParamsO[i];
-			this.SetParams(tmParams);
+			float[] blendingParams = new float[paramObjects.Length];
+			for(int i=0; i < paramObjects.Length; i++)
+				blendingParams[i] = (float)paramObjects[i];
+			this.SetParams(blendingParams);
 		}
 
         /// <summary>
@@ -593,12 +592,10 @@ namespace AldeFen.Processing.Settings
 		public override void SaveXmpParams(string xmpFileName)
 		{
 			float[] blendingParams = GetParams();
-			int rc = 0;
 			if(this.BlendingType != EBlendingType.Intensive && this.BlendingType != EBlendingType.Adjust
 				&& this.BlendingType != EBlendingType.Realistic)
 				return;
-			int method = (int)this.BlendingType;
-			rc = InteropPM.WriteXmp(xmpFileName, method, blendingParams);
+			int rc = InteropPM.WriteXmp(xmpFileName, (int)this.BlendingType, blendingParams);
 			if(rc < 0)
 				throw new QuarevelException("Couldn't save XMP params, rc=" + rc);
 			XmpSettings.RemoveFromCache(xmpFileName);

@@ -151,21 +151,21 @@ namespace AldeFen.Processing.Settings
     #region Control
     public override void SetParams(object[] ppParams)
     {
-      int idx_pp = 0;
-      SharpenAmount = (float)ppParams[idx_pp++];
-      SharpenRadius = (float)ppParams[idx_pp++];
-      SharpenThreshold = (float)ppParams[idx_pp++];
+      int paramIndex = 0;
+      SharpenAmount = (float)ppParams[paramIndex++];
+      SharpenRadius = (float)ppParams[paramIndex++];
+      SharpenThreshold = (float)ppParams[paramIndex++];
       for (int i = 0; i < ColorKeys.Length; ++i)
       {
-        SetColorValueByIndex(i, (int)ppParams[idx_pp++]);
+        SetColorValueByIndex(i, (int)ppParams[paramIndex++]);
       }
-      Contrast = (int)ppParams[idx_pp++];
-      Brightness = (int)ppParams[idx_pp++];
-      Darks = (int)ppParams[idx_pp++];
-      Shadows = (int)ppParams[idx_pp++];
-      VerticalPerspective = (int)ppParams[idx_pp++];
-      Rotation = (float)ppParams[idx_pp++];
-      HorizontalPerspective = (int)ppParams[idx_pp++];
+      Contrast = (int)ppParams[paramIndex++];
+      Brightness = (int)ppParams[paramIndex++];
+      Darks = (int)ppParams[paramIndex++];
+      Shadows = (int)ppParams[paramIndex++];
+      VerticalPerspective = (int)ppParams[paramIndex++];
+      Rotation = (float)ppParams[paramIndex++];
+      HorizontalPerspective = (int)ppParams[paramIndex++];
     }
     
     /// <summary>

@@ -128,7 +128,6 @@ namespace AldeFen.Processing.Settings
             if (otherSettings == null) return false;
             if (BlendOpacity != otherSettings.BlendOpacity || BlendRelativeEV != otherSettings.BlendRelativeEV || BlendWithCustomPhoto != otherSettings.BlendWithCustomPhoto || BlendSelectionsCount != otherSettings.BlendSelectionsCount) return false;
 
-            int paramStartId = CustomColorParamStartIndex;
             for (int i = 0; i < NumberOfSettingsPerColor; i++)
             {
                 ESettingColorIndex colorIndex = (ESettingColorIndex)i;
@@ -137,7 +136,6 @@ namespace AldeFen.Processing.Settings
                     ESettingsColorNames colorName = (ESettingsColorNames)j;
                     if (otherSettings.GetGivenColorSettingAtIndex(colorName, colorIndex) != GetGivenColorSettingAtIndex(colorName, colorIndex)) return false;
                 }
-                paramStartId += CustomColorParamStepBetweenColors;
             }
             return true;
         }
@@ -176,7 +174,6 @@ namespace AldeFen.Processing.Settings
         public void ApplyColorSettings(SharedProcessingSettings settings2Apply)
         {
             if (settings2Apply == null) return;          
-            int paramStartId = CustomColorParamStartIndex;
             for (int i = 0; i < NumberOfSettingsPerColor; i++)
             {
                 ESettingColorIndex colorIndex = (ESettingColorIndex)i;
@@ -185,7 +182,6 @@ namespace AldeFen.Processing.Settings
                     ESettingsColorNames colorName = (ESettingsColorNames)j;
                     SetGivenColorSettingAtIndex(colorName, colorIndex, settings2Apply.GetGivenColorSettingAtIndex(colorName, colorIndex));
                 }
-                paramStartId += CustomColorParamStepBetweenColors;
             }
 
         }

@@ -171,14 +171,14 @@ namespace AldeFen.Processing.Settings {
 		/// Gets an object with all the data information for display
 		/// </summary>
 		public object[] GetAsDataRow() {
-			object temp = WhiteBalance.Temperature;
+			object temperature = WhiteBalance.Temperature;
 			if (WhiteBalance.WhiteBalance == EWhiteBalance.AsShot ||
 				WhiteBalance.WhiteBalance == EWhiteBalance.ApplyAll)
-				temp = "";
+				temperature = "";
 			return new object[] {
 					WhiteBalanceHelper.GetHumanReadableEV(ValueEV),
 					WhiteBalance,
-					temp };
+					temperature };
 		}
 	}
 
@@ -233,17 +233,17 @@ namespace AldeFen.Processing.Settings {
 		public WhiteBalanceInfos(PhotoProcessor srcProcessor) {
 			float[] delta = srcProcessor.GetDelta();
 			int array_len = delta.Length;
-			int[] projidx = new int[array_len];
-			InteropPM.fClassementCroissant(array_len, delta, projidx);
+			int[] order = new int[array_len];
+			InteropPM.fClassementCroissant(array_len, delta, order);
 
 			// Normalize everything by dividing it by the image in the middle
-			int average_image_index = projidx[array_len / 2];
+			int middleImageIndex = order[array_len / 2];
 
-			float deltavalue = delta[average_image_index];
+			float middleDelta = delta[middleImageIndex];
 			photosWB = new List<WhiteBalanceInfoPerPhoto>(array_len);
 			for (int i = 0; i < array_len; i++) {
-				float ev = (float)Math.Log(delta[i] / deltavalue, 2);
-				EEXposureSide exposureSide = 0;
+				float ev = (float)Math.Log(delta[i] / middleDelta, 2);
+				EEXposureSide exposureSide = EEXposureSide.Zero;
 				if (ev < 0) exposureSide = EEXposureSide.NegativeSide;
 				else if (ev > 0) exposureSide = EEXposureSide.PositiveSide;
 
@@ -251,7 +251,7 @@ namespace AldeFen.Processing.Settings {
 				photosWB.Add(new WhiteBalanceInfoPerPhoto() {
 					ValueEV = ev,
 					ExposureSide = exposureSide,
-					IndexOrderByIncreasingEV = Array.IndexOf(projidx, i),
+					IndexOrderByIncreasingEV = Array.IndexOf(order, i),
 					WhiteBalance = new WhiteBalanceValue()
 				});
 			}

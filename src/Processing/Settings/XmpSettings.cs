@@ -87,7 +87,7 @@ namespace AldeFen.Processing.Settings
             XmpSettings xmpSettings =null;
 
             if (method > 0) {
-                if (method < 10)
+                if (method < (int)EBlendingType.NaturalBlending)
                     xmpSettings = new ToneMappingSettings((EToneMappingMethod)method);
                 else
                     xmpSettings = new BlendingSettings((EBlendingType)method);
@@ -172,13 +172,13 @@ namespace AldeFen.Processing.Settings
         #region applies changes visible to all settings
         public virtual void ApplySettings(XmpSettings setting2Apply) {
             lock (setting2Apply) {
-                string[] strArr = new string[setting2Apply.Keys.Count];
+                string[] keys = new string[setting2Apply.Keys.Count];
                 int j = 0;
                 foreach (DictionaryEntry entry in setting2Apply) {
-                    strArr[j] = (string)entry.Key;
+                    keys[j] = (string)entry.Key;
                     j++;
                 }
-                foreach (string key in strArr) {
+                foreach (string key in keys) {
                     base[key] = setting2Apply[key];
                 }
             }
@@ -241,14 +241,14 @@ namespace AldeFen.Processing.Settings
         /// <returns></returns>
         public static XmpSettings GetXmpSettings(int method) {
             switch (method) {
-                case 1:
-                case 2:
-                case 3:
-                case 4:
+                case (int)EToneMappingMethod.Details:
+                case (int)EToneMappingMethod.ToneCompressor:
+                case (int)EToneMappingMethod.Contrast:
+                case (int)EToneMappingMethod.ToneBalancer:
                     return new ToneMappingSettings((EToneMappingMethod)method);
-                case 10:
-                case 11:
-                case 15:
+                case (int)EBlendingType.NaturalBlending:
+                case (int)EBlendingType.Adjust:
+                case (int)EBlendingType.RealEstate:
                     return new BlendingSettings((EBlendingType)method);
             }
 
@@ -316,8 +316,7 @@ namespace AldeFen.Processing.Settings
 
             float[] param = new float[60];
             byte[] methodName = new byte[64];
-            int param_count = int.MinValue;
-            param_count = InteropPM.GetSettingsFromXmp(photo.ProcessingMethod, photo.XmpData.Length, photo.XmpData, methodName, param);
+            int param_count = InteropPM.GetSettingsFromXmp(photo.ProcessingMethod, photo.XmpData.Length, photo.XmpData, methodName, param);
 
             if (param_count > 0) {
                 object[] objParam = new object[param.Length];
@@ -351,8 +350,7 @@ namespace AldeFen.Processing.Settings
         public static int DetermineXmpFileMethod(string xmpFileName) {
             try{
                 if(HasXmpParamsInCache(xmpFileName)){
-                    int method =  methodsCache[xmpFileName];
-                    return method;
+                    return methodsCache[xmpFileName];
                 }
                 
                 int methodNumber = InteropPM.ParseXmp(xmpFileName, -1, null);
