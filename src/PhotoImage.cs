@@ -614,7 +614,7 @@ namespace AldeFen
 			if (ret < 0)
 			{
 				denoised.Dispose();
-				throw ret == InteropPM.OutOfMemory ? (Exception)new OutOfMemoryHdrGenerationReduceNoise() : new ProcessException(ret);
+				throw ret == InteropPM.OutOfMemory ? new OutOfMemoryHdrGenerationReduceNoise() : new ProcessException(ret);
 			}
 			ImageBuffer = denoised;
 		}

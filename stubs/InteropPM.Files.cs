@@ -802,7 +802,7 @@ namespace Quarevel.Misc
 					return Failed;
 				TiffInfo(t, info);
 				int fspp = info[2], fbps = info[3];
-				bool fl = info[12] == 3 && fbps == 32;
+				bool fl = info[12] == (int)SampleFormat.IEEEFP && fbps == 32;
 				if (!fl && fbps != 8 && fbps != 16)
 					return Failed;
 				long rowBytes = bps == 32 ? w * 4L : (long)rowStride * (bps / 8);
@@ -848,7 +848,7 @@ namespace Quarevel.Misc
 						break;
 			int ph = Int(t, TiffTag.PHOTOMETRIC), bps = Int(t, TiffTag.BITSPERSAMPLE), spp = Int(t, TiffTag.SAMPLESPERPIXEL);
 			bool cfa = ph == 32803 && spp == 1;
-			if (!dng || Int(t, TiffTag.SUBFILETYPE) != 0 || Int(t, TiffTag.COMPRESSION) != 1 || bps != 8 && bps != 16 || !cfa && spp != 3)
+			if (!dng || Int(t, TiffTag.SUBFILETYPE) != 0 || Int(t, TiffTag.COMPRESSION) != (int)Compression.NONE || bps != 8 && bps != 16 || !cfa && spp != 3)
 			{
 				t.Dispose();
 				return null;

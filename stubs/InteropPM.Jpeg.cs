@@ -99,8 +99,8 @@ namespace Quarevel.Misc
 				exifBuffer[5] = v;
 			exifBuffer[20] = Exif(dirs, ExifDirectoryBase.TagOrientation).TryGetInt32(ExifDirectoryBase.TagOrientation, out v) ? v : 1;
 			PutString(exifBuffer, 23, 64, Exif(dirs, ExifDirectoryBase.TagModel).GetString(ExifDirectoryBase.TagModel));
-			PutString(exifBuffer, 39, 20, Exif(dirs, ExifDirectoryBase.TagDateTimeOriginal).GetString(ExifDirectoryBase.TagDateTimeOriginal) ?? Exif(dirs, ExifDirectoryBase.TagDateTime).GetString(ExifDirectoryBase.TagDateTime));
-			PutString(exifBuffer, 44, 64, Exif(dirs, ExifDirectoryBase.TagLensModel).GetString(ExifDirectoryBase.TagLensModel));
+			PutString(exifBuffer, AldeFen.ExifInfo.IndexTime, 20, Exif(dirs, ExifDirectoryBase.TagDateTimeOriginal).GetString(ExifDirectoryBase.TagDateTimeOriginal) ?? Exif(dirs, ExifDirectoryBase.TagDateTime).GetString(ExifDirectoryBase.TagDateTime));
+			PutString(exifBuffer, AldeFen.ExifInfo.IndexLens, 64, Exif(dirs, ExifDirectoryBase.TagLensModel).GetString(ExifDirectoryBase.TagLensModel));
 
 			GpsDirectory g = dirs.OfType<GpsDirectory>().FirstOrDefault();
 			Rational[] la = g?.GetRationalArray(GpsDirectory.TagLatitude), lo = g?.GetRationalArray(GpsDirectory.TagLongitude);
@@ -211,7 +211,7 @@ namespace Quarevel.Misc
 					if (key == "EXPOSURE")
 						exposure *= double.Parse(val, CultureInfo.InvariantCulture);
 					else if (key == "CAPDATE")
-						PutString(exifBuffer, 39, 20, val);
+						PutString(exifBuffer, AldeFen.ExifInfo.IndexTime, 20, val);
 					else if (key == "CAMERA")
 						PutString(exifBuffer, 23, 64, val);
 					else if (key == "PRIMARIES")
@@ -363,7 +363,7 @@ namespace Quarevel.Misc
 		{
 			SortedList<int, byte[]>[] ifd = { new SortedList<int, byte[]>(), new SortedList<int, byte[]>(), new SortedList<int, byte[]>() };
 			exif = exif ?? new int[60];
-			string model = GetString(exif, 23, 64), date = GetString(exif, 39, 20), lens = GetString(exif, 44, 64);
+			string model = GetString(exif, 23, 64), date = GetString(exif, AldeFen.ExifInfo.IndexTime, 20), lens = GetString(exif, AldeFen.ExifInfo.IndexLens, 64);
 			if (model != "")
 				ifd[0].Add(0x1102, Str(model));
 			ifd[0].Add(0x1123, BitConverter.GetBytes((short)(orientation > 0 ? orientation : 1)));
@@ -518,7 +518,7 @@ namespace Quarevel.Misc
 		/// </summary>
 		static MetadataExtractor.Directory Exif(IEnumerable<MetadataExtractor.Directory> dirs, int tag)
 		{
-			return dirs.OfType<ExifDirectoryBase>().FirstOrDefault(d => d.ContainsTag(tag)) ?? (MetadataExtractor.Directory)new ExifIfd0Directory();
+			return dirs.OfType<ExifDirectoryBase>().FirstOrDefault(d => d.ContainsTag(tag)) ?? new ExifIfd0Directory();
 		}
 
 		/// <summary>

@@ -53,7 +53,7 @@ namespace Quarevel.Misc
 		/// levels from the black point (blackPointPct tenths of a percent of full scale) to the white point (percent), 1 / gamma,
 		/// saturation in percent
 		/// </summary>
-		public static unsafe int createFakeExposures(int nbThreads, int w, int h, int spp, int flag, int rowStride, int bpsIn, int bpsOut, float blackPointPct, float whitePointPct, float gamma, float saturationPct, PBuffer source, PBuffer destination, ProgressCallback callback)
+		public static unsafe int createFakeExposures(int nbThreads, int w, int h, int spp, int isBgr, int rowStride, int bpsIn, int bpsOut, float blackPointPct, float whitePointPct, float gamma, float saturationPct, PBuffer source, PBuffer destination, ProgressCallback callback)
 		{
 			float[] a = LoadFloats(Ptr(source), w, h, RowBytes(rowStride, w, bpsIn), spp, bpsIn);
 			float[] o = new float[a.Length];
@@ -66,7 +66,7 @@ namespace Quarevel.Misc
 					for (int c = 0; c < spp; c++)
 						o[i + c] = (float)Math.Pow(Math.Min(1, Math.Max(0, (a[i + c] * gain - black) / (white - black))), g);
 					if (spp >= 3)
-						Saturate(o, i, saturationPct / 100f, flag != 0);
+						Saturate(o, i, saturationPct / 100f, isBgr != 0);
 				}
 				StoreFloats(o, Ptr(destination, destination.Length / 4 * e), w, h, RowBytes(rowStride, w, bpsOut), spp, bpsOut);
 				if (Cancel(callback, (e + 1) / 4f))
@@ -76,15 +76,15 @@ namespace Quarevel.Misc
 		}
 
 		/// <summary>
-		/// Noise reduction: the image moved towards its 3 x 3 box average by type percent
+		/// Noise reduction: the image moved towards its 3 x 3 box average by strength percent
 		/// </summary>
-		public static unsafe int Denoise1(int type, int w, int h, int rowStride, int spp, int bps, PBuffer image, PBuffer destination)
+		public static unsafe int Denoise1(int strength, int w, int h, int rowStride, int spp, int bps, PBuffer image, PBuffer destination)
 		{
 			try
 			{
 				long row = RowBytes(rowStride, w, bps);
 				float[] a = LoadFloats(Ptr(image), w, h, row, spp, bps);
-				UnsharpMask(a, w, h, a.Length / w / h, -Math.Min(100, Math.Max(0, type)) / 100f, 1, -1);
+				UnsharpMask(a, w, h, a.Length / w / h, -Math.Min(100, Math.Max(0, strength)) / 100f, 1, -1);
 				StoreFloats(a, Ptr(destination), w, h, row, spp, bps);
 				return 1;
 			}
@@ -95,15 +95,15 @@ namespace Quarevel.Misc
 		}
 
 		/// <summary>
-		/// Hue, saturation and lightness of each pixel, one byte each (hue 0-255 for 0-360 degrees); flag 1: pixels are BGR
+		/// Hue, saturation and lightness of each pixel, one byte each (hue 0-255 for 0-360 degrees); isBgr 1: pixels are BGR
 		/// </summary>
-		public static unsafe int get_hsl(int nbThreads, int w, int h, int spp, int flag, int rowStride, int bps, PBuffer source, PBuffer hslMap)
+		public static unsafe int get_hsl(int nbThreads, int w, int h, int spp, int isBgr, int rowStride, int bps, PBuffer source, PBuffer hslMap)
 		{
 			float[] a = LoadFloats(Ptr(source), w, h, RowBytes(rowStride, w, bps), spp, bps);
 			byte* m = Ptr(hslMap);
 			for (int p = 0; p < w * h; p++)
 			{
-				m[p * 3] = (byte)(Hsl(a, p * spp, spp, flag != 0, out float s, out float l) * 256 / 360);
+				m[p * 3] = (byte)(Hsl(a, p * spp, spp, isBgr != 0, out float s, out float l) * 256 / 360);
 				m[p * 3 + 1] = (byte)(255 * s + 0.5f);
 				m[p * 3 + 2] = (byte)(255 * l + 0.5f);
 			}
@@ -113,7 +113,7 @@ namespace Quarevel.Misc
 		/// <summary>
 		/// Post-processing in place: the 16-bit curve, saturation per hue (read from the HSL map) and unsharp mask
 		/// </summary>
-		public static unsafe int post_adj(int nbThreads, int w, int h, int spp, int flag, int rowStride, int bps, ushort[] lut16, float[] saturationAdjustments, float[] sharpenParams, PBuffer hslMap, PBuffer image)
+		public static unsafe int post_adj(int nbThreads, int w, int h, int spp, int isBgr, int rowStride, int bps, ushort[] lut16, float[] saturationAdjustments, float[] sharpenParams, PBuffer hslMap, PBuffer image)
 		{
 			long row = RowBytes(rowStride, w, bps);
 			float[] a = LoadFloats(Ptr(image), w, h, row, spp, bps);
@@ -124,8 +124,8 @@ namespace Quarevel.Misc
 					a[i + c] = lut16[(int)(a[i + c] * (lut16.Length - 1) + 0.5f)] / 65535f;
 				if (spp >= 3 && saturationAdjustments != null)
 				{
-					float hue = hslMap != null ? Ptr(hslMap)[p * 3] * 360f / 256 : Hsl(a, i, spp, flag != 0, out _, out _);
-					Saturate(a, i, Math.Max(0, 1 + saturationAdjustments[(int)hue % saturationAdjustments.Length]), flag != 0);
+					float hue = hslMap != null ? Ptr(hslMap)[p * 3] * 360f / 256 : Hsl(a, i, spp, isBgr != 0, out _, out _);
+					Saturate(a, i, Math.Max(0, 1 + saturationAdjustments[(int)hue % saturationAdjustments.Length]), isBgr != 0);
 				}
 			}
 			if (sharpenParams != null && sharpenParams[0] > 0)

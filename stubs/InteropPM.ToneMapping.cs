@@ -35,11 +35,11 @@ namespace Quarevel.Misc
 		}
 
 		/// <summary>
-		/// Converts an 8 or 16-bit image (BGR when flag is set) through the camera curve into unpadded RGBE
+		/// Converts an 8 or 16-bit image (BGR when isBgr is set) through the camera curve into unpadded RGBE
 		/// </summary>
-		public static unsafe int convert_to_rgbe(int bps, int w, int h, int spp, int rowIn, int flag, float[] camCurve, PBuffer source, long sourceOffset, PBuffer destination)
+		public static unsafe int convert_to_rgbe(int bps, int w, int h, int spp, int rowIn, int isBgr, float[] camCurve, PBuffer source, long sourceOffset, PBuffer destination)
 		{
-			float[] v = Load(source, sourceOffset, w, h, bps, spp, rowIn, camCurve, flag != 0);
+			float[] v = Load(source, sourceOffset, w, h, bps, spp, rowIn, camCurve, isBgr != 0);
 			byte* d = Ptr(destination);
 			for (long i = 0; i < v.Length; i += 3)
 				ToRgbe(v[i], v[i + 1], v[i + 2], d + i / 3 * 4);

@@ -13,11 +13,6 @@ namespace Quarevel.Misc
 	public static partial class InteropPM
 	{
 		/// <summary>
-		/// Return code of a preset whose method is not the one asked for (ReturnCode.XMPNOMETHOD)
-		/// </summary>
-		private const int XmpNoMethod = -100;
-
-		/// <summary>
 		/// One settings block: the method and the parameters
 		/// </summary>
 		private static readonly Regex SettingsBlock = new Regex("<pm:Settings pm:Method=\"(\\d+)\" pm:Params=\"([^\"]*)\"");
@@ -106,21 +101,21 @@ namespace Quarevel.Misc
 			Array.Clear(xmpParams, 0, xmpParams.Length);
 			if (method < 1 || method >= MethodNames.Length)
 				return Failed;
-			if (method < 10)
+			if (method < (int)EBlendingType.NaturalBlending)
 			{
 				// strength, white clip %, lighting smoothness, gamma
-				xmpParams[0] = method == 1 ? 70 : (method <= 4 ? 50 : 0);
+				xmpParams[0] = method == (int)EToneMappingMethod.Details ? 70 : (method <= (int)EToneMappingMethod.ToneBalancer ? 50 : 0);
 				xmpParams[3] = 0.25f;
 				xmpParams[5] = 5;
 				xmpParams[6] = 1;
 			}
-			else if (method == 11 || method == 12 || method == 14)
+			else if (method == (int)EBlendingType.Adjust || method == (int)EBlendingType.Intensive || method == (int)EBlendingType.Realistic)
 				xmpParams[0] = 5;
-			if (method == 12)
+			if (method == (int)EBlendingType.Intensive)
 				xmpParams[2] = 70;
-			if (method == 13)
+			if (method == (int)EBlendingType.TwoImages)
 				xmpParams[1] = 1;
-			if (method == 14)
+			if (method == (int)EBlendingType.Realistic)
 			{
 				xmpParams[9] = 5;
 				xmpParams[10] = 10;
@@ -177,7 +172,7 @@ namespace Quarevel.Misc
 
 		/// <summary>
 		/// Reads the last settings block of the method (of any method when method &lt;= 0) into xmpParams when given;
-		/// returns its method, XmpNoMethod when only other methods' blocks are there, Failed when there is none
+		/// returns its method, ReturnCode.XMPNOMETHOD when only other methods' blocks are there, Failed when there is none
 		/// </summary>
 		private static int FindSettings(string xmp, int method, float[] xmpParams)
 		{
@@ -192,7 +187,7 @@ namespace Quarevel.Misc
 					xmpParams[i] = float.Parse(values[i], CultureInfo.InvariantCulture);
 				return found;
 			}
-			return blocks.Count > 0 ? XmpNoMethod : Failed;
+			return blocks.Count > 0 ? (int)ReturnCode.XMPNOMETHOD : Failed;
 		}
 	}
 }

@@ -469,15 +469,15 @@ namespace AldeFen.Processing
 		/// <summary>
 		/// Frees the images buffer
 		/// </summary>
-		/// <param name="flag">Whether its copy on disk (WriteBigBufferToDisk) is kept</param>
-		protected void DisposeImagesBuffer(bool flag)
+		/// <param name="keepDiskCopy">Whether its copy on disk (WriteBigBufferToDisk) is kept</param>
+		protected void DisposeImagesBuffer(bool keepDiskCopy)
 		{
 			// the photos loaded into it no longer copy themselves there
 			foreach (PhotoImage photo in (InputPhotos ?? new PhotoImage[0]).Where(p => p.GlobalImageBuffer == imagesBuffer))
 				photo.GlobalImageBuffer = null;
 			MemoryManager.FreeMem(imagesBuffer);
 			imagesBuffer = null;
-			if (!flag && bigBufferFile != null)
+			if (!keepDiskCopy && bigBufferFile != null)
 			{
 				FileUtils.DeleteFile(bigBufferFile);
 				bigBufferFile = null;
@@ -487,12 +487,12 @@ namespace AldeFen.Processing
 		/// <summary>
 		/// A downsampled copy of the images buffer, its images (rows of any stride) one after the other at the given size, rows unpadded
 		/// </summary>
-		/// <param name="flag">Whether the buffer is shareable</param>
-		protected PBuffer GetPreviewBigBuffer(Size size, bool flag)
+		/// <param name="shareable">Whether the buffer is shareable</param>
+		protected PBuffer GetPreviewBigBuffer(Size size, bool shareable)
 		{
 			int bytes = bpsIn >> 3;
 			long inSize = imagesBuffer.Length / NbImages, outSize = (long)size.Width * size.Height * spp * bytes;
-			PBuffer preview = MemoryManager.AllocMem(NbImages * outSize, flag);
+			PBuffer preview = MemoryManager.AllocMem(NbImages * outSize, shareable);
 			for (int i = 0; i < NbImages; i++)
 				InteropPM.pm_downsample(w, h, (int)(inSize / h / bytes), size.Width, size.Height, size.Width * spp, spp, bpsIn, imagesBuffer, i * inSize, preview, i * outSize);
 			return preview;
