@@ -55,9 +55,9 @@ namespace AldeFen
 
         private bool ContainsLog2Exposure(ArrayList set, double log2Exposure)
         {
-            foreach(PhotoImage i in set)
+            foreach(PhotoImage photo in set)
             {
-                if(Math.Abs(i.Info.ExifInfo.Log2ExposureValue - log2Exposure) < minLog2Diff)
+                if(Math.Abs(photo.Info.ExifInfo.Log2ExposureValue - log2Exposure) < minLog2Diff)
                     return true;
             }
             return false;
@@ -68,26 +68,26 @@ namespace AldeFen
             ArrayList curSet = new ArrayList();
             ArrayList retSet = new ArrayList();
             TimeSpan totalRead = TimeSpan.Zero, totalSort = TimeSpan.Zero;
-            foreach (FileInfo image in files)
+            foreach (FileInfo file in files)
             {
                 DateTime read1 = DateTime.Now;
                 PhotoImage img = null;
                 try
                 {
-                    img = new PhotoImage(image.FullName, false);
+                    img = new PhotoImage(file.FullName, false);
                 }
                 catch (Exception)
                 {
                     continue; // exception from invalid input, such as corrupt image
                 }
-                MiscUtils.TraceMsg("Finding set on {0}", image.FullName);
+                MiscUtils.TraceMsg("Finding set on {0}", file.FullName);
                 MiscUtils.TraceMsg("***Elapsed for read image: {0}", ((float)(DateTime.Now - read1).TotalMilliseconds/1000.0f));
                 totalRead += DateTime.Now - read1;
                 DateTime sort1 = DateTime.Now;
-                if (img.ImageFormat != 0 && img.ExifBuffer != null)
+                if (img.ImageFormat != EImageFormatType.Unknown && img.ExifBuffer != null)
                 {
                     ExifInfo info = img.Info.ExifInfo;
-                    MiscUtils.TraceMsg("-- {0}: {1}", image.Name, info);
+                    MiscUtils.TraceMsg("-- {0}: {1}", file.Name, info);
                     if (info.Exposure > 0 && info.Aperture > 0 && info.Timestamp != ExifInfo.MissingDateTime)
                     {
                         if (curSet.Count > 0)

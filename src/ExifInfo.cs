@@ -6,7 +6,7 @@ namespace AldeFen
 {
     public class ExifInfo
     {
-        const int IndexModel = 23;
+        public const int IndexModel = 23;
         public const int IndexTime = 39;
         public const int IndexLens = 44;
         int[] buffer;
@@ -77,8 +77,7 @@ namespace AldeFen
                 int nullpos = Array.IndexOf(modelBuf, (byte)0);
                 if (nullpos == -1)
                     nullpos = modelBuf.Length;
-                string model = System.Text.Encoding.ASCII.GetString(modelBuf, 0, nullpos);
-                return model;
+                return System.Text.Encoding.ASCII.GetString(modelBuf, 0, nullpos);
             }
         }
         public byte[] LensInfo

@@ -53,7 +53,7 @@ namespace AldeFen
         }
         public static PhotoImage ApplyGammaToHdr(PhotoImage hdrImage)
         {
-            PBuffer buffer = MemoryManager.AllocOptimal((long)(hdrImage.RowStride * hdrImage.Height), false);
+            PBuffer buffer = MemoryManager.AllocOptimal(hdrImage.RowStride * hdrImage.Height, false);
             try
             {
                 PhotoImage ret = new PhotoImage(hdrImage.Width, hdrImage.Height, 3, 8, EImageFormatType.JPEG, EPhotoImageType.LddrP);
@@ -90,8 +90,7 @@ namespace AldeFen
                     PBuffer buffer = MemoryManager.AllocOptimal(calcSize.Width * calcSize.Height * 4, false);
                     try
                     {
-                        int stat = int.MaxValue;
-                        stat = InteropPM.Extract_Preview((int)srcImage.DocumentType,
+                        InteropPM.Extract_Preview((int)srcImage.DocumentType,
                             srcImage.Width, srcImage.Height,
                             srcImage.SamplesPerPixel,
                             srcImage.RowStride,
@@ -108,8 +107,7 @@ namespace AldeFen
                     }
                     srcImage.RemoveBuffer();
                     tempImg2 = tempImg;
-                    PhotoImage tempImg3 = ApplyGammaToHdr(tempImg);
-                    tempImg = tempImg3;
+                    tempImg = ApplyGammaToHdr(tempImg);
                 }
                 else
                 {

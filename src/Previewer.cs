@@ -52,16 +52,16 @@ namespace AldeFen
 
         private Queue photoQueue;
 
-        private volatile Thread mainThread;
+        private volatile Thread listenerThread;
         private Thread workerThread;
 
         public Previewer()
         {
             photoQueue = new Queue();
 
-            mainThread = new Thread(new ThreadStart(ImageListener));
-            mainThread.IsBackground = true;
-            mainThread.Start();
+            listenerThread = new Thread(new ThreadStart(ImageListener));
+            listenerThread.IsBackground = true;
+            listenerThread.Start();
         }
 
         public void AddPhoto(PhotoImage photo, PreviewLoadedHandler callBack, int w, int h)
@@ -89,7 +89,7 @@ namespace AldeFen
             AddPhoto(photoFileName, callBack, 120, 90);
         }
 
-        private void ImageLoader()
+        private void LoadNextPreview()
         {
             PreviewQueueItem item = null;
             Bitmap preview = null;
@@ -112,7 +112,6 @@ namespace AldeFen
                 }
                 catch (Exception e)
                 {
-                    string ss = e.ToString();
                 }
             }
             finally
@@ -123,11 +122,11 @@ namespace AldeFen
 
         private void ImageListener()
         {
-            while (mainThread != null)
+            while (listenerThread != null)
             {
                 if (photoQueue.Count > 0)
                 {
-                    Thread worker = new Thread(new ThreadStart(ImageLoader));
+                    Thread worker = new Thread(new ThreadStart(LoadNextPreview));
                     worker.Start();
                     workerThread = worker;
                     worker.Join();
@@ -145,9 +144,9 @@ namespace AldeFen
                 worker.Join();
                 workerThread = null;
             }
-            if (mainThread != null)
+            if (listenerThread != null)
             {
-                mainThread = null;
+                listenerThread = null;
             }
         }
     }

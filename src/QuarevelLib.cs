@@ -37,7 +37,7 @@ namespace AldeFen
         }
 
 
-        public static unsafe long Average(int z, int w, int h,
+        public static unsafe long Average(int nbImages, int w, int h,
 									int rowStride, int bps, int sppImage, byte[] imgs, IntPtr resImage)
 		{
 			long avgVal = 0;
@@ -50,10 +50,10 @@ namespace AldeFen
 				for (int col = 0; col < rowStride; col++)
 				{
 					int t = 0;
-					for (int k = 0; k < z; k++)
+					for (int k = 0; k < nbImages; k++)
 					{
 						t += ptrIn[nBytesPerImage * k + row * rowStride + col];
-						resptr[row * rowStride + col] = (byte)(t / z);
+						resptr[row * rowStride + col] = (byte)(t / nbImages);
 					}
 				}
 			}
@@ -62,7 +62,7 @@ namespace AldeFen
 			return avgVal;
 		}
 
-		public static unsafe long Average2(int z, int w, int h,
+		public static unsafe long Average2(int nbImages, int w, int h,
 									int rowStride, int bps, int sppImage, byte[] imgs, IntPtr resImage)
 		{
 			long avgVal = 0;
@@ -73,10 +73,10 @@ namespace AldeFen
 				for (int col = 0; col < rowStride; col++)
 				{
 					int t = 0;
-					for (int k = 0; k < z; k++)
+					for (int k = 0; k < nbImages; k++)
 					{
 						t += imgs[nBytesPerImage * k + row * rowStride + col];
-						resptr[row * rowStride + col] = (byte)(t / z);
+						resptr[row * rowStride + col] = (byte)(t / nbImages);
 					}
 				}
 			}
@@ -138,29 +138,29 @@ namespace AldeFen
         #endregion
 
 
-		public static void CalcMeanAndMedian(int[] hi, int w, int h, int bps, ref int mean, ref int median)
+		public static void CalcMeanAndMedian(int[] histogram, int w, int h, int bps, ref int mean, ref int median)
 		{
 			long total = 0;
 			int area = w * h;
 
-			for (int i = 0; i < hi.Length; i++)
+			for (int i = 0; i < histogram.Length; i++)
 			{
 				// Mean
-				total += (long)hi[i] * i;
+				total += (long)histogram[i] * i;
 			}
 			int sum = 0;
 			while (median < 0x100)
 			{
-				sum += hi[median];
+				sum += histogram[median];
 				median++;
 				if (sum >= area / 2) break;
 			}
 
 			mean = (int)(total / area);
-			int ind = (bps == 16) ? 0x100 : 1;
+			int scale = (bps == 16) ? 0x100 : 1;
 
-			mean *= ind;
-			median *= ind;
+			mean *= scale;
+			median *= scale;
 		}
 
 		public static Size GetProportionalSize(Size originalSize, int size)
@@ -247,8 +247,6 @@ namespace AldeFen
 
 		public static Size GetBasePreviewSize(Size originalSize, int ratioToOriginal)
 		{
-			int w;
-			int h;
 			int wImg = originalSize.Width;
 			int hImg = originalSize.Height;
 
@@ -269,10 +267,7 @@ namespace AldeFen
 				}
 			}
 
-			w = wImg;
-			h = hImg;
-
-			return new Size(w, h);
+			return new Size(wImg, hImg);
 		}
 
 
@@ -293,7 +288,7 @@ namespace AldeFen
 					hImage = (hImage >> 1) + (hImage % 2);
 				}
 
-				curImageSize = (int)((wImage < hImage) ? hImage : wImage);
+				curImageSize = (wImage < hImage) ? hImage : wImage;
 				if (curImageSize <= targetDim) break;
 			}
 
@@ -314,7 +309,7 @@ namespace AldeFen
 			int maxLev = (int)(Math.Log((float)(w + h) / 2) / Math.Log(2));
 
 			int curImageSize = w;
-			int s = curImageSize;
+			int prevSize = curImageSize;
 			int wPrev = w;
 			int hPrev = h;
 
@@ -343,9 +338,9 @@ namespace AldeFen
 			}
 
 			int nLev = lev;
-			s = (wOrig < hOrig) ? hPrev : wPrev;
+			prevSize = (wOrig < hOrig) ? hPrev : wPrev;
 
-			if (s - targetDim < targetDim - curImageSize)
+			if (prevSize - targetDim < targetDim - curImageSize)
 				nLev--;
 
 			if (nLev < 0) nLev = 0;
@@ -395,8 +390,8 @@ namespace AldeFen
 					{
 						ushort t = *imgShort;
 
-						*imgShort = *(ushort*)(imgShort + 2);
-						*(ushort*)(imgShort + 2) = t;
+						*imgShort = *(imgShort + 2);
+						*(imgShort + 2) = t;
 						imgShort += spp;
 					}
 					imgShort += stridePadding;
@@ -497,11 +492,7 @@ namespace AldeFen
 
         public static unsafe string GetDefaultDisplayProfileName(Screen screen)
         {
-            InteropPM.Cms.DISPLAY_DEVICE dd;
-            dd = new InteropPM.Cms.DISPLAY_DEVICE();
-            dd.cb = System.Runtime.InteropServices.Marshal.SizeOf(dd);
-            
-            string deviceName = new string(screen.DeviceName.ToCharArray());
+            string deviceName = screen.DeviceName;
             int hDC = InteropPM.Cms.CreateDC(deviceName, String.Empty, 0, 0);
 
             if (hDC != 0)
@@ -544,13 +535,11 @@ namespace AldeFen
 
             if (outPhoto.XmpData == null)
             {
-                int split = curMethod;
-                float[] userDialogValues = tmParams;
                 bool hasLens;
 
                 if (outPhoto.LensInfo == null) hasLens = false; else hasLens = true;
 
-                int nBytesNeeded = InteropPM.EmbedXmp(0, split, userDialogValues, hasLens?1:0, outPhoto.LensInfo,null);
+                int nBytesNeeded = InteropPM.EmbedXmp(0, curMethod, tmParams, hasLens?1:0, outPhoto.LensInfo,null);
                 if (nBytesNeeded > 0)
                 {
                     byte[] buff = new byte[nBytesNeeded + 1];
@@ -604,7 +593,7 @@ namespace AldeFen
             int[] iccLen = new int[1];
             byte[] version = new byte[64];
 
-            int retVal = InteropPM.get_exif_count(exifBuffer, nFields, exifSize, gpsBuffer, gpsSize, gpsStrLen, exifStrLen, subExifStrLen, strUserCommentLen, iptcLen, iccLen, version);
+            InteropPM.get_exif_count(exifBuffer, nFields, exifSize, gpsBuffer, gpsSize, gpsStrLen, exifStrLen, subExifStrLen, strUserCommentLen, iptcLen, iccLen, version);
 
             // build IFD 0
             int nIfd0Fields = 0;
@@ -617,17 +606,17 @@ namespace AldeFen
             int SubExifLength = 2 + 12 * nFields[0] + 4; // num terms + nfields + ...
             int GpsLength = 2 + 12 * gpsSize[0] + 4; // num terms + nfields + ...
 
-            int ifd0Length = nFields[0] > 0 ? SubExifLength + exifSize[0] : 0;
+            int exifIfdLength = nFields[0] > 0 ? SubExifLength + exifSize[0] : 0;
             int gpsInfoLength = gpsSize[0] > 0 ? GpsLength + gpsStrLen[0] : 0;
 
             // total length of buffer
             int nTagLen = 2 + 12 * nIfd0Fields + 4; // num terms + nfields + ...
             int nTifHeader = 8;
-            int nLen = nTifHeader + nTagLen + exifStrLen[0] + subExifStrLen[0] +  ifd0Length + gpsInfoLength;
+            int nLen = nTifHeader + nTagLen + exifStrLen[0] + subExifStrLen[0] +  exifIfdLength + gpsInfoLength;
 
             byte[] metaBuff = new byte[nLen];
 
-            int nSize = InteropPM.write_exif_buf(nFields[0], exifSize[0], gpsSize[0], gpsStrLen[0],
+            InteropPM.write_exif_buf(nFields[0], exifSize[0], gpsSize[0], gpsStrLen[0],
                 exifStrLen[0], subExifStrLen[0], strUserCommentLen[0], iptcLen[0], orientation, exifBuffer, gpsBuffer, version, metaBuff);
             return metaBuff;
         }
@@ -638,9 +627,7 @@ namespace AldeFen
         //
         public static void SetExif(ImageInfo info, string fileName, QuarevelMisc.EImageFormatType format)
         {
-            int[] infoExif = null;
-
-            infoExif = new int[60];
+            int[] infoExif = new int[60];
             info.ExifBuffer = infoExif;
 
             int[] infoGps = new int[6 * 4];
@@ -673,24 +660,24 @@ namespace AldeFen
 
                     info.Flip = infoBuff[18];
 
-                    for (int i = 23; i < 23 + 16; i++)
+                    for (int i = ExifInfo.IndexModel; i < ExifInfo.IndexModel + 16; i++)
                         infoExif[i] = infoBuff[i + 12];
 
-                    for (int i = 39; i < 39 + 5; i++)
+                    for (int i = ExifInfo.IndexTime; i < ExifInfo.IndexTime + 5; i++)
                         infoExif[i] = infoBuff[i + 12];
-                    for (int i = 44; i < 44 + 16; i++)
+                    for (int i = ExifInfo.IndexLens; i < ExifInfo.IndexLens + 16; i++)
                         infoExif[i] = infoBuff[i + 12];
 
                 }
                 else if (format == QuarevelMisc.EImageFormatType.cTIFF || format == QuarevelMisc.EImageFormatType.cJPEG || 
 						 format == QuarevelMisc.EImageFormatType.cPSD)
                 {
-					int t=0;
-					if(format == QuarevelMisc.EImageFormatType.cTIFF) t=0;
-					else if(format == QuarevelMisc.EImageFormatType.cJPEG) t=1;
-					else if(format == QuarevelMisc.EImageFormatType.cPSD) t=2;
+					int fileType=0;
+					if(format == QuarevelMisc.EImageFormatType.cTIFF) fileType=0;
+					else if(format == QuarevelMisc.EImageFormatType.cJPEG) fileType=1;
+					else if(format == QuarevelMisc.EImageFormatType.cPSD) fileType=2;
 					
-					ok = InteropPM.GetExifData(fileName, t, infoExif, infoGps);
+					ok = InteropPM.GetExifData(fileName, fileType, infoExif, infoGps);
 
                     if (format == QuarevelMisc.EImageFormatType.cJPEG)
                         info.Orientation = infoExif[20];
@@ -717,9 +704,9 @@ namespace AldeFen
 						{
 							switch(infoExif[7])
 							{
-								case 0:info.IccProfileLength = 1076;break;
-								case 1:info.IccProfileLength = 560; break;
-								case 2: info.IccProfileLength = 940; break;
+								case (int)EColorProfile.ProPhoto:info.IccProfileLength = 1076;break;
+								case (int)EColorProfile.sRGB:info.IccProfileLength = 560; break;
+								case (int)EColorProfile.AdobeRGB: info.IccProfileLength = 940; break;
 							}							
 						}
 					}
@@ -729,7 +716,7 @@ namespace AldeFen
 
         public static ImageInfo GetImageFileInfo(string fileName, QuarevelMisc.EImageFormatType format)
         {
-            ImageInfo exif = null;
+            ImageInfo info = null;
 
             int[] infoBuffer = new int[72];
 
@@ -777,7 +764,7 @@ namespace AldeFen
             if (ok > 0 && compressedTiff == false)
             {
                 PmUtils.TraceMsg("Getting image info ({0})", PmUtils.DumpArray(infoBuffer));
-                exif = new ImageInfo(infoBuffer, ok, format, rgbwCoords);
+                info = new ImageInfo(infoBuffer, ok, format, rgbwCoords);
             }
             else
             {
@@ -797,27 +784,27 @@ namespace AldeFen
 
             if (format == QuarevelMisc.EImageFormatType.cEXR)
             {
-                exif.SamplesPerPixel = 3;
-                exif.BitsPerSample = 32;
+                info.SamplesPerPixel = 3;
+                info.BitsPerSample = 32;
             }
 
             PmUtils.TraceMsg("Getting Exif");
-            QuarevelLib.SetExif(exif, fileName, format);
+            QuarevelLib.SetExif(info, fileName, format);
 
             PmUtils.TraceMsg("Getting Iptc");
-            QuarevelLib.SetIptcData(exif, fileName, exif.ExifBuffer[18], exif.ExifBuffer[19]);
+            QuarevelLib.SetIptcData(info, fileName, info.ExifBuffer[18], info.ExifBuffer[19]);
 
             PmUtils.TraceMsg("Getting ICC");
-            QuarevelLib.SetIccProfile(exif, fileName, format, exif.ExifBuffer[7]);
+            QuarevelLib.SetIccProfile(info, fileName, format, info.ExifBuffer[7]);
 
-            return exif;
+            return info;
         }
 
     }
 
     public class ImageInfo : IDisposable
     {
-        private int[] info;                 // infoBuffer
+        private int[] infoBuffer;
         private float[] rgbwCoords;              // X,Y and max values for red,green,blue and white
         private int[] exifBuffer;
         private ExifInfo exifInfo;          
@@ -831,7 +818,7 @@ namespace AldeFen
 
         public ImageInfo(int[] infoBuffer, int infoStatus, QuarevelMisc.EImageFormatType format, float[] rgbwCoords)
         {
-            info = infoBuffer;
+            this.infoBuffer = infoBuffer;
 
             this.infoStatus = infoStatus;
             imageFormat = format;
@@ -839,8 +826,8 @@ namespace AldeFen
 
             if (format == QuarevelMisc.EImageFormatType.cPSD || format == QuarevelMisc.EImageFormatType.cLayeredPSD)
             {
-                dataOffset = info[7];
-                info[10] = infoStatus;
+                dataOffset = infoBuffer[7];
+                infoBuffer[10] = infoStatus;
                 infoStatus = BitsPerSample;
             }
 			if(format == QuarevelMisc.EImageFormatType.cRadiance)
@@ -854,18 +841,18 @@ namespace AldeFen
 
         public float RawColorScalingNoHL
         {
-            get { return (float)info[19] / 1000; }
-            set { info[19] = (int)(value * 1000); }
+            get { return (float)infoBuffer[19] / 1000; }
+            set { infoBuffer[19] = (int)(value * 1000); }
         }
         public int Width
         {
-            get { return info[0]; }
-            set { info[0] = value; }
+            get { return infoBuffer[0]; }
+            set { infoBuffer[0] = value; }
         }
         public int Height
         {
-            get { return info[1]; }
-            set { info[1] = value; }
+            get { return infoBuffer[1]; }
+            set { infoBuffer[1] = value; }
         }
         private int SppIndex
         {
@@ -877,13 +864,13 @@ namespace AldeFen
         }
         public int SamplesPerPixel
         {
-            get { return info[SppIndex]; }
-            set { info[SppIndex] = value; }
+            get { return infoBuffer[SppIndex]; }
+            set { infoBuffer[SppIndex] = value; }
         }
         public int BitsPerSample
         {
-            get { return info[BpsIndex]; }
-            set { info[BpsIndex] = value; }
+            get { return infoBuffer[BpsIndex]; }
+            set { infoBuffer[BpsIndex] = value; }
         }
         public int DataOffset
         {
@@ -892,28 +879,28 @@ namespace AldeFen
         }
         public int XResolution
         {
-            get { return info[4]; }
-            set { info[4] = value; }
+            get { return infoBuffer[4]; }
+            set { infoBuffer[4] = value; }
         }
         public int YResolution
         {
-            get { return info[5]; }
-            set { info[5] = value; }
+            get { return infoBuffer[5]; }
+            set { infoBuffer[5] = value; }
         }
         public int Orientation
         {
-            get { return info[10]; }
-            set { info[10] = value; }
+            get { return infoBuffer[10]; }
+            set { infoBuffer[10] = value; }
         }
         public int Flip
         {
-            get { return info[18]; }
-            set { info[18] = value; }
+            get { return infoBuffer[18]; }
+            set { infoBuffer[18] = value; }
         }
         public int IccProfileLength
         {
-            get { return info[6]; }
-            set { info[6] = value; }
+            get { return infoBuffer[6]; }
+            set { infoBuffer[6] = value; }
         }
         public int IptcLen
         {
@@ -922,11 +909,11 @@ namespace AldeFen
         }
         public bool IsCompressed
         {
-            get { return imageFormat == QuarevelMisc.EImageFormatType.cTIFF && infoStatus > 0 && info[7] == 8; }
+            get { return imageFormat == QuarevelMisc.EImageFormatType.cTIFF && infoStatus > 0 && infoBuffer[7] == 8; }
         }
         public bool IsTiff16FloatingPointFormat
         {
-            get { return imageFormat == QuarevelMisc.EImageFormatType.cTIFF && infoStatus > 0 && info[12] == 3; }
+            get { return imageFormat == QuarevelMisc.EImageFormatType.cTIFF && infoStatus > 0 && infoBuffer[12] == 3; }
         }
         public bool IsLossyCompressionDNG
         {
@@ -967,8 +954,8 @@ namespace AldeFen
         }
         public int[] InfoBuffer
         {
-            get { return info; }
-            set { info = value; }
+            get { return infoBuffer; }
+            set { infoBuffer = value; }
         }
 
 
@@ -977,7 +964,7 @@ namespace AldeFen
 
         public void Dispose()
         {
-            info = null;
+            infoBuffer = null;
             exifBuffer = null;
             rgbwCoords = null;
             iptcBuffer = null;
