@@ -38,14 +38,14 @@ namespace AldeFen.Processing
                 if(masque == null) 
                 { 
                     masque = new byte[8]; 
-                    masque[7] = (byte)1; 
-                    masque[6] = (byte)2; 
-                    masque[5] = (byte)4; 
-                    masque[4] = (byte)8; 
-                    masque[3] = (byte)16; 
-                    masque[2] = (byte)32; 
-                    masque[1] = (byte)64; 
-                    masque[0] = (byte)128; 
+                    masque[7] = 1; 
+                    masque[6] = 2; 
+                    masque[5] = 4; 
+                    masque[4] = 8; 
+                    masque[3] = 16; 
+                    masque[2] = 32; 
+                    masque[1] = 64; 
+                    masque[0] = 128; 
                 } 
  
                 return masque; 
@@ -172,13 +172,13 @@ namespace AldeFen.Processing
             {
                 if (profileLen > 0 && profileBuffer != null)
                 {
-                    float[] g = new float[1];
-                    int ret = InteropWrapper.TrcFromProfile(profileBuffer, profileLen, g);
+                    float[] gamma = new float[1];
+                    int ret = InteropWrapper.TrcFromProfile(profileBuffer, profileLen, gamma);
                     if (ret > 0)
                     {
-                        if ((g[0] > 0.99) && (g[0] < 2.90))
+                        if ((gamma[0] > 0.99) && (gamma[0] < 2.90))
                         {
-                            curve[0] = g[0];
+                            curve[0] = gamma[0];
                             this.CurveTypeInt = (int)ECurveType.CONST_FIELD;
                         }
                     }
@@ -335,28 +335,25 @@ namespace AldeFen.Processing
             this.GhostMask = null;
             int[] indices = new int[NbImages];
 
-            int k = this.w;
-            int m = this.h;
-            long lenPyram = (long)k * (long)m;
-            float max2 = m;
-            if (m > k) max2 = (float)k;
-            float val = (float)(System.Math.Log(max2) / System.Math.Log(2.0));
+            long lenPyram = (long)w * (long)h;
+            float minSide = h;
+            if (h > w) minSide = w;
+            float log2MinSide = (float)(System.Math.Log(minSide) / System.Math.Log(2.0));
 
 
-            int nbPass = (int)val;
+            int nbPass = (int)log2MinSide;
             nbPass--;
-            int itPass = nbPass;
-            int W = k;
-            int H = m;
+            int levelW = w;
+            int levelH = h;
 
-            for (int p = 0; p < itPass; p++)
+            for (int p = 0; p < nbPass; p++)
             {
-                W = (W >> 1) + (W % 2);
-                H = (H >> 1) + (H % 2);
-                lenPyram += (long)W * (long)H;
+                levelW = (levelW >> 1) + (levelW % 2);
+                levelH = (levelH >> 1) + (levelH % 2);
+                lenPyram += (long)levelW * (long)levelH;
             }
 
-            long len32 = (long)this.w * (long)this.h * (long)4;
+            long len32 = (long)this.w * (long)this.h * 4;
 
             if (this.DoUnghost && this.IsPreview)
             {
@@ -398,7 +395,7 @@ namespace AldeFen.Processing
                     this.indexFixedExpo = new int[NbImages];
                     for (int k1 = 0; k1 < NbImages; k1++) indexFixedExpo[k1] = -1;
 
-                    int tmpVal = 0;
+                    int photoIndex = 0;
 
                     long ipos = 0;
                     long tmpStep = size / (bpsIn >> 3);
@@ -463,18 +460,18 @@ namespace AldeFen.Processing
 
                         for (i = 0; i < this.coordGhostedRects.Length; i++)
                         {
-                            tmpVal = this.photoAssignedGhostedRects[i];
+                            photoIndex = this.photoAssignedGhostedRects[i];
 
                             if (cntExpo == 0)
                             {
-                                indexFixedExpo[0] = tmpVal;
+                                indexFixedExpo[0] = photoIndex;
                                 cntExpo++;
                             }
                             else
                             {
                                 for (j = 0; j < NbImages; j++)
                                 {
-                                    if (tmpVal == indexFixedExpo[j])
+                                    if (photoIndex == indexFixedExpo[j])
                                     {
                                         break;
                                     }
@@ -482,24 +479,24 @@ namespace AldeFen.Processing
 
                                 if (j == NbImages)
                                 {
-                                    indexFixedExpo[cntExpo] = tmpVal;
+                                    indexFixedExpo[cntExpo] = photoIndex;
                                     cntExpo++;
                                 }
                             }
                         }
 
                         long ghostMaskLen = ((long)(Math.Ceiling((double)((long)w * (long)h) / 8))) * cntExpo;
-                        this.GhostMask = (ghostMaskLen > 0) ? MemoryManager.AllocMem((long)(Math.Ceiling((double)((long)w * (long)h) / 8)) * (long)cntExpo, false) : null;
+                        this.GhostMask = (ghostMaskLen > 0) ? MemoryManager.AllocMem(ghostMaskLen, false) : null;
                         if (this.GhostMask != null) GhostMask.Clear();
 
                         long ipos1, ipos0;
                         for(i = 0; i < this.coordGhostedRects.Length; i++)
                         {
                             byte[] r = this.coordGhostedRects[i];
-                            tmpVal = this.photoAssignedGhostedRects[i];
+                            photoIndex = this.photoAssignedGhostedRects[i];
                             for (j = 0; j < cntExpo; j++)
                             {
-                                if (tmpVal == indexFixedExpo[j])
+                                if (photoIndex == indexFixedExpo[j])
                                 {
                                     break;
                                 }
@@ -523,8 +520,8 @@ namespace AldeFen.Processing
                         this.deltaT = GetDelta();
 
                         PBuffer porig;
-                        porig = MemoryManager.AllocMem((long)(((long)cntExpo * (long)tmpStep * (long)(bpsIn >> 3))
-                            + (long)w * (long)h * 4));
+                        porig = MemoryManager.AllocMem(((long)cntExpo * tmpStep * (long)(bpsIn >> 3))
+                            + (long)w * (long)h * 4);
 
                         using (porig)
                         {
@@ -582,15 +579,15 @@ namespace AldeFen.Processing
                                 {
                                     case 8:
                                         InteropPM.CopyMem(
-                                            this.imagesBuffer, (long)(indexFixedExpo[k1] * tmpStep), tmpStep,
+                                            this.imagesBuffer, indexFixedExpo[k1] * tmpStep, tmpStep,
                                             porig, ipos);
                                         break;
                                     case 16:
                                         {
-                                            long u16 = (long)((long)this.indexFixedExpo[k1] * (long)tmpStep * (long)2);
-                                            int dLin = this.w * this.spp * 2;
-                                            InteropPM.from16to8copy(this.w, this.h, this.spp, dLin, this.imagesBuffer
-                                                , u16, porig, ipos);
+                                            long srcOffset16 = (long)this.indexFixedExpo[k1] * tmpStep * (long)2;
+                                            int srcRowBytes = this.w * this.spp * 2;
+                                            InteropPM.from16to8copy(this.w, this.h, this.spp, srcRowBytes, this.imagesBuffer
+                                                , srcOffset16, porig, ipos);
                                             break;
                                         }
                                     default:
@@ -616,8 +613,8 @@ namespace AldeFen.Processing
                             if (this.InputPhoto.IsRaw)		// Still raw because HL Enhanced because blocked
                             {
                                 long rawBufferSize = this.size;
-                                int reko = (this.NbImages / 2 > 0) ? this.NbImages / 2 : 1;
-                                for (int u = reko; u < NbImages; u++)		// Raw images are located in first position
+                                int firstBrightIndex = (this.NbImages / 2 > 0) ? this.NbImages / 2 : 1;
+                                for (int u = firstBrightIndex; u < NbImages; u++)		// Raw images are located in first position
                                     errCode = InteropWrapper.EnhanceRawConvertedImage(
                                         nbCPU,
                                         this.w,
@@ -642,19 +639,19 @@ namespace AldeFen.Processing
                                 MiscUtils.DumpArray(tmpTimes),
                                 MiscUtils.DumpArray(normalizedExpos));
 
-                            InteropPMStructs.optim_param_struct structs = new InteropPMStructs.optim_param_struct();
-                            structs.nbProc = nbCPU;
-                            structs.readFromDisk = 0;
-                            structs.methodType = 0;
-                            structs.sourceFile = null;
-                            structs.tempFile0 = null;
-                            structs.tempFile1 = null;
-                            structs.tempFile2 = null;
-                            structs.tempFile3 = null;
-                            structs.tempFile4 = null;
-                            structs.tempFile5 = null;
+                            InteropPMStructs.optim_param_struct optimParams = new InteropPMStructs.optim_param_struct();
+                            optimParams.nbProc = nbCPU;
+                            optimParams.readFromDisk = 0;
+                            optimParams.methodType = 0;
+                            optimParams.sourceFile = null;
+                            optimParams.tempFile0 = null;
+                            optimParams.tempFile1 = null;
+                            optimParams.tempFile2 = null;
+                            optimParams.tempFile3 = null;
+                            optimParams.tempFile4 = null;
+                            optimParams.tempFile5 = null;
                             errCode = InteropPM.pm_deghost(
-                                structs,
+                                optimParams,
                                 new QuarevelCallbacks.ProgressCallback(this.HandleCallBack),
                                 pmPrms,
                                 cntExpo + 1,		// Number of images to Quarevel deghost
@@ -667,7 +664,7 @@ namespace AldeFen.Processing
                                 0x20,				//THRESHOLD_FILL2
                                 0x10,				//THRESHOLD_CONTACT
                                 0x20,				//THRESHOLD_OVERLAP
-                                (long)lenPyram,		//len32
+                                lenPyram,		//len32
                                 0,					//fillBackground
                                 0.0f,				//offThreshold
                                 tmpTimes,
@@ -756,8 +753,8 @@ namespace AldeFen.Processing
                         for(int k1 = 0; k1 < deltaT.Length; k1++) tmpDelta[k1] = deltaT[k1];
                         InteropPM.fClassementCroissant(NbImages, tmpDelta, indices);
 
-                        int reko = (this.NbImages / 2 > 0) ? this.NbImages / 2 : 1;
-                        for (int u = reko; u < NbImages; u++)		// Raw images are located in first position
+                        int firstBrightIndex = (this.NbImages / 2 > 0) ? this.NbImages / 2 : 1;
+                        for (int u = firstBrightIndex; u < NbImages; u++)		// Raw images are located in first position
                             errCode = InteropWrapper.EnhanceRawConvertedImage(
                                 nbCPU,
                                 this.w,

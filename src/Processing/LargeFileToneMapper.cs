@@ -80,8 +80,7 @@ namespace AldeFen.Processing
                     if(e is ProcessException) {
                         ProcessException pe = e as ProcessException;
                         if(pe.ReturnCode == ReturnCode.OUTOFMEMORY) {
-                            OutOfMemoryException oEx = new OutOfMemoryException(LocalText.TextMsgOutOfMemCombine ,pe);
-                            throw oEx;
+                            throw new OutOfMemoryException(LocalText.TextMsgOutOfMemCombine, pe);
                         }
                     }
                 }
@@ -100,15 +99,15 @@ namespace AldeFen.Processing
                 throw new Exception("Unable to find file to process (" + largeFileName + ")");
         }
 
-        private bool localReached = false;
+        private bool localProgressReported = false;
 
         private void BatchProgressedLocally(int curVal, int maxVal) {
-            localReached = true;
+            localProgressReported = true;
             ProgressMeter.SetProgress(this.ToneMappingMessage, curVal, maxVal);
         }
         
         private void BatchProgressing(string progressMessage, ELoggingType messageType) {
-            if(!localReached)
+            if(!localProgressReported)
                 ProgressMeter.SetProgress(this.ToneMappingMessage, 0, 1);
         }
     }

@@ -65,7 +65,7 @@ namespace AldeFen.Processing
 
         #region Tonemapper Timing Variables
         // Tonemapper timing test
-        private DateTime stt;	// Start time
+        private DateTime startTime;	// Start time
         private TimeSpan elapsedTMS;        // Time to do the full tonemapping
         #endregion
 
@@ -319,7 +319,7 @@ namespace AldeFen.Processing
             if (optimParams.nbProc > RegistryAccess.NumberOfProcessors)
                 optimParams.nbProc = RegistryAccess.NumberOfProcessors;
             optimParams.readFromDisk = UseScratchDisk ? 1 : 0;
-            optimParams.methodType = IsPreview ? (int)0 : (int)1;
+            optimParams.methodType = IsPreview ? 0 : 1;
             optimParams.sourceFile = UseScratchDisk ? InputPhoto.FileName : null;
             tempFileNames = new String[6];
             if (UseScratchDisk)
@@ -407,17 +407,17 @@ namespace AldeFen.Processing
                 {
                     MemoryManager.CopyPBuffer(CoreRenderedMap, 0, mappedImg, 0, lenCoreRenderedMap);
                 }
-                InteropPMStructs.dim_param_struct opLib4dimParams;
-                opLib4dimParams.bpsIn = bpsIn;
-                opLib4dimParams.bpsOut = bpsOut;
-                opLib4dimParams.hImage = hRendered;
-                opLib4dimParams.wImage = w;
-                opLib4dimParams.isBGR = ProcessBGR2RGB ? 1 : 0;
-                opLib4dimParams.rowIn = stride;
-                opLib4dimParams.rowOut = stride;
-                opLib4dimParams.spp = spp;
-                opLib4dimParams.colorPlanes = 0;
-                opLib4dimParams.pluginPS = 0;
+                InteropPMStructs.dim_param_struct dimParams;
+                dimParams.bpsIn = bpsIn;
+                dimParams.bpsOut = bpsOut;
+                dimParams.hImage = hRendered;
+                dimParams.wImage = w;
+                dimParams.isBGR = ProcessBGR2RGB ? 1 : 0;
+                dimParams.rowIn = stride;
+                dimParams.rowOut = stride;
+                dimParams.spp = spp;
+                dimParams.colorPlanes = 0;
+                dimParams.pluginPS = 0;
                 InteropPMStructs.optim_param_struct optimParams = GetOptimParams();
 
                 Int32 ret = 0;
@@ -433,21 +433,21 @@ namespace AldeFen.Processing
                 } else {
                     if (needsRGBE16)
                     {
-                        long enhanced = (long)stride * (long)h * (bpsOut / 8);
-                        if (enhanced < (long)w * (long)h * 4) enhanced = (long)w * (long)h * 4;
+                        long outputLen = (long)stride * (long)h * (bpsOut / 8);
+                        if (outputLen < (long)w * (long)h * 4) outputLen = (long)w * (long)h * 4;
 
                         IntPtr[] extraTempLen = new IntPtr[1];
-                        ret = InteropPM.mem4contrast_optimizer(NumberOfProcessorsToUse, opLib4dimParams, extraTempLen);
+                        ret = InteropPM.mem4contrast_optimizer(NumberOfProcessorsToUse, dimParams, extraTempLen);
                         if (ret > 0) RGBEExtraTempLen = (long)extraTempLen[0];
 
-                        outputImage = MemoryManager.AllocOptimal(enhanced + RGBEExtraTempLen, false);
+                        outputImage = MemoryManager.AllocOptimal(outputLen + RGBEExtraTempLen, false);
                     }
                     else
                     {
-                        long enhanced = (long)stride * (long)h * (bpsOut / 8);
-                        if (enhanced < (long)w * (long)h * 4) enhanced = (long)w * (long)h * 4;
+                        long outputLen = (long)stride * (long)h * (bpsOut / 8);
+                        if (outputLen < (long)w * (long)h * 4) outputLen = (long)w * (long)h * 4;
 
-                        outputImage = MemoryManager.AllocOptimal(enhanced, false);
+                        outputImage = MemoryManager.AllocOptimal(outputLen, false);
                     }
                 }
 
@@ -460,7 +460,7 @@ namespace AldeFen.Processing
                 // In a 32 bit address space, check that the largest free block can hold what is needed
                 if (MemoryUtils.ProcessHas32BitAddressSpace)
                 {
-                    long neededMem = InteropPM.pyram_len2(opLib4dimParams.wImage, opLib4dimParams.hImage) * 2L * 8L;
+                    long neededMem = InteropPM.pyram_len2(dimParams.wImage, dimParams.hImage) * 2L * 8L;
                     neededMem += outputImage.Length;
                     if (mappedImg != null) neededMem += mappedImg.Length;
                     long largestFreeBlock = ProcessingServerHandler.Instance.GetLargestFreeVirtualBlock();
@@ -471,7 +471,7 @@ namespace AldeFen.Processing
                     MemoryManager.CopyPBuffer(RenderedPreviewImage, 0, outputImage, 0, (long)(stride * h));
 
                 ret = InteropPM.pm_tm_optimizer(
-                        opLib4dimParams, //IN
+                        dimParams, //IN
                         optimParams, //IN
                         progCB, //IN
                         tmParams, //IN
@@ -527,17 +527,17 @@ namespace AldeFen.Processing
             PBuffer outputImage = null;
             try
             {
-                InteropPMStructs.dim_param_struct opLib4dimParams;
-                opLib4dimParams.bpsIn = bpsIn;
-                opLib4dimParams.bpsOut = bpsOut;
-                opLib4dimParams.hImage = h;
-                opLib4dimParams.wImage = w;
-                opLib4dimParams.isBGR = ProcessBGR2RGB ? 1 : 0;
-                opLib4dimParams.rowIn = stride;
-                opLib4dimParams.rowOut = stride;
-                opLib4dimParams.spp = spp;
-                opLib4dimParams.colorPlanes = 0;
-                opLib4dimParams.pluginPS = 0;
+                InteropPMStructs.dim_param_struct dimParams;
+                dimParams.bpsIn = bpsIn;
+                dimParams.bpsOut = bpsOut;
+                dimParams.hImage = h;
+                dimParams.wImage = w;
+                dimParams.isBGR = ProcessBGR2RGB ? 1 : 0;
+                dimParams.rowIn = stride;
+                dimParams.rowOut = stride;
+                dimParams.spp = spp;
+                dimParams.colorPlanes = 0;
+                dimParams.pluginPS = 0;
 
 
                 InteropPMStructs.optim_param_struct optimParams = GetOptimParams();
@@ -560,7 +560,7 @@ namespace AldeFen.Processing
 
                 if (IsAlreadyMapped)
                     ret = InteropPM.pm_tm_balancer(
-                            opLib4dimParams, //IN
+                            dimParams, //IN
                             optimParams, //IN
                             0,
                             tmParams, //IN
@@ -575,7 +575,7 @@ namespace AldeFen.Processing
                     if (CoreRenderedMap == null || CoreRenderedMap.Length != lenCoreRenderedMap)
                         mappedImg = MemoryManager.AllocOptimal(lenCoreRenderedMap, false);
                     ret = InteropPM.pm_tm_balancer(
-                            opLib4dimParams,
+                            dimParams,
                             optimParams,
                             0,
                             tmParams,
@@ -625,8 +625,7 @@ namespace AldeFen.Processing
             histo[0] = 1;	/* turn on histogram timing */
 
 
-            int outStride = stride;
-            long lenOutputBitmapBits = (long)outStride * (long)h * (bpsOut / 8);
+            long lenOutputBitmapBits = (long)stride * (long)h * (bpsOut / 8);
 
 
             PBuffer outputBitmapBits = MemoryManager.AllocOptimal(lenOutputBitmapBits, false);
@@ -648,13 +647,6 @@ namespace AldeFen.Processing
 
 
                 //get tonemapping params
-                float amount = (float)tmParams[3] * 0.01f;
-                float norm = (float)tmParams[4] * 0.01f;
-                float white = CurrentSettings.Contrast;
-                float offset = CurrentSettings.Compression;
-                float gsat = ((white + 10) * 0.05f);
-
-                int xcrop = (int)tmParams[0];
                 EHdrDocumentType type = DocumentType;
 
 
@@ -663,17 +655,17 @@ namespace AldeFen.Processing
                 if (IsAlreadyMapped) tmParams[19] = 1;
                 float[] expLut = new float[256];
 
-                InteropPMStructs.dim_param_struct opLib4dimParams;
-                opLib4dimParams.bpsIn = bpsIn;
-                opLib4dimParams.bpsOut = bpsOut;
-                opLib4dimParams.hImage = hRendered;
-                opLib4dimParams.wImage = w;
-                opLib4dimParams.isBGR = ProcessBGR2RGB ? 1 : 0;
-                opLib4dimParams.rowIn = stride;
-                opLib4dimParams.rowOut = stride;
-                opLib4dimParams.spp = spp;
-                opLib4dimParams.colorPlanes=0;
-                opLib4dimParams.pluginPS = 0;
+                InteropPMStructs.dim_param_struct dimParams;
+                dimParams.bpsIn = bpsIn;
+                dimParams.bpsOut = bpsOut;
+                dimParams.hImage = hRendered;
+                dimParams.wImage = w;
+                dimParams.isBGR = ProcessBGR2RGB ? 1 : 0;
+                dimParams.rowIn = stride;
+                dimParams.rowOut = stride;
+                dimParams.spp = spp;
+                dimParams.colorPlanes=0;
+                dimParams.pluginPS = 0;
 
                 InteropPMStructs.optim_param_struct optimParams = GetOptimParams();
 
@@ -694,7 +686,7 @@ namespace AldeFen.Processing
                         if (rgbe16 != null)
                         {
                             float[] camCurve = InteropWrapper.GetCamCurve(false, DocumentType);
-                            int ret = InteropPM.convert_to_rgbe(bpsIn, w, hRendered, spp, opLib4dimParams.rowIn, 1, camCurve, InputPhoto.ImageBuffer, sourceBufferOffset, rgbe16);
+                            int ret = InteropPM.convert_to_rgbe(bpsIn, w, hRendered, spp, dimParams.rowIn, 1, camCurve, InputPhoto.ImageBuffer, sourceBufferOffset, rgbe16);
                             
                             if (ret < 0)
                                 throw new Quarevel.Misc.Exceptions.QuarevelException("convert_to_rgbe failed: {0}", ret);
@@ -702,25 +694,25 @@ namespace AldeFen.Processing
                         sourceBufferOffset = 0;
                     }
 
-                    PBuffer sourceToCheckForCached = (type == EHdrDocumentType.TypeHDR)?InputPhoto.ImageBuffer:rgbe16;
+                    PBuffer toneMapSource = (type == EHdrDocumentType.TypeHDR)?InputPhoto.ImageBuffer:rgbe16;
                     if (!hasSourceHdrStats)
-                        InteropPM.TM2init(w, hRendered, expLut, sourceToCheckForCached, lumParam);
+                        InteropPM.TM2init(w, hRendered, expLut, toneMapSource, lumParam);
 
 
-                    stt = System.DateTime.Now;
+                    startTime = System.DateTime.Now;
 
                     // Tonemap
-                    int stat = InteropPM.ToneMapSimple(opLib4dimParams,
+                    int stat = InteropPM.ToneMapSimple(dimParams,
                         tmParams, 
                         localAdjustmentMap, localMapOffset, 
                         lumParam,
                         expLut, 
                         optimParams, 
-                        sourceToCheckForCached, sourceBufferOffset, outputBitmapBits, resultBufferOffset);
+                        toneMapSource, sourceBufferOffset, outputBitmapBits, resultBufferOffset);
                     if (stat < 0)
                         throw new Quarevel.Misc.Exceptions.ProcessException(stat);
     
-                    elapsedTMS = System.DateTime.Now - stt;
+                    elapsedTMS = System.DateTime.Now - startTime;
                     MiscUtils.TraceMsg("**Elapsed for tm_simple({1}) call: {0}", ElapsedTMS.TotalMilliseconds, threadOptimize ? "Optimized" : "Normal");
                     if (!hasSourceHdrStats)
                     {
@@ -759,23 +751,17 @@ namespace AldeFen.Processing
             ProgressMeter.SetProgress(ToneMappingMessage, 0, numSteps);
 
             int type = (int)DocumentType;
-            int cw = w;
-            int ch = h;
 
             /* allocate stuff needed for enhancer */
-            long needed5 = (long)cw * (long)ch * 4;
-            if (type == (int)EHdrDocumentType.TypeMERGE16) needed5 = (long)stride * (long)ch * 2;
-            if (type == (int)EHdrDocumentType.TypePFM16) needed5 = (long)stride * (long)ch * 2;
-
-            long lenSourceImage = ((bpsIn == 32) ? (long)cw * (long)ch * 4 : (long)stride * (long)ch * (bpsIn / 8));
-            long lenCoreRenderedMap = (long)cw * (long)ch * 4;
+            long lenSourceImage = ((bpsIn == 32) ? (long)w * (long)h * 4 : (long)stride * (long)h * (bpsIn / 8));
+            long lenCoreRenderedMap = (long)w * (long)h * 4;
 
 
             /* Redo order of steps */
             CheckIfAlreadyMapped(lenCoreRenderedMap);
 
             bool needsRenderedPreviewCopy = IsAlreadyMapped &&
-                ((tmParams[56] > 0 && tmParams[56] < cw - 1) || (tmParams[57] > 0 && tmParams[57] < cw));
+                ((tmParams[56] > 0 && tmParams[56] < w - 1) || (tmParams[57] > 0 && tmParams[57] < w));
 
 
             tmParams[19] = 0;
@@ -786,8 +772,6 @@ namespace AldeFen.Processing
 
             /* get tonemapping params */
             tmParams[15] = CurrentSettings.IsPano360 ? 1f : 0.0f;
-
-            int pano360 = (int)tmParams[15];
 
             float[] fastLumParam = new float[7];
 
@@ -820,35 +804,35 @@ namespace AldeFen.Processing
 
 
 
-                InteropPMStructs.dim_param_struct opLib4dimParams;
-                opLib4dimParams.wImage = cw;
-                opLib4dimParams.hImage = hRendered;
-                opLib4dimParams.spp = spp;
-                opLib4dimParams.rowIn = stride;
-                opLib4dimParams.rowOut = stride;
-                opLib4dimParams.colorPlanes=0;
-                opLib4dimParams.pluginPS = 0;
-                opLib4dimParams.bpsIn = bpsIn;
-                opLib4dimParams.bpsOut = bpsOut;
-                opLib4dimParams.isBGR = ProcessBGR2RGB ? 1 : 0;
+                InteropPMStructs.dim_param_struct dimParams;
+                dimParams.wImage = w;
+                dimParams.hImage = hRendered;
+                dimParams.spp = spp;
+                dimParams.rowIn = stride;
+                dimParams.rowOut = stride;
+                dimParams.colorPlanes=0;
+                dimParams.pluginPS = 0;
+                dimParams.bpsIn = bpsIn;
+                dimParams.bpsOut = bpsOut;
+                dimParams.isBGR = ProcessBGR2RGB ? 1 : 0;
 
                 InteropPMStructs.optim_param_struct optimParams = GetOptimParams();
-                stt = System.DateTime.Now;
+                startTime = System.DateTime.Now;
 
                 IntPtr[] outputLen = new IntPtr[1];
                 IntPtr[] workingBufferPointers = new IntPtr[3];
-                stat = InteropPM.mem4enhancer(type, opLib4dimParams, tmParams, workingBufferPointers, outputLen);
+                stat = InteropPM.mem4enhancer(type, dimParams, tmParams, workingBufferPointers, outputLen);
                 long outLen = (long)outputLen[0];
 
                 PBuffer outputBitmapBits = MemoryManager.AllocOptimal(outLen, false);
                 PBuffer inputBitmapBits;
                 // Calculate workingBufferLen
                 // => We need BW and Color
-                long workingBufferLen = (type > 0)?cw * ch * spp * (bpsIn / 8):cw * ch * 4;
+                long workingBufferLen = (type > 0)?w * h * spp * (bpsIn / 8):w * h * 4;
 
-                long restorationBufferLen = (long)cw * ch * 3 / 2 * 4;
+                long restorationBufferLen = (long)w * h * 3 / 2 * 4;
                 if (restorationBufferLen < workingBufferLen) restorationBufferLen = workingBufferLen;
-                if (type > 0) if (restorationBufferLen < cw * ch * spp * (bpsIn / 8)) restorationBufferLen = cw * ch * spp * (bpsIn / 8);
+                if (type > 0) if (restorationBufferLen < w * h * spp * (bpsIn / 8)) restorationBufferLen = w * h * spp * (bpsIn / 8);
                 if (restorationBufferLen < lenCoreRenderedMap) restorationBufferLen = lenCoreRenderedMap;
 
 
@@ -865,27 +849,25 @@ namespace AldeFen.Processing
                 // the same block of memory (CoreRenderedMap + restorationBufferLen)
                 if (IsAlreadyMapped)
                 {
-                    MemoryManager.CopyPBuffer(inputBitmapBits, workBufferOffset, outputBitmapBits, (long)workingBufferPointers[0], (long)cw * (long)hRendered * 4);
+                    MemoryManager.CopyPBuffer(inputBitmapBits, workBufferOffset, outputBitmapBits, (long)workingBufferPointers[0], (long)w * (long)hRendered * 4);
                 }
                 // Loupe Full Render with mask, we don't want to reprocess what has already been processed
                 if (needsRenderedPreviewCopy)
                     MemoryManager.CopyPBuffer(RenderedPreviewImage, resultBufferOffset, outputBitmapBits, 0, (long)(stride * hRendered));
 
                 // Unless document has 32 bpp (i.e. is HDR)
-                PBuffer hdrFileNativeSource = inputBitmapBits;
-
-                MemoryManager.CopyPBuffer(InputPhoto.ImageBuffer, 0, hdrFileNativeSource, 0, lenSourceImage);
+                MemoryManager.CopyPBuffer(InputPhoto.ImageBuffer, 0, inputBitmapBits, 0, lenSourceImage);
                 try
                 {
                     QuarevelCallbacks.ProgressCallback progCB = null;
                     if (!IsBrushStrokeDrawing) progCB = new QuarevelCallbacks.ProgressCallback(HandleCallBack);
 
-                    stat = InteropPM.pm_tm_enhancer(type, opLib4dimParams, optimParams, tmParams,
+                    stat = InteropPM.pm_tm_enhancer(type, dimParams, optimParams, tmParams,
                                 localAdjustmentMap, localMapOffset,
                                 fastLumParam, expLut, camCurve,
-                                progCB, hdrFileNativeSource, sourceBufferOffset,
+                                progCB, inputBitmapBits, sourceBufferOffset,
                                 outputBitmapBits, 0);
-                    elapsedTM1 = System.DateTime.Now - stt;
+                    elapsedTM1 = System.DateTime.Now - startTime;
 
                     MiscUtils.TraceMsg("**Elapsed for tm1({1}) call: {0}", ElapsedTM1.TotalMilliseconds, threadOptimize ? "Optimized" : "Normal");
 
@@ -932,7 +914,7 @@ namespace AldeFen.Processing
                     {
                         // The final result is copied to renderedpeviewimage a second time
                         PBuffer renderedMapClipped = RenderedPreviewImage;
-                        MemoryManager.CopyPBuffer(outputBitmapBits, 0, renderedMapClipped, resultBufferOffset, (long)(cw* hRendered * spp));
+                        MemoryManager.CopyPBuffer(outputBitmapBits, 0, renderedMapClipped, resultBufferOffset, (long)(w* hRendered * spp));
                         outputBitmapBits.Dispose();
                         outputBitmapBits = renderedMapClipped.GetNewRef();
                     }
@@ -957,20 +939,20 @@ namespace AldeFen.Processing
         #region Common Methods
         void CheckIfAlreadyMapped(long lenCoreRenderedMap)
         {
-            bool newHasSameParams = false;
+            bool alreadyMapped = false;
             bool newNeedsMapped = false;
 
             if (HasSameParams && CoreRenderedMap != null && lenCoreRenderedMap > 0)
             {
                 if (CoreRenderedMap.Length == lenCoreRenderedMap)
-                    newHasSameParams = true;
+                    alreadyMapped = true;
             }
 
-            if (!newHasSameParams && Method == EToneMappingMethod.HDRDetails && IsPreview)
+            if (!alreadyMapped && Method == EToneMappingMethod.HDRDetails && IsPreview)
                 newNeedsMapped = true;
 
             NeedsEnhancerMappedImage = newNeedsMapped;
-            IsAlreadyMapped = newHasSameParams;
+            IsAlreadyMapped = alreadyMapped;
         }
         #endregion
 
@@ -989,34 +971,33 @@ namespace AldeFen.Processing
             if (IsBrushStrokeDrawing)
             {
 
-                int startX = BrushStrokeRectCoords.X;
-                int startY = BrushStrokeRectCoords.X + BrushStrokeRectCoords.Width;
-                int clipWidth = BrushStrokeRectCoords.Y;
-                int clipHeight = BrushStrokeRectCoords.Y + BrushStrokeRectCoords.Height;
+                int xLeft = BrushStrokeRectCoords.X;
+                int xRight = BrushStrokeRectCoords.X + BrushStrokeRectCoords.Width;
+                int yTop = BrushStrokeRectCoords.Y;
+                int yBottom = BrushStrokeRectCoords.Y + BrushStrokeRectCoords.Height;
 
                 // We may be using the downsampled preview for a DZI image, in that case we need to adjust coordinates
                 if (DownsampleWidth > 0 && DownsampleWidth != w)
                 {
                     // Update params to reflect downsampled settings
                     float scale = (float)w / (float)DownsampleWidth;
-                    startX = (int)(startX*scale);
-                    startY = (int)(startY*scale);
-                    clipWidth = (int)(clipWidth * scale);
-                    clipHeight = (int)(clipHeight * scale);
+                    xLeft = (int)(xLeft*scale);
+                    xRight = (int)(xRight*scale);
+                    yTop = (int)(yTop * scale);
+                    yBottom = (int)(yBottom * scale);
 
                 }
 
                 
-                int x0 = (startX > 0)?startX:0;
-                int y0 = (clipWidth > 0)?clipWidth:0;
-                int x1 = (startY < w - 1)?startY:w - 1;
-                int y1 = (clipHeight < h - 1)?clipHeight:h - 1;
+                int x0 = (xLeft > 0)?xLeft:0;
+                int y0 = (yTop > 0)?yTop:0;
+                int x1 = (xRight < w - 1)?xRight:w - 1;
+                int y1 = (yBottom < h - 1)?yBottom:h - 1;
 
-                int clippedWidth = (y1-y0+1);
                 hRendered = y1-y0+1;
                 // We need both offsets in pixels NOT upscale it to match 64bits
                 localMapOffset = y0 * w * 2;
-                workBufferOffset = y0 *w * ((((EToneMappingMethod) Method == EToneMappingMethod.HDRDetails || (EToneMappingMethod)Method == EToneMappingMethod.ContrastOptimizer))?4:spp);
+                workBufferOffset = y0 *w * (((Method == EToneMappingMethod.HDRDetails || Method == EToneMappingMethod.ContrastOptimizer))?4:spp);
                 if (DocumentType == EHdrDocumentType.TypeHDR)
                     sourceBufferOffset = y0 * w * 4;
                 else
@@ -1079,8 +1060,8 @@ namespace AldeFen.Processing
                 }
 
                 // Take local copies to modify in case we have scaling associated to Zoom In/ZoomOut
-                int clippedW = w;
-                int clippedH = h;
+                int outputWidth = w;
+                int outputHeight = h;
 
                 // Blending images comes after selective adjustments and Slice Modifications
                 if (NeedsBlending && BlendingSourceImages != null)
@@ -1091,33 +1072,33 @@ namespace AldeFen.Processing
                     if (nProcBSI > RegistryAccess.NumberOfProcessors)
                         nProcBSI = RegistryAccess.NumberOfProcessors;
 
-                    int bpsSourcePhotos = 8;
+                    int blendBpsIn = 8;
                     int bpsDestPhotos = bpsOut;
-                    int srcStride = clippedW * spp;
+                    int srcStride = outputWidth * spp;
                     if (RelativeEV.Length == 1 && BpsSourcePhotos != 32 &&
                         Method == EToneMappingMethod.ContrastOptimizer)
-                        srcStride = QuarevelLib.CalcRowStride(clippedW, spp);
+                        srcStride = QuarevelLib.CalcRowStride(outputWidth, spp);
 
                     if (!IsPreview)
                     {
-                        bpsSourcePhotos = BpsSourcePhotos;
-                        srcStride = clippedW*spp;
+                        blendBpsIn = BpsSourcePhotos;
+                        srcStride = outputWidth*spp;
                         if (RelativeEV.Length == 1)
                         {
-                            srcStride = QuarevelLib.CalcRowStride(clippedW, spp);
+                            srcStride = QuarevelLib.CalcRowStride(outputWidth, spp);
                             if (DocumentType == EHdrDocumentType.TypeHDR)
                             {
-                                bpsSourcePhotos = 8;
+                                blendBpsIn = 8;
                             }
                             else if (DocumentType == EHdrDocumentType.TypePFM16)
-                                bpsSourcePhotos = 16;
+                                blendBpsIn = 16;
                             else if (DocumentType == EHdrDocumentType.TypeMERGE16)
-                                bpsSourcePhotos = 8;
+                                blendBpsIn = 8;
                         }
                     }
                     else
                     {
-                        bpsSourcePhotos = 8;
+                        blendBpsIn = 8;
                         bpsDestPhotos = 8;
                     }
 
@@ -1139,18 +1120,18 @@ namespace AldeFen.Processing
                     }
 
 
-                    InteropPMStructs.dim_param_struct opLib4dimParams;
-                    opLib4dimParams.wImage = clippedW;
-                    opLib4dimParams.hImage = clippedH;
-                    opLib4dimParams.spp = spp;
-                    opLib4dimParams.bpsIn = bpsSourcePhotos;
-                    opLib4dimParams.bpsOut = bpsDestPhotos;
-                    opLib4dimParams.rowIn = srcStride;
-                    opLib4dimParams.rowOut = QuarevelLib.CalcRowStride(clippedW, spp);
-                    opLib4dimParams.colorPlanes = 0;
-                    opLib4dimParams.pluginPS = 0;
-                    opLib4dimParams.isBGR = (RelativeEV.Length > 1) ? 1 : 0;
-                    int retVal = InteropPM.pm_blend(nProcBSI, opLib4dimParams,
+                    InteropPMStructs.dim_param_struct dimParams;
+                    dimParams.wImage = outputWidth;
+                    dimParams.hImage = outputHeight;
+                    dimParams.spp = spp;
+                    dimParams.bpsIn = blendBpsIn;
+                    dimParams.bpsOut = bpsDestPhotos;
+                    dimParams.rowIn = srcStride;
+                    dimParams.rowOut = QuarevelLib.CalcRowStride(outputWidth, spp);
+                    dimParams.colorPlanes = 0;
+                    dimParams.pluginPS = 0;
+                    dimParams.isBGR = (RelativeEV.Length > 1) ? 1 : 0;
+                    int retVal = InteropPM.pm_blend(nProcBSI, dimParams,
                                      RelativeEV.Length, tmParams, RelativeEV, localAdjustmentMap, BlendingSourceImages, 
                                      workingOutputBitmapBuffer);
                     if (retVal < 0)
@@ -1166,25 +1147,24 @@ namespace AldeFen.Processing
 
                 // In preview mode we may still need a downsized image
                 if (IsPreview && DownsampleWidth > 0 && DownsampleHeight > 0
-                    && DownsampleWidth != clippedW && DownsampleHeight != clippedH)
+                    && DownsampleWidth != outputWidth && DownsampleHeight != outputHeight)
                 {
                     if (workingOutputBitmapBuffer != null)
                     {
                         int retVal;
                         // Clone our local copy
-                        int srcStride = stride;
                         int dstStride = QuarevelLib.CalcRowStride(DownsampleWidth, spp);
-                        PBuffer workingOutputBitmapBuffer2 = MemoryManager.AllocOptimal((long)(QuarevelLib.CalcRowStride(DownsampleWidth, spp) * DownsampleHeight), false);
+                        PBuffer downsampledBuffer = MemoryManager.AllocOptimal((long)(dstStride * DownsampleHeight), false);
 
                         retVal = InteropPM.pm_downsample(
-                            w, h, srcStride, DownsampleWidth, DownsampleHeight, dstStride, spp, bpsOut,
-                                workingOutputBitmapBuffer, 0, workingOutputBitmapBuffer2, 0);
+                            w, h, stride, DownsampleWidth, DownsampleHeight, dstStride, spp, bpsOut,
+                                workingOutputBitmapBuffer, 0, downsampledBuffer, 0);
 
                         workingOutputBitmapBuffer.Dispose();
-                        workingOutputBitmapBuffer = workingOutputBitmapBuffer2;
+                        workingOutputBitmapBuffer = downsampledBuffer;
                     }
-                    clippedW = DownsampleWidth;
-                    clippedH = DownsampleHeight;
+                    outputWidth = DownsampleWidth;
+                    outputHeight = DownsampleHeight;
                 }
 
 
@@ -1194,7 +1174,7 @@ namespace AldeFen.Processing
                 if (workingOutputBitmapBuffer != null)
                 {
                     workingOutputBitmapBuffer = CapOutputBufferSize(workingOutputBitmapBuffer);
-                    PhotoImage outputPhoto = new PhotoImage(clippedW, clippedH, spp, bpsOut);
+                    PhotoImage outputPhoto = new PhotoImage(outputWidth, outputHeight, spp, bpsOut);
                     outputPhoto.FileName = fileName;
                     if (RegistryAccess.PhotoNamingSuffixType == EDefaultNameSuffixType.THDNameSuffixType)
                         outputPhoto.FileName = FileUtils.AddSuffixToImage(fileName, FileSuffix);
