@@ -274,12 +274,11 @@ namespace AldeFen.Processing
 							pbReWorkBuffer = MemoryManager.AllocMem(lenCoreRenderedMap);
 							break;
 						case EBlendingType.kHS_SPECIALGAIN: // smooth exposition gain
-							long theStrideToUse = lenCoreRenderedMap;
-							long strideHalfRes = (long)NbImages * w * h;
-							if (strideHalfRes < theStrideToUse)
-								strideHalfRes = theStrideToUse;
+							long workBufferLen = (long)NbImages * w * h;
+							if (workBufferLen < lenCoreRenderedMap)
+								workBufferLen = lenCoreRenderedMap;
 
-							pbReWorkBuffer = MemoryManager.AllocMem(strideHalfRes);
+							pbReWorkBuffer = MemoryManager.AllocMem(workBufferLen);
 							break;
 						case EBlendingType.kHS_AUTOGHOSTING:
 							pbReWorkBuffer = MemoryManager.AllocMem(w * h * 2);
@@ -450,7 +449,7 @@ namespace AldeFen.Processing
 					// set BrushStrokes to 0, they are already set by HSAdjust
 					arrParams[56] = arrParams[57] = 0;
 
-					int nRet = InteropPM.pm_blend(nthreads, dim,
+					InteropPM.pm_blend(nthreads, dim,
 						this.RelativeEV.Length, arrParams, this.RelativeEV, this.LocalAdjustmentMap, this.imagesBuffer, pbOut);
 				}
 				#endregion
@@ -538,10 +537,10 @@ namespace AldeFen.Processing
 
 			if (this.HasSelectiveAdjustment)
 			{
-				foreach (SharedProcessingSettings myDico in this.SelectionParametersList)
+				foreach (SharedProcessingSettings selectionSettings in this.SelectionParametersList)
 				{
 					BlendingSettings stg = new BlendingSettings(this.CurrentSettings.BlendingType);
-					stg.ApplySettings(myDico);
+					stg.ApplySettings(selectionSettings);
 
 					if (stg.BlendOpacity != 0)
 						stg.GlobalSaturation = this.CurrentSettings.GlobalSaturation;

@@ -52,8 +52,7 @@ namespace AldeFen.Processing
                 string fontSpecs = "padding-top: 0; margin-top:1px; padding-left: 4px; padding-right: 3px; font-size: .75em; font-family: tahoma, verdana; " ;
                 StringBuilder sb = new StringBuilder(string.Format("body {{ {0} {1} }}", fontSpecs, bgColor));
                 sb.Append(" p {	margin:0; padding-bottom: 5pt;}  ul {margin:0; padding:0; padding-top: 4pt;}  ul.list li {padding-bottom: 9pt; padding-left: 0px; margin-left: 15px; margin-bottom: 0; list-style-position: outside; list-style-type: circle;} ");
-                string styleStr = sb.ToString();
-                return string.Format("<head><style type='text/css'> {0} </style></head><body>", styleStr); 
+                return string.Format("<head><style type='text/css'> {0} </style></head><body>", sb.ToString()); 
             }
         }
 
@@ -77,7 +76,6 @@ namespace AldeFen.Processing
             for (; i < nbTotalPhotos; i++)
                 if (allPhotos[i].isChecked)
                     nbOfCheckedPhotos++;
-            int nCheckedPhotos = nbOfCheckedPhotos;
 
             // declare what's going to go in the final recommendation HTML
             Dictionary<string, string> advicesMap = new Dictionary<string, string>(5);
@@ -85,29 +83,29 @@ namespace AldeFen.Processing
 
             // prepare other variables that will be re-used within the loops below and cannot be declared within the loops
             int minPercentileIntensity = 256;		//level of darkest Photo
-            int indexMinPercIntensity	= -1;		//number of Darkest Photo
+            int indexDarkestPhoto	= -1;		//number of Darkest Photo
             int pLevel5 = 0;	// local un-instanciated pixel intensity at percentile level 5
-            int indexMaxLevel5			= -1;		//level of Brigtest Photo
+            int maxLevel5			= -1;		//level of Brigtest Photo
             int[] pixelsIntensitiesArr	= null;		// array returned by call to PercentileHisto
             int pLevel95 = 0;	// local un-instanciated pixel intensity at percentile level 95th
             int pLevel50 = 0;	// local un-instanciated pixel intensity at the level below
-            int indexDifPhoto = -1;
-            int indexMaxDifPhoto = -1;
-            int velementDIf	= -1;
+            int indexExclusionCandidate = -1;
+            int indexBrightestPhoto = -1;
+            int exclusionCandidateLevel95	= -1;
             int vVal			= 0;
-            int wWidth		= 0;
+            int level25		= 0;
             int crS			= 0;
-            int[] medianIntensityArr2Element = new int[nCheckedPhotos];	// level of the photos that may be excluded, -1 otherwise
-            for (i = 0; i < nCheckedPhotos; i++)
-                medianIntensityArr2Element[i] = -1;
+            int[] exclusionCandidateLevels = new int[nbOfCheckedPhotos];	// level of the photos that may be excluded, -1 otherwise
+            for (i = 0; i < nbOfCheckedPhotos; i++)
+                exclusionCandidateLevels[i] = -1;
 
             // for exif check
             List<float> exifEVarr = new List<float>();
             List<int[]> pixelIntensityAtPercFullArr = new List<int[]>();
             float prevSS = 0.0f;
             float prevAper = 0.0f;
-            float timeExp = 0.0f;
-            float ISO = 0.0f;
+            float aperture = 0.0f;
+            float exposureTime = 0.0f;
             int prevISO = 0;
             int currentISO = 0;
             bool flagSS = false;
@@ -129,32 +127,32 @@ namespace AldeFen.Processing
                 if ((exifArr != null) && (exifArr.Length > 0))
                 {
                     // The exifEV array contains the EV values of very photo (if calculated)
-                    if (exifArr[1] > 0)			// FNumb
-                        ISO = ((float)exifArr[0]) / ((float)exifArr[1]);
-                    if (exifArr[3] > 0)			// ExpTime
-                        timeExp = (float)exifArr[2] / (float)exifArr[3];
+                    if (exifArr[1] > 0)			// ExpTime
+                        exposureTime = ((float)exifArr[0]) / ((float)exifArr[1]);
+                    if (exifArr[3] > 0)			// FNumb
+                        aperture = (float)exifArr[2] / (float)exifArr[3];
                     currentISO = exifArr[5];			// ISO
                     if (exifEVarr.Count<1)
                     {
-                        prevSS = ISO; prevAper = timeExp; prevISO = currentISO;                   
+                        prevSS = exposureTime; prevAper = aperture; prevISO = currentISO;                   
                     } 
                     else
                     {
-                        if (ISO!=prevSS)
+                        if (exposureTime!=prevSS)
                             flagSS = true;
-                        if (timeExp != prevAper)
+                        if (aperture != prevAper)
                            flagAp = true;
                         if (currentISO != prevISO)                        
                              flagISO = true;
                     }
-                    if (exifArr[1] > 0 && exifArr[3] > 0 && ISO>0)
+                    if (exifArr[1] > 0 && exifArr[3] > 0 && exposureTime>0)
                     {
-                        float EV = (float) (timeExp * timeExp)/ ISO; 
+                        float EV = (float) (aperture * aperture)/ exposureTime; 
                         if (exifArr[5] > 0)		// ISO  
-                            EV = (float)(EV * ((float)currentISO / 100));
+                            EV = EV * ((float)currentISO / 100);
 
                         // EIV values
-                        exifEVarr.Add((float)EV);
+                        exifEVarr.Add(EV);
                     } 
 				}
 
@@ -168,13 +166,13 @@ namespace AldeFen.Processing
                 if (pLevel5 < minPercentileIntensity)
                 {			// Lowest level5%	=> DarkestPhoto
                     minPercentileIntensity	= pLevel5;
-                    indexMinPercIntensity	= j;
+                    indexDarkestPhoto	= j;
                 }
 
-                if (pLevel5 > indexMaxLevel5)
+                if (pLevel5 > maxLevel5)
                 {			// Heighest 5%		=> BrigtestPhoto
-                    indexMaxLevel5			= pLevel5;
-                    indexMaxDifPhoto		= j;
+                    maxLevel5			= pLevel5;
+                    indexBrightestPhoto		= j;
                 }
 
                 //-- photos dark enough to be candidates for exclusion
@@ -182,11 +180,11 @@ namespace AldeFen.Processing
                 pLevel95				= pixelsIntensitiesArr[4];
                 if (pLevel95 < 120 && pLevel50 < 60)
                 {
-                    medianIntensityArr2Element[j] = pLevel95;
-                    if (pLevel95 > velementDIf)
+                    exclusionCandidateLevels[j] = pLevel95;
+                    if (pLevel95 > exclusionCandidateLevel95)
                     {
-                        indexDifPhoto = j;
-                        velementDIf = pLevel95;
+                        indexExclusionCandidate = j;
+                        exclusionCandidateLevel95 = pLevel95;
                     }
                 }
 
@@ -196,7 +194,7 @@ namespace AldeFen.Processing
 
             // ----------
             // check that the number of photos selected is the same as the number of CheckablePhoto in the list
-            if (pixelIntensityAtPercFullArr.Count != nCheckedPhotos)
+            if (pixelIntensityAtPercFullArr.Count != nbOfCheckedPhotos)
                 return string.Empty;
             #endregion
 
@@ -207,31 +205,31 @@ namespace AldeFen.Processing
             float logMaxMin;	// log deciaml that combines min1 and max1 directly
 
             //--- If IF we went through step 1 we have some exif data
-            if ((exifEVarr.Count == nCheckedPhotos) && (nCheckedPhotos > 1))
+            if ((exifEVarr.Count == nbOfCheckedPhotos) && (nbOfCheckedPhotos > 1))
             {
                 // Reorder EIV -- then calculate maximum number of EVS Between exposures
-                float[] exifEVcold	= new float[nCheckedPhotos];
-                int[] exifPlace		= new int[nCheckedPhotos];
+                float[] exifEVs	= new float[nbOfCheckedPhotos];
+                int[] ascendingOrder		= new int[nbOfCheckedPhotos];
 
-                if (exifEVcold != null && exifPlace != null)
+                if (exifEVs != null && ascendingOrder != null)
                 {
                     // sort the values
-                    for (i=0; i<nCheckedPhotos; i++)
-                        exifEVcold[i] = exifEVarr[i];
-                    InteropPM.fClassementCroissant(nCheckedPhotos, exifEVcold, exifPlace);
+                    for (i=0; i<nbOfCheckedPhotos; i++)
+                        exifEVs[i] = exifEVarr[i];
+                    InteropPM.fClassementCroissant(nbOfCheckedPhotos, exifEVs, ascendingOrder);
 
                     //max-min
-                    pixelsIntensitiesArr	= pixelIntensityAtPercFullArr[exifPlace[nCheckedPhotos-1]];	// max
+                    pixelsIntensitiesArr	= pixelIntensityAtPercFullArr[ascendingOrder[nbOfCheckedPhotos-1]];	// max
                     vVal		= pixelsIntensitiesArr[4];
                     if (vVal<1)
                         vVal=1;				// Do not want null value
-                    max1 = vVal * exifEVarr[exifPlace[nCheckedPhotos-1]];
+                    max1 = vVal * exifEVarr[ascendingOrder[nbOfCheckedPhotos-1]];
 
-                    pixelsIntensitiesArr	= pixelIntensityAtPercFullArr[exifPlace[0]];					// min
-                    wWidth		= pixelsIntensitiesArr[1];
-                    if (wWidth<1)
-                        wWidth =1;			// Do not want null value
-                    min1 = wWidth * exifEVarr[exifPlace[0]];
+                    pixelsIntensitiesArr	= pixelIntensityAtPercFullArr[ascendingOrder[0]];					// min
+                    level25		= pixelsIntensitiesArr[1];
+                    if (level25<1)
+                        level25 =1;			// Do not want null value
+                    min1 = level25 * exifEVarr[ascendingOrder[0]];
 
                     // mini et maxi
                     if ((max1>0) && (min1>0))
@@ -241,15 +239,15 @@ namespace AldeFen.Processing
 
                     // Difference between max and min (in EV)
                     float deltaEV	= 0.0f;
-                    float ev1		= exifEVarr[exifPlace[0]];
+                    float ev1		= exifEVarr[ascendingOrder[0]];
                     float evTemp		= 0.0f;
                     float evSomme	= 0.0f;
                     int	nbre	= 0;
 
                     j=1;
-                    for (; j<nCheckedPhotos; j++)
+                    for (; j<nbOfCheckedPhotos; j++)
                     {
-                        evTemp		= exifEVarr[exifPlace[j]];
+                        evTemp		= exifEVarr[ascendingOrder[j]];
                         if (evTemp == ev1)
                             nbre++;
                         else
@@ -261,7 +259,7 @@ namespace AldeFen.Processing
                     // Advice message on the spacing (only when the full checked set is valid)
                     if (nbOfCheckedPhotos==nbTotalPhotos)
                     {
-                        deltaEV		= evSomme / (nCheckedPhotos - nbre - 1);
+                        deltaEV		= evSomme / (nbOfCheckedPhotos - nbre - 1);
                         deltaEV		= (float) System.Math.Log(deltaEV, 2);
 
                         str	= null;								// no recommendation if ok
@@ -297,48 +295,48 @@ namespace AldeFen.Processing
 
             // ---------------
             // Check the exposure around maximum
-            for (i=0; i<nCheckedPhotos; i++)
+            for (i=0; i<nbOfCheckedPhotos; i++)
             {
                 pixelsIntensitiesArr = pixelIntensityAtPercFullArr[i];
                 vVal				= pixelsIntensitiesArr[2];	// 5%			= min
-                wWidth			= pixelsIntensitiesArr[1];	// Level 25%	= max
+                level25			= pixelsIntensitiesArr[1];	// Level 25%	= max
                 crS				= pixelsIntensitiesArr[4];	// Level 95%
-                if (vVal == minPercentileIntensity && i != indexMinPercIntensity)
+                if (vVal == minPercentileIntensity && i != indexDarkestPhoto)
                 {
-                    if (crS < (pixelIntensityAtPercFullArr[indexMinPercIntensity])[4])
-                        indexMinPercIntensity = i;	// If lowest 5% = minLevel95% and photo Is i, number of Destest Photo becomes i
+                    if (crS < (pixelIntensityAtPercFullArr[indexDarkestPhoto])[4])
+                        indexDarkestPhoto = i;	// If lowest 5% = minLevel95% and photo Is i, number of Destest Photo becomes i
                 }
-                if (vVal == indexMaxLevel5 && i != indexMaxDifPhoto)
+                if (vVal == maxLevel5 && i != indexBrightestPhoto)
                 {
-                    if (wWidth > pixelIntensityAtPercFullArr[indexMaxDifPhoto][1])
-                        indexMaxDifPhoto = i;	// if highest 5% = maxlevel5% and photo id i, number of Brigter photo becomes i
+                    if (level25 > pixelIntensityAtPercFullArr[indexBrightestPhoto][1])
+                        indexBrightestPhoto = i;	// if highest 5% = maxlevel5% and photo id i, number of Brigter photo becomes i
                 }
             }
 
             int posDarkest = 0;	// coverage by the most underexposed photo
             int posBrightest = 0;	// coverage by the most overexposed photo
-            int plevelAbove95 = 0;	// level above 95.  
-            int medianInt = 0;
+            int level50 = 0;	// Level 50%
+            int level95 = 0;
 
             // Verify in the most overexposed photo the coverage of dark areas
-            pixelsIntensitiesArr	= pixelIntensityAtPercFullArr[indexMaxDifPhoto];
-            wWidth		= pixelsIntensitiesArr[1];
-            if (wWidth > 25)
+            pixelsIntensitiesArr	= pixelIntensityAtPercFullArr[indexBrightestPhoto];
+            level25		= pixelsIntensitiesArr[1];
+            if (level25 > 25)
                 posBrightest = 1;
             else
-                if (wWidth > 0)
+                if (level25 > 0)
                     posBrightest = -1; 
                 else
                     posBrightest = -2;
 
             // Verify in the most underexposed photo the coverage of bright areas
-            pixelsIntensitiesArr	= pixelIntensityAtPercFullArr[indexMinPercIntensity];
-            plevelAbove95		= pixelsIntensitiesArr[3];
-            medianInt			= pixelsIntensitiesArr[4];	// Level 95%
-            if (medianInt < 250)
+            pixelsIntensitiesArr	= pixelIntensityAtPercFullArr[indexDarkestPhoto];
+            level50		= pixelsIntensitiesArr[3];
+            level95			= pixelsIntensitiesArr[4];	// Level 95%
+            if (level95 < 250)
                 posDarkest = 1;
             else
-                if (plevelAbove95 < 255)
+                if (level50 < 255)
                     posDarkest = -1;
                 else
                     posDarkest = -2;
@@ -385,20 +383,20 @@ namespace AldeFen.Processing
             // -----------
             // Check the intensity index of most underexposed picture to see whether concerned photos are not too dark
             // If not, propose to remove it 
-            if (indexDifPhoto >= 0)
+            if (indexExclusionCandidate >= 0)
             {
-                bool isExiestingPixAbove255 = false;
+                bool mayLeaveOut = false;
                 bool isThereNotSaturatedPix = false;
                 bool isThereSaturatedPix = false;
-                for (i=0; i < nCheckedPhotos; i++)
+                for (i=0; i < nbOfCheckedPhotos; i++)
                 {
-                    if (medianIntensityArr2Element[i] != -1)
+                    if (exclusionCandidateLevels[i] != -1)
                         continue;
 
                     pixelsIntensitiesArr = pixelIntensityAtPercFullArr[i];
                     crS = pixelsIntensitiesArr[3];
-                    medianInt = pixelsIntensitiesArr[4];
-                    if (medianInt < 250)
+                    level95 = pixelsIntensitiesArr[4];
+                    if (level95 < 250)
                     {
                         isThereSaturatedPix = true;
                         break;
@@ -409,24 +407,24 @@ namespace AldeFen.Processing
                 if (isThereSaturatedPix || isThereNotSaturatedPix)
                 {
                     if (!isThereSaturatedPix)
-                        isExiestingPixAbove255 = true;
+                        mayLeaveOut = true;
                 }
                 else
                 {
-                    medianInt = medianIntensityArr2Element[indexDifPhoto];
-                    if (medianInt > 60)
+                    level95 = exclusionCandidateLevels[indexExclusionCandidate];
+                    if (level95 > 60)
                     {
-                        medianIntensityArr2Element[indexDifPhoto] = -1;
-                        str = (indexDifPhoto == indexMinPercIntensity) 
+                        exclusionCandidateLevels[indexExclusionCandidate] = -1;
+                        str = (indexExclusionCandidate == indexDarkestPhoto) 
                             ? LocalText.TextExposureReportUnderQuiteDarkSingle : LocalText.TextExposureReportUnderQuiteDarkMulti;
                         advicesMap["ReportTooDark"] = str;
                     }
                     else
-                        isExiestingPixAbove255 = true;
+                        mayLeaveOut = true;
                 }
-                if (isExiestingPixAbove255)
+                if (mayLeaveOut)
                 {
-                    str = (indexDifPhoto == indexMinPercIntensity) 
+                    str = (indexExclusionCandidate == indexDarkestPhoto) 
                         ? LocalText.TextExposureReportUnderTooDarkSingle  : LocalText.TextExposureReportUnderTooDarkMulti;
                     advicesMap["ReportTooDark"] = str;
                 }
@@ -434,10 +432,10 @@ namespace AldeFen.Processing
 
             if (isGoingToStep2)
             {
-                excludedPhotosArr = new int[nCheckedPhotos];
-                for (i=0; i < nCheckedPhotos; i++)
+                excludedPhotosArr = new int[nbOfCheckedPhotos];
+                for (i=0; i < nbOfCheckedPhotos; i++)
                 {
-                    excludedPhotosArr[i]	= medianIntensityArr2Element[i];
+                    excludedPhotosArr[i]	= exclusionCandidateLevels[i];
                 }
                 return null; // don't show report
             }
@@ -450,8 +448,8 @@ namespace AldeFen.Processing
                         return string.Empty;
                     else
                     {
-                        string param = string.Format("<p style='padding-top: 10px;'>{0}</p><ul class='list'>",LocalText.TextExposureReportFirstSentence); 
-                        StringBuilder builder = new StringBuilder(string.Format("{0} {1}", strHtmlStart, param)); 
+                        string introHtml = string.Format("<p style='padding-top: 10px;'>{0}</p><ul class='list'>",LocalText.TextExposureReportFirstSentence); 
+                        StringBuilder builder = new StringBuilder(string.Format("{0} {1}", strHtmlStart, introHtml)); 
 
                         if (advicesMap.ContainsKey("ReportCoverSH"))
                         {
@@ -493,9 +491,8 @@ namespace AldeFen.Processing
                         builder.Append("</ul>");
 
                         builder.Append(strHtmlEnd);
-                        string htmlStr = builder.ToString();
 
-                        return htmlStr;
+                        return builder.ToString();
                     }
         }
     }

@@ -32,7 +32,7 @@ namespace AldeFen.Processing
 
         #endregion
 
-        #region unchanged code
+        #region Processing
 
         protected override void ProcessPhoto() {
             PhotoImage photo = InputPhoto;

@@ -53,9 +53,8 @@ namespace AldeFen.Processing
       int numThreads = NumberOfProcessorsToUse;
       if (hslMap == null)
       {
-        long hslMapLength = (long)InputPhoto.Width * InputPhoto.Height * (long)3;
+        long hslMapLength = (long)InputPhoto.Width * InputPhoto.Height * 3;
         PBuffer map = MemoryManager.AllocMem(hslMapLength);
-        int loadedRowStride = InputPhoto.RowStride;
         using (PBuffer copy = MemoryManager.ClonePBuffer(InputPhoto.ImageBuffer))
         {
           int hslResult = InteropPM.get_hsl(numThreads,
@@ -63,7 +62,7 @@ namespace AldeFen.Processing
             InputPhoto.Height, 
             InputPhoto.SamplesPerPixel, 
             1, 
-            loadedRowStride,
+            InputPhoto.RowStride,
             InputPhoto.BitsPerSample,
             copy, 
             map);
@@ -73,20 +72,15 @@ namespace AldeFen.Processing
             map.Dispose();
         }
       }
-      int imageWidth   = InputPhoto.Width;
-      int imageHeight  = InputPhoto.Height;
-      int samples      = InputPhoto.SamplesPerPixel;
-      int bitsPerSample= InputPhoto.BitsPerSample;
-      int loadedRowStride2 = InputPhoto.RowStride;
       PBuffer im       = InputPhoto.ImageBuffer;
       InteropPM.post_adj(
         numThreads,
-        imageWidth,
-        imageHeight,
-        samples,
+        InputPhoto.Width,
+        InputPhoto.Height,
+        InputPhoto.SamplesPerPixel,
         1,
-        loadedRowStride2,
-        bitsPerSample,
+        InputPhoto.RowStride,
+        InputPhoto.BitsPerSample,
         CurrentSettings.Lut16,
         CurrentSettings.GetSaturationAdjustments(),
         CurrentSettings.GetSharpenParams(),

@@ -8,7 +8,7 @@ namespace AldeFen.Processing
 {
     public class PreLoader : PhotoProcessor
     {
-        #region Unchanged code
+        #region Fields
         private string progressText = "Sample text";
         private ENoiseReductionType reductionType;
         public bool alignOnExit;
@@ -53,7 +53,7 @@ namespace AldeFen.Processing
 
         #endregion
 
-        #region unchanged code
+        #region Loading
 
         void SetProfile() {
             if (HasRaws) {
