@@ -110,7 +110,7 @@ namespace AldeFen
                     if (photo != null)
                         preview = photo.GetPreview(item.w, item.h);
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                 }
             }
